@@ -1,0 +1,396 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Soneta.Business;
+using Soneta.Core;
+using Soneta.CRM;
+using Soneta.Types;
+
+namespace tordeNor
+{
+    /// <summary>
+    /// Typed data set of the hotel system's sales documents: headers, their lines and payments,
+    /// read from its SQL Server database with the queries stored in CfgTordeNorender.
+    /// </summary>
+    public class dsKsiegowosc : DataSet
+    {
+        public class Tabela<T> : DataTable, IEnumerable<T> where T : DataRow
+        {
+            readonly Func<DataRowBuilder, T> nowy;
+            public Tabela(string nazwa, Func<DataRowBuilder, T> nowy) : base(nazwa) { this.nowy = nowy; }
+            public int Count => Rows.Count;
+            public T this[int i] => (T)Rows[i];
+            protected override Type GetRowType() => typeof(T);
+            protected override DataRow NewRowFromBuilder(DataRowBuilder b) => nowy(b);
+            public IEnumerator<T> GetEnumerator() => Rows.Cast<T>().GetEnumerator();
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+
+        /// <summary>
+        /// Column getters throw StrongTypingException on a database null, as generated typed rows do.
+        /// </summary>
+        public class Wiersz : DataRow
+        {
+            protected internal Wiersz(DataRowBuilder b) : base(b) { }
+            protected T Pole<T>([CallerMemberName] string kolumna = null)
+            {
+                if (IsNull(kolumna))
+                    throw new StrongTypingException("Kolumna " + kolumna + " w tabeli " + Table.TableName + " jest pusta (DBNull).", null);
+                return (T)Convert.ChangeType(this[kolumna], typeof(T));
+            }
+        }
+
+        public class NaglowkiRow : Wiersz
+        {
+            internal NaglowkiRow(DataRowBuilder b) : base(b) { }
+            public int Id => Pole<int>();
+            public string Numer => Pole<string>();
+            public int KntId => Pole<int>();
+            public int KorektaId => Pole<int>();
+            public string OpisDok { get => Pole<string>(); set => this["OpisDok"] = value; }
+            public string KorOpisDok => Pole<string>();
+            public DateTime DataWystawienia => Pole<DateTime>();
+            public DateTime DataSprzedazy => Pole<DateTime>();
+            public DateTime DataParagonu => Pole<DateTime>();
+            public string kasjer => Pole<string>();
+            public string PunktSprzedazy => Pole<string>();
+            public string SposobZaplaty => Pole<string>();
+            public decimal RozliczonoZaliczke => Pole<decimal>();
+            public decimal WartoscZaliczekWRezerwacji => Pole<decimal>();
+            public string KorNrDokumentu => Pole<string>();
+            public string Segment => Pole<string>();
+            public string JpkKody => Pole<string>();
+            public string Nazwisko => Pole<string>();
+            public string NIP => Pole<string>();
+            public decimal Razem => Pole<decimal>();
+            public string KodKraju => Pole<string>();
+            public string KodPocztowy => Pole<string>();
+            public string Miejscowosc => Pole<string>();
+            public string UlicaNumer => Pole<string>();
+            public string NrRezerwacji => Pole<string>();
+        }
+
+        public class ElementyRow : Wiersz
+        {
+            internal ElementyRow(DataRowBuilder b) : base(b) { }
+            public decimal Netto => Pole<decimal>();
+            public decimal VAT => Pole<decimal>();
+            public string Stawka => Pole<string>();
+            public int JpkGtu => Pole<int>();
+            public string Grupa => Pole<string>();
+            public string Opis => Pole<string>();
+            public int TwrId => Pole<int>();
+            public string Konto => Pole<string>();
+            public decimal ZaliczkaNetto => Pole<decimal>();
+            public decimal ZaliczkaVAT => Pole<decimal>();
+        }
+
+        public class PlatnosciRow : Wiersz
+        {
+            internal PlatnosciRow(DataRowBuilder b) : base(b) { }
+            public int TworzRozrachunek => Pole<int>();
+            public decimal Kwota => Pole<decimal>();
+            public string Sposob => Pole<string>();
+            public DateTime Termin => Pole<DateTime>();
+            public int Zaplacono => Pole<int>();
+        }
+
+        public Tabela<NaglowkiRow> Naglowki { get; } = new Tabela<NaglowkiRow>("Naglowki", b => new NaglowkiRow(b));
+        public Tabela<ElementyRow> Elementy { get; } = new Tabela<ElementyRow>("Elementy", b => new ElementyRow(b));
+        public Tabela<PlatnosciRow> Platnosci { get; } = new Tabela<PlatnosciRow>("Platnosci", b => new PlatnosciRow(b));
+
+        public dsKsiegowosc()
+        {
+            Tables.Add(Naglowki);
+            Tables.Add(Elementy);
+            Tables.Add(Platnosci);
+        }
+
+        string polaczenie, nagQuery, elemQuery, platQuery;
+
+        internal static string Polaczenie(Context cx)
+        {
+            Func<string, string> cfg = n => CfgTordeNorender.GetValue<string>(cx.Session, n, "");
+            return new SqlConnectionStringBuilder
+            {
+                DataSource = cfg("SerwerSQL"),
+                InitialCatalog = cfg("SerwerBaza"),
+                UserID = cfg("SerwerUser"),
+                Password = cfg("SerwerHaslo"),
+                Encrypt = false,
+                ConnectTimeout = 5
+            }.ConnectionString;
+        }
+
+        public void Init(Context cx)
+        {
+            polaczenie = Polaczenie(cx);
+            nagQuery = CfgTordeNorender.GetValue<string>(cx.Session, "NagQuery", "");
+            elemQuery = CfgTordeNorender.GetValue<string>(cx.Session, "ElemQuery", "");
+            platQuery = CfgTordeNorender.GetValue<string>(cx.Session, "PlatQuery", "");
+        }
+
+        /// <summary>
+        /// Appends the rows of the query to the table; parametry are name/value pairs, and only
+        /// those the query names are passed.
+        /// </summary>
+        void Wczytaj(DataTable t, string sql, params object[] parametry)
+        {
+            using (var da = new SqlDataAdapter(sql, polaczenie))
+            {
+                for (int i = 0; i < parametry.Length; i += 2)
+                    if (sql.Contains((string)parametry[i]))
+                        da.SelectCommand.Parameters.AddWithValue((string)parametry[i], parametry[i + 1]);
+                da.Fill(t);
+            }
+        }
+
+        /// <summary>
+        /// Appends NagQuery's rows of the period; with a warunek NagQuery is wrapped as a derived
+        /// table and its rows filtered by it.
+        /// </summary>
+        void WczytajNaglowki(FromTo okres, string warunek, params object[] parametry)
+        {
+            Wczytaj(Naglowki, warunek == null ? nagQuery : "select * from (" + nagQuery + ") n where " + warunek,
+                new object[] { "@DataOd", (DateTime)okres.From, "@DataDo", (DateTime)okres.To }.Concat(parametry).ToArray());
+        }
+
+        public void GetNaglowki(FromTo okres)
+        {
+            Naglowki.Clear();
+            WczytajNaglowki(okres, null);
+        }
+
+        public void GetNaglowekIngfo(NaglowkiRow nag)
+        {
+            Elementy.Clear();
+            Platnosci.Clear();
+            Wczytaj(Elementy, elemQuery, "@Id", nag.Id);
+            Wczytaj(Platnosci, platQuery, "@Id", nag.Id);
+        }
+
+        /// <summary>
+        /// inList is a ready SQL list, e.g. ('A/1','B/2').
+        /// </summary>
+        public void GetDoksByNumers(string inList)
+        {
+            Naglowki.Clear();
+            WczytajNaglowki(FromTo.All, "n.Numer in " + inList);
+        }
+
+        /// <summary>
+        /// Adds the reservation's headers of the month of data (of that total unless kwota is 0)
+        /// to Naglowki and returns the first of them, or null.
+        /// </summary>
+        public NaglowkiRow GetNaglowekRezerwacjaCM(string rezerwacja, decimal kwota, DateTime data)
+        {
+            int ile = Naglowki.Count;
+            WczytajNaglowki(FromTo.Month(data), "n.NrRezerwacji = @NrRezerwacji" + (kwota != 0 ? " and n.Razem = @Razem" : ""),
+                "@NrRezerwacji", rezerwacja, "@Razem", kwota);
+            return Naglowki.Count > ile ? Naglowki[ile] : null;
+        }
+
+        public bool MaPrzelew => Platnosci.Any(p => p.Sposob.Trim().ToLower() == "przelew");
+
+        public decimal SumaElementowBrutto => Elementy.Sum(e => e.Netto + e.VAT);
+
+        /// <summary>
+        /// Orders the lines by VAT rate; lines of one rate keep their order.
+        /// </summary>
+        public void SortujElementy()
+        {
+            var wiersze = Elementy.OrderBy(e => e.Stawka).Select(e => e.ItemArray).ToList();
+            Elementy.Clear();
+            foreach (object[] w in wiersze)
+                Elementy.Rows.Add(w);
+        }
+
+        /// <summary>
+        /// Polish tax numbers are checked by their check digit; foreign ones are not checked.
+        /// </summary>
+        internal static bool NipPoprawny(string nip, string kodKraju)
+        {
+            string n = nip.Replace("-", "").Replace(" ", "").ToUpper();
+            if (n.StartsWith("PL"))
+                n = n.Substring(2);
+            else if (kodKraju.Trim() != "" && kodKraju.Trim().ToUpper() != "PL" || n != "" && !char.IsDigit(n[0]))
+                return true;
+            if (n.Length != 10 || !n.All(char.IsDigit))
+                return false;
+            int[] wagi = { 6, 5, 7, 2, 3, 4, 5, 6, 7 };
+            int suma = 0;
+            for (int i = 0; i < 9; i++)
+                suma += wagi[i] * (n[i] - '0');
+            return suma % 11 == n[9] - '0';
+        }
+
+        /// <summary>
+        /// Resolves the hotel customer of a header: by the stored hotel ID (F_BSID), then by tax
+        /// number, then by a code made from the name. A cash sale without a tax number gives null.
+        /// With tylkoSzukaj only el is filled with the differences of an existing customer;
+        /// otherwise a match gets the hotel ID stored and a miss creates a new customer.
+        /// </summary>
+        public static Kontrahent ZnajdzKontrahenta(NaglowkiRow nag, bool gotowka, Session ses, ref ElementImportyKnt el, bool tylkoSzukaj)
+        {
+            int kntId = nag.KntId;
+            string nazwa = nag.Nazwisko.Trim();
+            string nip = nag.NIP.Trim();
+            string kodKraju = nag.KodKraju.Trim();
+            string kodPocztowy = nag.KodPocztowy.Trim();
+            string miejscowosc = nag.Miejscowosc.Trim();
+            string ulica = nag.UlicaNumer.Trim();
+            if (nip.ToUpper() == "BRAK")
+                nip = "";
+
+            if (gotowka && nip == "")
+                return null;
+
+            CRMModule crm = CRMModule.GetInstance(ses);
+            Kontrahent kntEnova = null;
+
+            // ID 0 is skipped: replaced customers keep the feature set to 0.
+            if (kntId != 0)
+            {
+                RowCondition rowWarunek = new FieldCondition.Equal("Features." + RezultatImportuBetasi.F_BSID, kntId);
+                View view = crm.Kontrahenci.WgKodu[rowWarunek].CreateView();
+                view.LoadingRowsCount = 1;
+                if (view.Count > 0)
+                    kntEnova = (Kontrahent)view.GetFirst();
+            }
+
+            if (kntEnova == null && nip != "")
+            {
+                RowCondition rw = new FieldCondition.Equal("Blokada", false);
+                kntEnova = (Kontrahent)crm.Kontrahenci.WgEuVAT[nip][rw].CreateView().GetFirst();
+                if (kntEnova == null)
+                    kntEnova = (Kontrahent)crm.Kontrahenci.WgNIP[nip][rw].CreateView().GetFirst();
+                if (kntEnova == null)
+                    foreach (Kontrahent k in crm.Kontrahenci)
+                    {
+                        string kNIP = nip.Replace("-", "");
+                        try
+                        {
+                            if (!k.Blokada && (kNIP == k.NIP.Replace("-", "").Trim() || kNIP == k.EuVAT.Replace("-", "").Trim()))
+                            {
+                                kntEnova = k;
+                                break;
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+
+                if (kntEnova != null && !tylkoSzukaj)
+                    using (ITransaction t = ses.Logout(true))
+                    {
+                        kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                        t.CommitUI();
+                    }
+            }
+
+            // Code candidates: the name cut to 20 characters, and the name cut to 12 followed by
+            // "_" and the hotel ID.
+            string kod = nazwa.Substring(0, Math.Min(nazwa.Length, 20));
+            string normKod = kod.Substring(0, Math.Min(kod.Length, 12)) + "_" + kntId;
+
+            if (kntEnova == null)
+            {
+                kntEnova = crm.Kontrahenci.WgKodu[kod];
+                if (kntEnova == null)
+                    kntEnova = crm.Kontrahenci.WgKodu[normKod];
+
+                if (kntEnova != null)
+                {
+                    if (kntEnova.Blokada)
+                        kntEnova = null;
+                    else if (!tylkoSzukaj)
+                        using (ITransaction t = ses.Logout(true))
+                        {
+                            kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                            t.CommitUI();
+                        }
+                }
+            }
+
+            bool dodany = false;
+            if (kntEnova == null && !tylkoSzukaj)
+            {
+                using (ITransaction t = ses.Logout(true))
+                {
+                    kntEnova = new Kontrahent();
+                    crm.Kontrahenci.AddRow(kntEnova);
+                    while (crm.Kontrahenci.WgKodu[normKod] != null)
+                        normKod += "_";
+                    kntEnova.Kod = normKod;
+                    if (nip.Length <= 13 || (kodKraju != "" && nip.Length < 18))
+                        kntEnova.EuVAT = nip;
+                    kntEnova.Nazwa = nazwa;
+                    try
+                    {
+                        kntEnova.Adres.KodKraju = kodKraju;
+                    }
+                    catch { }
+                    try
+                    {
+                        kntEnova.Adres.KodPocztowyS = kodPocztowy;
+                    }
+                    catch { }
+                    try
+                    {
+                        kntEnova.Adres.Miejscowosc = miejscowosc;
+                    }
+                    catch { }
+
+                    kntEnova.Adres.ParseUlicaNumer(ulica);
+
+                    kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                    if (nip == "")
+                        kntEnova.StatusPodmiotu = StatusPodmiotu.Finalny;
+                    t.CommitUI();
+                    dodany = true;
+                }
+            }
+
+            // Differences are recorded only for customers that already existed; the bits are read
+            // back by RezultatImportuBetasi.ZapiszDecyzjeKnt.
+            if (!dodany && kntEnova != null && el != null)
+            {
+                el.KntEnova = kntEnova;
+                el.IdFidelio = kntId;
+                el.NazwaFidelio = nazwa;
+                el.NipFidelio = nip;
+                el.KodFidelio = normKod;
+                el.KodKrajuFidelio = kodKraju;
+                el.KodPocztowyFidelio = kodPocztowy;
+                el.MiejscowoscFidelio = miejscowosc;
+                el.UlicaNumer = ulica;
+                el.NIPnieprawidlowy = nip != "" && !NipPoprawny(nip, kodKraju);
+
+                string normN = nip.Replace("-", "");
+                if (normN != kntEnova.NIP.Replace("-", "").Trim() && normN != kntEnova.EuVAT.Replace("-", "").Trim())
+                {
+                    el.FlagaZmian |= 0x1000;
+                    el.Różnice += "|NIP";
+                }
+                if (nazwa.ToUpper() != kntEnova.Nazwa.Trim().ToUpper())
+                {
+                    el.FlagaZmian |= 0x100;
+                    el.Różnice += "|Nazwa";
+                }
+                if (kodPocztowy != kntEnova.Adres.KodPocztowyS ||
+                    miejscowosc.ToUpper() != kntEnova.Adres.Miejscowosc.ToUpper() ||
+                    kodKraju != kntEnova.Adres.KodKraju ||
+                    !ulica.ToUpper().Contains(kntEnova.Adres.Ulica.ToUpper()) && !ulica.ToUpper().Contains(kntEnova.Adres.NrDomu.ToUpper()))
+                {
+                    el.FlagaZmian |= 0x10;
+                    el.Różnice += "|Adres";
+                }
+            }
+            return kntEnova;
+        }
+    }
+}
