@@ -5,6 +5,8 @@ using Soneta.Business.UI;
 
 using Soneta.SrodkiTrwale;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaTworzOT), typeof(SrodekTrwalyHistoria))]
+
 namespace tordeNor
 {
 

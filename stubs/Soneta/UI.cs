@@ -1,22 +1,18 @@
-// Stand-in for the host ERP's UI and tool pieces (Soneta.Business.UI, Soneta.Config, …) and the non-core Soneta.Business helpers.
+// Stand-in for the host ERP's UI, config and tool pieces (Soneta.Business.UI, Soneta.Config, Soneta.Ksiega.JPK.Procedury, Soneta.RMK) and the non-core Soneta.Business helpers.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Soneta.Types;
 
 namespace Soneta.Business
 {
-	/// <summary>A feature whose value changes over time: each value holds from its date on.</summary>
+	/// <summary>A history feature's dated values, kept by FeatureCollection (this[name, date]).</summary>
 	public class HistoryFeature
 	{
-		readonly SortedDictionary<Date, object> values = new SortedDictionary<Date, object>();
-		readonly object empty;
-		public HistoryFeature(object empty) { this.empty = empty; }
-		public IEnumerable<Date> Dates => values.Keys;
-		public object this[Date data]
-		{
-			get { var v = empty; foreach (var kv in values) { if (kv.Key > data) break; v = kv.Value; } return v; }
-			set => values[data] = value;
-		}
+		readonly FeatureCollection features;
+		readonly string name;
+		internal HistoryFeature(FeatureCollection features, string name, IEnumerable<Date> dates) { this.features = features; this.name = name; Dates = dates; }
+		public IEnumerable<Date> Dates { get; }
+		public object this[Date data] { get => features[name, data]; set => features[name, data] = value; }
 	}
 
 	public class DataAppearance
@@ -84,4 +80,9 @@ namespace Soneta.Ksiega.JPK.Procedury
 		public Soneta.EwidencjaVat.VATEwidencja Dokument { get; set; }
 		public void Generuj() { }
 	}
+}
+
+namespace Soneta.RMK
+{
+	public class KosztRMK : Soneta.Business.Row { }
 }
