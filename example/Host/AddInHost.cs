@@ -46,6 +46,8 @@ namespace Host
                 {
                     var par = Activator.CreateInstance(t, cx);
                     fill?.Invoke(par);
+                    var empty = t.GetProperties().FirstOrDefault(q => q.IsDefined(typeof(RequiredAttribute)) && string.IsNullOrEmpty(q.GetValue(par)?.ToString()));
+                    if (empty != null) throw new ArgumentException(empty.Name + " is required");
                     cx[t] = par;
                     p.SetValue(w, par);
                 }
