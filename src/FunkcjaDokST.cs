@@ -6,6 +6,8 @@ using Soneta.Business;
 using Soneta.Core;
 using Soneta.Ksiega;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaDokST), typeof(DokumentST))]
+
 namespace tordeNor
 {
     /// <summary>
@@ -42,7 +44,7 @@ namespace tordeNor
         /// Shown only for approved documents whose register entry is neither pre-posted nor
         /// approved, so it is not pre-posted twice.
         /// </summary>
-        public static bool IsVisibleFunkcja(DokumentST dok)
+        public static bool IsVisiblePredekretuj(DokumentST dok)
         {
             return (dok.Zatwierdzony && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Prenumerata) && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Zatwierdzony));
         }

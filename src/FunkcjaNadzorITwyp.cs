@@ -4,6 +4,8 @@ using Soneta.SrodkiTrwale;
 using Soneta.Types;
 using Soneta.CRM;
 using Soneta.Business.UI;
+[assembly: Worker(typeof(tordeNor.FunkcjaNadzorITwyp), typeof(Wyposazenie))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -7,6 +7,8 @@ using Soneta.Types;
 using System;
 
 
+[assembly: Worker(typeof(tordeNor.FunkcjaTworzŚT), typeof(ZakupEwidencja))]
+
 namespace tordeNor
 {
     public class FunkcjaTworzŚT

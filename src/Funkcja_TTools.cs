@@ -3,6 +3,8 @@ using Soneta.Business;
 using Soneta.SrodkiTrwale;
 using Soneta.Core;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaŚTTools), typeof(SrodekTrwalyBaseHistoria))]
+
 namespace tordeNor
 {
     public class FunkcjaŚTTools

@@ -17,6 +17,8 @@ using Soneta.Business.Db;
 
 using baniGPOS;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaTworzOTWyp), typeof(SrodekWyposazenieHistoria))]
+
 namespace tordeNor
 {
     public class FunkcjaTworzOTWyp

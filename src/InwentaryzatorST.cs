@@ -7,6 +7,8 @@ using Soneta.Business;
 using Soneta.SrodkiTrwale;
 using Soneta.Business.UI;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaInwentaryzatorST), typeof(Inwentaryzacja))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -5,6 +5,9 @@ using Soneta.Magazyny;
 using Soneta.CRM;
 using Soneta.SrodkiTrwale;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaDodajLokalizacje), typeof(Magazyn))]
+[assembly: Worker(typeof(tordeNor.FunkcjaDodajMagazyn), typeof(MiejsceUzytkowania))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Soneta.CRM;
 using Soneta.Types;
 using Soneta.Zadania;
 
+[assembly: Worker(typeof(tordeNor.MajPlanujPrzeglady), typeof(Urzadzenie))]
+
 namespace tordeNor
 {
     /// <summary>

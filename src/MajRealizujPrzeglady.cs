@@ -4,6 +4,8 @@ using Soneta.Zadania;
 using Soneta.Towary;
 using Soneta.Zakupy;
 
+[assembly: Worker(typeof(tordeNor.MajRealizujPrzeglady), typeof(PlanowanyPrzeglad))]
+
 namespace tordeNor
 {
 	/// <summary>

@@ -9,6 +9,8 @@ using Soneta.Handel;
 using Soneta.Magazyny;
 using Soneta.Towary;
 
+[assembly: Worker(typeof(tordeNor.MajSTWorker), typeof(SrodekTrwalyBase))]
+
 namespace tordeNor
 {
     /// <summary>

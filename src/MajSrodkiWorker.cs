@@ -5,6 +5,8 @@ using Soneta.Magazyny;
 using Soneta.Handel;
 using Soneta.Towary;
 
+[assembly: Worker(typeof(tordeNor.MajSrodkiWorker), typeof(SrodekTrwalyBase))]
+
 namespace tordeNor
 {
     /// <summary>
