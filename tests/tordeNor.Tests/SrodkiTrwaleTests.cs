@@ -78,6 +78,8 @@ namespace tordeNor.Tests
 
             Assert.Same(ew, dekret.Ewidencja);
             Assert.Same(okres, cx[typeof(OkresObrachunkowy)]);
+            ew.Stan = StanEwidencji.Prenumerata;
+            Assert.False(host.IsOffered(typeof(DokumentST), "Predekretuj", dok));
         }
 
         [Fact]
