@@ -26,10 +26,13 @@ namespace Host
         public static IEnumerable<Tuple<Type, MethodInfo, ActionAttribute>> Actions(Type rowType) =>
             from w in AddIn.GetCustomAttributes<WorkerAttribute>()
             where w.DataType.IsAssignableFrom(rowType)
+            orderby Depth(w.DataType) descending
             from m in w.WorkerType.GetMethods()
             let a = m.GetCustomAttribute<ActionAttribute>()
             where a != null
             select Tuple.Create(w.WorkerType, m, a);
+
+        static int Depth(Type t) => t == null ? 0 : 1 + Depth(t.BaseType);
 
         /// <summary>Creates the worker of the action and fills its [Context] properties; fill gets each parameter object, as the host's dialog.</summary>
         object Prepare(Type worker, Context cx, object[] rows, Action<object> fill)
