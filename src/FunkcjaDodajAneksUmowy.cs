@@ -9,6 +9,8 @@ using Soneta.Core;
 using Soneta.Workflow.Dms;
 using Soneta.Workflow.Dms.Config;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaDodajAneksUmowy), typeof(BasicDocument))]
+
 
 
 namespace tordeNor

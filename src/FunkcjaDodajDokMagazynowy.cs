@@ -1,3 +1,5 @@
+[assembly: Soneta.Business.Worker(typeof(tordeNor.FunkcjaDodajDokMagazynowy), typeof(Soneta.Core.DbTuples.DbTuple))]
+
 namespace tordeNor {
     using Soneta.Business;
     using Soneta.Core;

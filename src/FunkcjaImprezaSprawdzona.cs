@@ -4,6 +4,8 @@ using Soneta.Core.DbTuples;
 using System;
 using System.Collections.Generic;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImprezaSprawdzona), typeof(DbTuple))]
+
 namespace tordeNor
 {
     public class FunkcjaImprezaSprawdzona

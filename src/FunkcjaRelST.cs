@@ -5,6 +5,8 @@ using Soneta.Business;
 using Soneta.Core;
 using Soneta.SrodkiTrwale;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaRelST), typeof(DbTupleRel))]
+
 
 namespace tordeNor
 {

@@ -15,6 +15,8 @@ using Soneta.KadryPlace;
 using Soneta.SrodkiTrwale;
 using Soneta.Core.DbTuples;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaSTKoszt), typeof(DbTuple))]
+
 
 namespace tordeNor
 {

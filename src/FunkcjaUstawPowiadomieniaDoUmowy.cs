@@ -11,6 +11,8 @@ using System.Diagnostics;
 
 using Soneta.Tools;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaUstawPowiadomieniaDoUmowy), typeof(Soneta.Core.DbTuples.DbTuple))]
+
 
 namespace tordeNor
 {

@@ -8,6 +8,8 @@ using Soneta.Magazyny;
 using Soneta.Towary;
 using Soneta.Types;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaWystawFaktureDoUmowy), typeof(DbTupleRel))]
+
 namespace tordeNor
 {
     class FunkcjaWystawFaktureDoUmowy

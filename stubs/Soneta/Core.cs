@@ -122,7 +122,7 @@ namespace Soneta.Core
         public DateTime Time { get; set; }
     }
 
-    public class DokEwidencji : Row
+    public class DokEwidencji : Row, IDokument
     {
         public new CoreModule Module => CoreModule.GetInstance(this);
         public DokEwidencji Ewidencja => this;
@@ -143,6 +143,8 @@ namespace Soneta.Core
         public SubTable<Platnosc> Platnosci => KasaModule.GetInstance(this).Platnosci.Where(p => p.Dokument == this);
         public SubTable<ElementOpisuEwidencji> OpisAnalityczny => new SubTable<ElementOpisuEwidencji>(() => KsiegaModule.GetInstance(this).OpisAnalityczny.OfType<ElementOpisuEwidencji>().Where(e => e.Dokument == this));
         public SubTable<RelProceduraVAT> ProceduryVAT => Module.RelProceduryVAT.Where(r => r.Dokument == this);
+        /// <summary>The host gives a new entry one payment of its own: a receivable for a sale, else a liability.</summary>
+        protected internal override void OnAdded() => KasaModule.GetInstance(this).Platnosci.AddRow(this is Soneta.EwidencjaVat.SprzedazEwidencja ? (Platnosc)new Naleznosc(this) : new Zobowiazanie(this));
     }
 
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Soneta.Business;
 using Soneta.Core;
+using Soneta.EwidencjaVat;
 using Soneta.Ksiega;
 using Soneta.Types;
 
@@ -62,9 +63,12 @@ namespace Soneta.Kasa
         public new KasaModule Module => KasaModule.GetInstance(this);
         public IDokument Dokument { get; protected set; }
         public DokEwidencji Ewidencja => Dokument?.Ewidencja;
-        public IPodmiotKasowy Podmiot { get; set; }
+        IPodmiotKasowy podmiot;
+        Currency? kwota;
+        /// <summary>An entry's payment takes the entry's subject and gross amount until set.</summary>
+        public IPodmiotKasowy Podmiot { get => podmiot ?? Ewidencja?.Podmiot as IPodmiotKasowy; set => podmiot = value; }
         public EwidencjaSP EwidencjaSP { get; set; }
-        public Currency Kwota { get; set; }
+        public Currency Kwota { get => kwota ?? (Ewidencja as VATEwidencja)?.VAT_Brutto ?? Ewidencja?.Wartosc ?? Currency.Zero; set => kwota = value; }
         public Date DataDokumentu { get; set; }
         public Date DataRozliczenia { get; set; } = Date.MaxValue;
         public string NumerDokumentu { get; set; }
@@ -104,6 +108,8 @@ namespace Soneta.Kasa
         public Date Data { get; set; }
         public Currency KwotaDokumentu { get; set; }
         public Currency KwotaZaplaty { get; set; }
+        /// <summary>The host marks the settled payment.</summary>
+        protected internal override void OnAdded() => Dokument.Rozliczono = true;
     }
 
     public class RozrachunekIdx : Row { public IRozliczalny Dokument { get; set; } }
