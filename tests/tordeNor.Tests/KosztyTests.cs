@@ -21,98 +21,98 @@ using Xunit;
 
 namespace tordeNor.Tests
 {
-    /// <summary>A small database for the cost-form jobs: the 2024 period, the purchase definitions, VAT rates and the features the jobs read.</summary>
-    class Baza
-    {
-        public static readonly string[] Flagi = ("RECEPCJA HSK GASTRO KUCHNIA KONF MARKETING SPRZEDAŻ PRALNIA TECHN ADMIN REFAKTURY POZOSTALE OCZYSZCZALNIA PFR ST_WYP " +
-            "SPRZĄTAJĄCY FINANSE BASENY ZG ZARZĄD BOK PARKING RATOWNICY INWESTYCJE SAUNY IT PrzerwaTechnologiczna").Split(' ')
-            .Concat(new[] { "MAG GASTRO", "MAG POZOSTALE", "DRAVONIX KIDS", "DRAVONIX SKI" }).ToArray();
-        public readonly AddInHost Host;
-        public readonly OkresObrachunkowy Okres;
-        public Session S => Host.Session;
-        public CoreModule Core => CoreModule.GetInstance(S);
-
-        public Baza(string database = "DEMO")
-        {
-            Host = new AddInHost(database);
-            Okres = Add(KsiegaModule.GetInstance(S).OkresyObrach, new OkresObrachunkowy { Symbol = "2024", Okres = FromTo.Year(2024) });
-            foreach (var s in new[] { "300", "400", "ZŚT" }) Add(Core.DefDokumentow, new DefinicjaDokumentu { Symbol = s, Typ = DokEwidencjiDef.Zakup });
-            foreach (var v in new[] { 0.23m, 0.08m }) Add(Core.DefStawekVat, new DefinicjaStawkiVat(new Percent(v)));
-            foreach (var f in new[] { "NumerInwentarzowy", "STTyp", "ImprezaGrupowa" }) Host.Login.DeclareFeature(f == "ImprezaGrupowa" ? typeof(DbTuple) : typeof(DbTupleRel), f, typeof(string));
-            Host.Login.DeclareFeature(typeof(DbTupleRel), "KwotaVAT", typeof(Currency));
-            Host.Login.DeclareFeature(typeof(DbTuple), "ImprezaSprawdzona", typeof(bool));
-        }
-
-        public T Add<T>(Table table, T row) where T : Row { table.AddRow(row); return row; }
-
-        public DbTupleDefinition Def(string tabela, string nazwa, string symbol, params (string, Type)[] pola)
-        {
-            var d = Core.TuplesDefs.WgNazwa[tabela, nazwa] ?? Add(Core.TuplesDefs, new DbTupleDefinition(tabela, nazwa, symbol));
-            foreach (var p in pola) d.Fields.Add(new DbTupleFieldDefinition(p.Item1, p.Item2) { Lp = d.Fields.Count + 1 });
-            return d;
-        }
-
-        /// <summary>A form on a new DMS document of the contractor.</summary>
-        public DbTuple Form(DbTupleDefinition def, Kontrahent knt = null, string numer = "FV/1/2024", Date? data = null, BasicDocumentDefinition rodzaj = null)
-        {
-            var doc = Add(DmsModule.GetInstance(S).BasicDocs, new BasicDocument(rodzaj, null) { BusinessEntity = knt, ForeignSign = numer, DateOfDispatch = data ?? new Date(2024, 3, 5) });
-            return Add(Core.Tuples, new DbTuple(def, doc) { Data = data ?? new Date(2024, 3, 8), Termin = new Date(2024, 3, 22) });
-        }
-
-        public Kontrahent Knt(string kod) => CRMModule.GetInstance(S).Kontrahenci.WgKodu[kod] ?? Add(CRMModule.GetInstance(S).Kontrahenci, new Kontrahent { Kod = kod });
-
-        /// <summary>A KOSZT form with the fields J17 reads, the given flags ticked.</summary>
-        public DbTuple Koszt(string opis = "Zakup", params string[] flagi)
-        {
-            var def = Core.TuplesDefs.WgNazwa["WFWorkflows", "Koszt"] ?? Def("WFWorkflows", "Koszt", "KOSZT", Flagi.Select(f => (f, typeof(bool))).Concat(new[] {
-                ("OpisDokumentu", typeof(string)), ("Kwota", typeof(Currency)), ("PFRKwota", typeof(decimal)), ("Forma płatności", typeof(SposobZaplaty)),
-                ("DokumentKsiegowy", typeof(DokEwidencji)), ("WyplataBank", typeof(Zaplata)), ("DataOperacji", typeof(Date)) }).ToArray());
-            var t = Form(def, Knt("HURT"));
-            t.Fields["OpisDokumentu"] = opis;
-            foreach (var f in flagi) t.Fields[f] = true;
-            return t;
-        }
-
-        /// <summary>A relation of the form through its field of that name (added to the definition when missing).</summary>
-        public DbTupleRel Rel(DbTuple t, string pole, Row host = null)
-        {
-            var f = t.Definicja.Fields.FirstOrDefault(x => x.Name == pole) ?? Def(t.Definicja.Tabela, t.Definicja.Nazwa, null, (pole, typeof(Row))).Fields.Last();
-            var r = Add(Core.TuplesRelations, new DbTupleRel(t, f));
-            r.Host = host;
-            return r;
-        }
-
-        public DbTupleRel RelST(DbTuple t, string typ, string numer = "", Row host = null)
-        {
-            var r = Rel(t, "SrodkiTrwale", host);
-            r.Features["STTyp"] = typ;
-            r.Features["NumerInwentarzowy"] = numer;
-            r.Features["Nazwa"] = "Piec";
-            r.Features["Ilosc"] = 2;
-            r.Features["KwotaNetto"] = new Currency(1000m);
-            return r;
-        }
-
-        public ZakupEwidencja Zakup() => Add(Core.DokEwidencja, new ZakupEwidencja { DataEwidencji = new Date(2024, 3, 8) });
-
-        public void Attach(Row parent, string name, string text)
-        {
-            var a = Add(BusinessModule.GetInstance(S).Attachments, new Attachment(parent, AttachmentType.File));
-            a.Name = name;
-            a.LoadFromStream(new MemoryStream(Encoding.UTF8.GetBytes(text)));
-        }
-
-        public static string Text(Attachment a) => new StreamReader(a.SaveToStream()).ReadToEnd();
-
-        public DbTuple Umowa(BasicDocumentDefinition rodzaj = null)
-        {
-            var def = Def("BasicDocs", "Umowa", "UM", ("DataWypowiedzenia", typeof(Date)), ("DataZakonczenia", typeof(Date)), ("Aneksy", typeof(BasicDocument)), ("Protokoły", typeof(BasicDocument)));
-            return Form(def, Knt("KLIENT"), "U/5/2024", new Date(2024, 1, 15), rodzaj);
-        }
-    }
-
     public class KosztyTests
     {
+        /// <summary>A small database for the cost-form jobs: the 2024 period, the purchase definitions, VAT rates and the features the jobs read.</summary>
+        class Baza
+        {
+            public static readonly string[] Flagi = ("RECEPCJA HSK GASTRO KUCHNIA KONF MARKETING SPRZEDAŻ PRALNIA TECHN ADMIN REFAKTURY POZOSTALE OCZYSZCZALNIA PFR ST_WYP " +
+                "SPRZĄTAJĄCY FINANSE BASENY ZG ZARZĄD BOK PARKING RATOWNICY INWESTYCJE SAUNY IT PrzerwaTechnologiczna").Split(' ')
+                .Concat(new[] { "MAG GASTRO", "MAG POZOSTALE", "DRAVONIX KIDS", "DRAVONIX SKI" }).ToArray();
+            public readonly AddInHost Host;
+            public readonly OkresObrachunkowy Okres;
+            public Session S => Host.Session;
+            public CoreModule Core => CoreModule.GetInstance(S);
+
+            public Baza(string database = "DEMO")
+            {
+                Host = new AddInHost(database);
+                Okres = Add(KsiegaModule.GetInstance(S).OkresyObrach, new OkresObrachunkowy { Symbol = "2024", Okres = FromTo.Year(2024) });
+                foreach (var s in new[] { "300", "400", "ZŚT" }) Add(Core.DefDokumentow, new DefinicjaDokumentu { Symbol = s, Typ = DokEwidencjiDef.Zakup });
+                foreach (var v in new[] { 0.23m, 0.08m }) Add(Core.DefStawekVat, new DefinicjaStawkiVat(new Percent(v)));
+                foreach (var f in new[] { "NumerInwentarzowy", "STTyp", "ImprezaGrupowa" }) Host.Login.DeclareFeature(f == "ImprezaGrupowa" ? typeof(DbTuple) : typeof(DbTupleRel), f, typeof(string));
+                Host.Login.DeclareFeature(typeof(DbTupleRel), "KwotaVAT", typeof(Currency));
+                Host.Login.DeclareFeature(typeof(DbTuple), "ImprezaSprawdzona", typeof(bool));
+            }
+
+            public T Add<T>(Table table, T row) where T : Row { table.AddRow(row); return row; }
+
+            public DbTupleDefinition Def(string tabela, string nazwa, string symbol, params (string, Type)[] pola)
+            {
+                var d = Core.TuplesDefs.WgNazwa[tabela, nazwa] ?? Add(Core.TuplesDefs, new DbTupleDefinition(tabela, nazwa, symbol));
+                foreach (var p in pola) d.Fields.Add(new DbTupleFieldDefinition(p.Item1, p.Item2) { Lp = d.Fields.Count + 1 });
+                return d;
+            }
+
+            /// <summary>A form on a new DMS document of the contractor.</summary>
+            public DbTuple Form(DbTupleDefinition def, Kontrahent knt = null, string numer = "FV/1/2024", Date? data = null, BasicDocumentDefinition rodzaj = null)
+            {
+                var doc = Add(DmsModule.GetInstance(S).BasicDocs, new BasicDocument(rodzaj, null) { BusinessEntity = knt, ForeignSign = numer, DateOfDispatch = data ?? new Date(2024, 3, 5) });
+                return Add(Core.Tuples, new DbTuple(def, doc) { Data = data ?? new Date(2024, 3, 8), Termin = new Date(2024, 3, 22) });
+            }
+
+            public Kontrahent Knt(string kod) => CRMModule.GetInstance(S).Kontrahenci.WgKodu[kod] ?? Add(CRMModule.GetInstance(S).Kontrahenci, new Kontrahent { Kod = kod });
+
+            /// <summary>A KOSZT form with the fields J17 reads, the given flags ticked.</summary>
+            public DbTuple Koszt(string opis = "Zakup", params string[] flagi)
+            {
+                var def = Core.TuplesDefs.WgNazwa["WFWorkflows", "Koszt"] ?? Def("WFWorkflows", "Koszt", "KOSZT", Flagi.Select(f => (f, typeof(bool))).Concat(new[] {
+                    ("OpisDokumentu", typeof(string)), ("Kwota", typeof(Currency)), ("PFRKwota", typeof(decimal)), ("Forma płatności", typeof(SposobZaplaty)),
+                    ("DokumentKsiegowy", typeof(DokEwidencji)), ("WyplataBank", typeof(Zaplata)), ("DataOperacji", typeof(Date)) }).ToArray());
+                var t = Form(def, Knt("HURT"));
+                t.Fields["OpisDokumentu"] = opis;
+                foreach (var f in flagi) t.Fields[f] = true;
+                return t;
+            }
+
+            /// <summary>A relation of the form through its field of that name (added to the definition when missing).</summary>
+            public DbTupleRel Rel(DbTuple t, string pole, Row host = null)
+            {
+                var f = t.Definicja.Fields.FirstOrDefault(x => x.Name == pole) ?? Def(t.Definicja.Tabela, t.Definicja.Nazwa, null, (pole, typeof(Row))).Fields.Last();
+                var r = Add(Core.TuplesRelations, new DbTupleRel(t, f));
+                r.Host = host;
+                return r;
+            }
+
+            public DbTupleRel RelST(DbTuple t, string typ, string numer = "", Row host = null)
+            {
+                var r = Rel(t, "SrodkiTrwale", host);
+                r.Features["STTyp"] = typ;
+                r.Features["NumerInwentarzowy"] = numer;
+                r.Features["Nazwa"] = "Piec";
+                r.Features["Ilosc"] = 2;
+                r.Features["KwotaNetto"] = new Currency(1000m);
+                return r;
+            }
+
+            public ZakupEwidencja Zakup() => Add(Core.DokEwidencja, new ZakupEwidencja { DataEwidencji = new Date(2024, 3, 8) });
+
+            public void Attach(Row parent, string name, string text)
+            {
+                var a = Add(BusinessModule.GetInstance(S).Attachments, new Attachment(parent, AttachmentType.File));
+                a.Name = name;
+                a.LoadFromStream(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+            }
+
+            public static string Text(Attachment a) => new StreamReader(a.SaveToStream()).ReadToEnd();
+
+            public DbTuple Umowa(BasicDocumentDefinition rodzaj = null)
+            {
+                var def = Def("BasicDocs", "Umowa", "UM", ("DataWypowiedzenia", typeof(Date)), ("DataZakonczenia", typeof(Date)), ("Aneksy", typeof(BasicDocument)), ("Protokoły", typeof(BasicDocument)));
+                return Form(def, Knt("KLIENT"), "U/5/2024", new Date(2024, 1, 15), rodzaj);
+            }
+        }
+
         // J17
         [Fact]
         public void DokumentKsi_BuildsThePurchaseEntry_WithTheOcrVatLines_AndSettlesItsPayment()
