@@ -10,6 +10,8 @@ using Soneta.Business.UI;
 using System.Diagnostics;
 using System.ComponentModel;
 
+[assembly: Worker(typeof(tordeNor.FunkcjailoscGodzin), typeof(Pracownik))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -17,6 +17,8 @@ using Soneta.Ewidencja.UI;
 using Soneta.Handel;
 using Soneta.Core;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujBetasi), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
 /// <summary>
@@ -51,11 +53,11 @@ public class FunkcjaImportujBetasi
             }
 
             /// <summary>
-            /// The definition picker lists only definitions of type ZakupPaliw.
+            /// The definition picker lists only sales register definitions (SprzedażEwidencja).
             /// </summary>
             public object GetListDefinicjaEwidencji() {
                 var module = CoreModule.GetInstance(cx);
-                return module.DefDokumentow.WgTypu[TypDokumentu.ZakupPaliw].CreateView();
+                return module.DefDokumentow.WgTypu[TypDokumentu.SprzedażEwidencja].CreateView();
             }
 
         }

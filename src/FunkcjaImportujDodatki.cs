@@ -12,6 +12,8 @@ using Soneta.Tools;
 using System.IO;
 using System.Text;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujDodatki), typeof(Pracownik))]
+
 namespace tordeNor
 {
   /// <summary>

@@ -14,6 +14,8 @@ using System.Collections.Generic;
 
 using Soneta.Tools;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujDokSprzedazy), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
   public class FunkcjaImportujDokSprzedazy
@@ -307,6 +309,8 @@ namespace tordeNor
     /// Builds the import result from the chosen file and the sales register definition, then
     /// initialises it.
     /// </summary>
+    [Action("Importuj dokumenty sprzedaży", Description = "Importuj dokumenty sprzedaży", Priority = 1000, Icon = ActionIcon.Money,
+    Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText)]
     public RezultatImportu Funkcja()
     {
       var o = new RezultatImportu(cx, Parms.Sciezka, Parms.DefinicjaEwidencji);

@@ -22,6 +22,8 @@ using Soneta.Core.DbTuples;
 using Soneta.Workflow;
 using Soneta.EwidencjaVat;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujGPTuples), typeof(DbTuple))]
+
 namespace tordeNor
 {
 	public class FunkcjaImportujGPTuples

@@ -12,6 +12,8 @@ using Soneta.Core;
 using Soneta.Core.DbTuples;
 using Soneta.Workflow.Dms;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujMC), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
     /// <summary>

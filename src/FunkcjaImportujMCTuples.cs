@@ -14,6 +14,8 @@ using Soneta.Workflow;
 using Soneta.Workflow.Dms;
 using Soneta.Ksiega;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujMCTuples), typeof(DbTuple))]
+
 namespace tordeNor
 {
     /// <summary>

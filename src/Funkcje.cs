@@ -17,6 +17,8 @@ using Soneta.Business.Db;
 
 using baniGPOS;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujGP), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
     public class FunkcjaTworzOTWyp

@@ -6,6 +6,8 @@ using Soneta.Kadry.Forms;
 
 using Soneta.Types;
 
+[assembly: Worker(typeof(tordeNor.PracownikStawkiWorker), typeof(Pracownik))]
+
 namespace tordeNor
 {
     public class PracownikStawkiWorker

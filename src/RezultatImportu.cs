@@ -257,7 +257,7 @@ namespace tordeNor
 								{
 									elem.KodFidelio = elem.KodFidelio.Substring(0,16);
 								}
-								elem.KodFidelio = elem.KodFidelio + DateTime.Now.Ticks.ToString().Substring(3,2);
+								elem.KodFidelio = elem.KodFidelio + DateTime.Now.Ticks.ToString().Substring(13,2);
 							}
 							knt.Kod = elem.KodFidelio;
 							// The NIP is copied only if it is at most 13 characters, or under 18

@@ -555,7 +555,7 @@ namespace tordeNor
                                 {
                                     elk.KodFidelio = elk.KodFidelio.Substring(0, 16);
                                 }
-                                elk.KodFidelio += DateTime.Now.Ticks.ToString().Substring(3, 2);
+                                elk.KodFidelio += DateTime.Now.Ticks.ToString().Substring(13, 2);
                             }
 
                             kont.Kod = elk.KodFidelio;

@@ -26,6 +26,10 @@ namespace Soneta.Business
         public Session CreateSession(bool readOnly, bool config) => new Session(this, readOnly);
         /// <summary>Declares a feature of the rows of a type, as the database's feature definitions do.</summary>
         public void DeclareFeature(Type rowType, string name, Type type) => features.Add(Tuple.Create(rowType, name, type));
+        readonly List<Tuple<Type, string>> history = new List<Tuple<Type, string>>();
+        /// <summary>Declares a history feature: Features[name] gives its HistoryFeature, Features[name, date] its value at a date.</summary>
+        public void DeclareHistoryFeature(Type rowType, string name, Type type) { DeclareFeature(rowType, name, type); history.Add(Tuple.Create(rowType, name)); }
+        internal bool IsHistory(Row row, string name) => history.Any(h => h.Item2 == name && h.Item1.IsInstanceOfType(row));
         internal object FeatureDefault(Row row, string name)
         {
             var f = features.LastOrDefault(x => x.Item2 == name && x.Item1.IsInstanceOfType(row));
@@ -118,15 +122,16 @@ namespace Soneta.Business
         internal FeatureCollection(Row row) { this.row = row; }
         public object this[string name]
         {
-            get => values.TryGetValue(name, out var v) ? v : row.Session?.Login.FeatureDefault(row, name);
+            get => values.TryGetValue(name, out var v) ? v : row.Session?.Login.IsHistory(row, name) == true ? new HistoryFeature(this, name, Dates(name)) : row.Session?.Login.FeatureDefault(row, name);
             set => values[name] = value;
         }
+        IEnumerable<Date> Dates(string name) => values.Keys.Where(k => k.StartsWith(name + "@")).Select(k => Date.Parse(k.Substring(name.Length + 1))).OrderBy(d => d).ToList();
         /// <summary>A history feature: the value set for the latest date up to the given one.</summary>
         public object this[string name, Date date]
         {
             get
             {
-                var h = values.Keys.Where(k => k.StartsWith(name + "@")).Select(k => Date.Parse(k.Substring(name.Length + 1))).Where(d => d <= date).ToList();
+                var h = Dates(name).Where(d => d <= date).ToList();
                 return h.Count > 0 ? values[name + "@" + h.Max()] : row.Session?.Login.FeatureDefault(row, name);
             }
             set => values[name + "@" + date] = value;

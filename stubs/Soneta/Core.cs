@@ -143,6 +143,8 @@ namespace Soneta.Core
         public SubTable<Platnosc> Platnosci => KasaModule.GetInstance(this).Platnosci.Where(p => p.Dokument == this);
         public SubTable<ElementOpisuEwidencji> OpisAnalityczny => new SubTable<ElementOpisuEwidencji>(() => KsiegaModule.GetInstance(this).OpisAnalityczny.OfType<ElementOpisuEwidencji>().Where(e => e.Dokument == this));
         public SubTable<RelProceduraVAT> ProceduryVAT => Module.RelProceduryVAT.Where(r => r.Dokument == this);
+        /// <summary>A new entry gets one payment of its own, as in the host.</summary>
+        protected internal override void OnAdded() => KasaModule.GetInstance(this).Platnosci.AddRow(new Platnosc(this as IDokument));
     }
 
 }
