@@ -18,6 +18,7 @@ using Soneta.Business.Db;
 using baniGPOS;
 
 [assembly: Worker(typeof(tordeNor.FunkcjaTworzOTWyp), typeof(SrodekWyposazenieHistoria))]
+[assembly: Worker(typeof(tordeNor.FunkcjaImportujGP), typeof(DokEwidencji))]
 
 namespace tordeNor
 {
