@@ -27,8 +27,8 @@ namespace Soneta.CRM
     {
         public string Kod { get; set; }
         public string Nazwa { get; set; }
-        public string NIP { get; set; }
-        public string EuVAT { get; set; }
+        public string NIP { get; set; } = "";
+        public string EuVAT { get; set; } = "";
         public bool Blokada { get; set; }
         public StatusPodmiotu StatusPodmiotu { get; set; }
         public Adres Adres { get; } = new Adres();
