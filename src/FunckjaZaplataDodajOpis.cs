@@ -6,6 +6,7 @@ using Soneta.Business.UI;
 using Soneta.Ksiega;
 using Soneta.Core;
 
+[assembly: Worker(typeof(tordeNor.FunckjaZaplataDodajOpis), typeof(Zaplata))]
 
 namespace tordeNor
 {

@@ -8,6 +8,8 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaImportPrzdplatyPrzelewy), typeof(ZapisKsiegowy))]
+
 namespace tordeNor
 {
     class FunkcjaImportPrzdplatyPrzelewy

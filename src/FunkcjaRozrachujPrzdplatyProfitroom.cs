@@ -12,6 +12,8 @@ using Soneta.Handel;
 using Soneta.Waluty;
 using Soneta.Business.UI;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaRozrachujPrzdplatyProfitroom), typeof(ZapisKsiegowy))]
+
 namespace tordeNor
 {
     /// <summary>

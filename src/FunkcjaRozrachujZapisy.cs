@@ -9,6 +9,8 @@ using Soneta.Core;
 using Soneta.KadryPlace;
 using Soneta.Zadania;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaRozrachujZapisy), typeof(ZapisKsiegowy))]
+
 namespace tordeNor
 {
     /// <summary>

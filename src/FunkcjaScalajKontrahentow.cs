@@ -11,6 +11,8 @@ using Soneta.Core;
 using Soneta.KadryPlace;
 using Soneta.Zadania;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaScalajKontrahentow), typeof(Kontrahent))]
+
 namespace tordeNor
 {
     class FunkcjaScalajKontrahentow
@@ -77,7 +79,7 @@ namespace tordeNor
             {
                 // Runs over all customers, including ones merged earlier, and fills a target's
                 // empty import ID from a replaced customer; only the first replaced customer with
-                // a value is used, because the checked values are read once before the loop.
+                // a value is used, because the checked values are updated once written.
                 int bsid = (int)knt.Features[RezultatImportuBetasi.F_BSID];
                 string gpid = (string)knt.Features[RezultatImportuGP.F_KNTGPID];
                 foreach (var kntNieAkt in knt.PodmiotyZastąpione)
@@ -88,6 +90,7 @@ namespace tordeNor
                         using (var t = sesja.Logout(true))
                         {
                             knt.Features[RezultatImportuBetasi.F_BSID] = bsidNA;
+                            bsid = bsidNA;
                             t.CommitUI();
                         }
                     }
@@ -97,6 +100,7 @@ namespace tordeNor
                         using (var t = sesja.Logout(true))
                         {
                             knt.Features[RezultatImportuGP.F_KNTGPID] = gpidNA;
+                            gpid = gpidNA;
                             t.CommitUI();
                         }
                     }

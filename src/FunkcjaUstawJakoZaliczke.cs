@@ -6,6 +6,8 @@ using Soneta.Types;
 using Soneta.Kasa;
 using Soneta.Ksiega;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaUstawJakoZaliczke), typeof(Wplata))]
+
 namespace tordeNor
 {
     /// <summary>

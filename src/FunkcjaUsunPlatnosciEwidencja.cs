@@ -6,6 +6,8 @@ using Soneta.Core;
 using Soneta.Kasa;
 using Soneta.Handel;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaUsunPlatnosciEwidencja), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using Soneta.EwidencjaVat;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaWycofajRozrachunki), typeof(ZapisKsiegowy))]
+
 namespace tordeNor
 {
     public class FunkcjaWycofajRozrachunki
@@ -105,6 +107,9 @@ namespace tordeNor
                     Platnosc platnosc = (Platnosc)pair.Item1.ElementKsiegowalny;
                     foreach (RozliczenieSP r in platnosc.Rozliczenia)
                     {
+                        // A cash or bank payment has no register entry: it is skipped.
+                        if (!(r.Zaplata.Dokument is DokEwidencji))
+                            continue;
                         DokEwidencji dok = (DokEwidencji)r.Zaplata.Dokument;
                         // Only payments settled by a document whose definition symbol is "PKE" are
                         // touched; all other settlements stay.
@@ -113,8 +118,8 @@ namespace tordeNor
                             if (dok.Stan == StanEwidencji.Zatwierdzony)
                             {
                                 // Only approved documents last changed on or after the fixed
-                                // cutoff date and numbered with the "ROZ" prefix are reverted.
-                                if (dok.LastChangeInfo.Time >= new DateTime(2019, 9, 1) && (dok.NumerDokumentu.StartsWith("ROZ") || dok.NumerDokumentu.StartsWith("ROZ")))
+                                // cutoff date and numbered with the "ROZ" or "PROZ" prefix are reverted.
+                                if (dok.LastChangeInfo.Time >= new DateTime(2019, 9, 1) && (dok.NumerDokumentu.StartsWith("ROZ") || dok.NumerDokumentu.StartsWith("PROZ")))
                                 {
                                     // The amount is read before the delete, because the settlement
                                     // row cannot be read once deleted.

@@ -5,6 +5,8 @@ using Soneta.Core;
 using System;
 using Soneta.EwidencjaVat;
 
+[assembly: Worker(typeof(tordeNor.PrzygotujPrzelewDok), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
     public class PrzygotujPrzelewDok

@@ -89,12 +89,21 @@ namespace Soneta.Kasa
 
     public class Zaplata : RozrachunekBase
     {
+        public Zaplata() { }
+        public Zaplata(IDokument dokument) { Dokument = dokument; }
         public KierunekPlatnosci Kierunek { get; set; }
         public bool Rozliczana { get; set; } = true;
         public SubTable<ElemOpisuAnalitycznego> OpisAnalityczny => KsiegaModule.GetInstance(this).OpisAnalityczny.Where(e => e is ElementOpisuZrodla z && z.Zrodlo == this);
     }
 
     public class Wplata : Zaplata { }
+
+    /// <summary>A cash or bank report, the document of ordinary payments.</summary>
+    public class RaportESP : Row, IDokument
+    {
+        public DefinicjaDokumentu Definicja { get; set; }
+        public DokEwidencji Ewidencja => null;
+    }
 
     public class RozliczenieSP : Row
     {
@@ -110,7 +119,7 @@ namespace Soneta.Kasa
 
     public class RozrachunkiIdx : Table<RozrachunekIdx>
     {
-        public View Nierozliczone(IPodmiotKasowy podmiot, FromTo okres, Date naDzien) => Where(r => ((RozrachunekBase)r.Dokument).Podmiot == podmiot).CreateView();
+        public View Nierozliczone(IPodmiotKasowy podmiot, FromTo okres, Date naDzien) => Where(r => ((RozrachunekBase)r.Dokument).Podmiot == podmiot && !((RozrachunekBase)r.Dokument).Rozliczono).CreateView();
         public RowCondition ZakresEx(bool a, bool b, bool c, bool d) => RowCondition.Empty;
     }
 

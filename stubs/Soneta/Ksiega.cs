@@ -113,6 +113,8 @@ namespace Soneta.Ksiega
         public RozliczenieKsiegowe(ZapisKsiegowy zapis1, ZapisKsiegowy zapis2) { Zapis1 = zapis1; Zapis2 = zapis2; }
         public ZapisKsiegowy Zapis1 { get; }
         public ZapisKsiegowy Zapis2 { get; }
+        /// <summary>The host dates both entries settled, on the later entry's date.</summary>
+        protected internal override void OnAdded() => Zapis1.DataRozliczenia = Zapis2.DataRozliczenia = Zapis1.Data > Zapis2.Data ? Zapis1.Data : Zapis2.Data;
     }
 
     public abstract class ElemOpisuAnalitycznego : Row
