@@ -232,6 +232,17 @@ namespace tordeNor.Tests
             Assert.Equal(roznica, ra.Roznica);
         }
 
+        /// <summary>An automatic settlement: a PKE register entry's payment settles the payment (60 of it) on that day.</summary>
+        Platnosc Kompensata(Platnosc platnosc, string numer, StanEwidencji stan, Date data)
+        {
+            var pke = Dok(0, numer, new SprzedazEwidencja { Stan = stan });
+            pke.Definicja.Symbol = "PKE";
+            pke.LastChangeInfo.Time = new DateTime(2026, 2, 1);
+            var zaplata = Add(Kasa.Platnosci, new Naleznosc((SprzedazEwidencja)pke));
+            Add(Kasa.RozliczeniaSP, new RozliczenieSP(platnosc, zaplata) { KwotaDokumentu = 60, Data = data });
+            return zaplata;
+        }
+
         [Fact]
         public void PrzywrocRozrachunki_RemovesTheAutomaticSettlementsOnly()
         {
@@ -240,11 +251,7 @@ namespace tordeNor.Tests
             Zapis(Konto("201-1"), Ma, 100, element: platnosc);
             var raport = new RaportESP { Definicja = new DefinicjaDokumentu { Symbol = "KP" } };
             var gotowka = Add(Kasa.RozliczeniaSP, new RozliczenieSP(platnosc, Add(Kasa.Zaplaty, new Zaplata(raport))) { KwotaDokumentu = 40 });
-            var pke = (SprzedazEwidencja)Dok(0, "PROZ/1", new SprzedazEwidencja());
-            pke.Definicja.Symbol = "PKE";
-            pke.Stan = StanEwidencji.Zatwierdzony;
-            pke.LastChangeInfo.Time = new DateTime(2026, 2, 1);
-            Add(Kasa.RozliczeniaSP, new RozliczenieSP(platnosc, Add(Kasa.Platnosci, new Naleznosc(pke))) { KwotaDokumentu = 60 });
+            var pke = Kompensata(platnosc, "PROZ/1", StanEwidencji.Zatwierdzony, Dzien).Ewidencja;
 
             host.Run(typeof(ZapisKsiegowy), "PrzywrocRozrachunki", new object[0], p =>
             {
@@ -258,7 +265,7 @@ namespace tordeNor.Tests
         }
 
         [Fact]
-        public void RozrachunkiAnaliza_ComparesTheCustomersEntriesWithItsPayments_AndLinksRows()
+        public void RozrachunkiAnaliza_ComparesTheCustomersEntriesWithItsPayments_LinksAndRepairsRows()
         {
             var knt = Add(CRMModule.GetInstance(host.Session).Kontrahenci, new Kontrahent { Kod = "K1" });
             var konto = Konto("201-K1");
@@ -267,6 +274,7 @@ namespace tordeNor.Tests
             var bezZapisu = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 40 });
             foreach (var p in new[] { zgodna, bezZapisu }) Add(Kasa.RozrachunkiIdx, new RozrachunekIdx { Dokument = p });
             Zapis(konto, Ma, 100, element: zgodna);
+            var rozPke = Kompensata(zgodna, "ROZ/1", StanEwidencji.Zaksięgowany, new Date(2027, 1, 5));
             var bezPlatnosci = Zapis(konto, Wn, 40);
             var ext = (RozrachunkiAnalizaExtender)host.Extender("RozrachunkiAnalizaExtender", host.NewContext());
             ext.Konto = "201";
@@ -275,13 +283,16 @@ namespace tordeNor.Tests
             ext.AnalizujRorzrachunki();
             var wszystkie = ext.ListaRozrachunkow.ToArray();
             ext.TylkoNiezgodne = true;
-            ext.SelectedRozAnaliza = ext.ListaRozrachunkow.ToArray();
+            var niezgodne = ext.SelectedRozAnaliza = ext.ListaRozrachunkow.ToArray();
             ext.PolaczRozrachunki();
+            ext.SelectedRozAnaliza = wszystkie.Take(1).ToArray();
+            ext.NaprawRozrachunki();
 
             Assert.Equal(new[] { 0m, -40m, 40m }, wszystkie.Select(r => r.Roznica));
-            Assert.Equal(new object[] { bezPlatnosci, bezZapisu }, new object[] { ext.SelectedRozAnaliza[0].Zapis, ext.SelectedRozAnaliza[1].Platnosc });
+            Assert.Equal(new object[] { bezPlatnosci, bezZapisu }, new object[] { niezgodne[0].Zapis, niezgodne[1].Platnosc });
             Assert.Empty(ext.ListaRozrachunkow);
             Assert.Equal(bezZapisu.ID, (int)bezPlatnosci.Features["RozPolacz"]);
+            Assert.Equal(Tuple.Create(0, false, StanEwidencji.Zaksięgowany), Tuple.Create(Kasa.RozliczeniaSP.Count, rozPke.IsLive, rozPke.Ewidencja.Stan));
         }
 
         [Fact]
