@@ -348,7 +348,7 @@ namespace tordeNor.Tests
         public void PrzygotujPrzelew_ReturnsTheTransfersOfThePurchaseEntry()
         {
             var dok = Add(Core.DokEwidencja, new ZakupEwidencja());
-            var platnosc = Add(Kasa.Platnosci, new Zobowiazanie(dok) { Kwota = 90 });
+            var platnosc = dok.Platnosci.GetFirst();
 
             var wynik = (object[])host.Run(typeof(DokEwidencji), "Przygotuj Przelew", dok);
 
