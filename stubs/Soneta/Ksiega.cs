@@ -166,6 +166,7 @@ namespace Soneta.Ksiega
     }
 
     /// <summary>Copies the sales entry of the context into a new entry (its header only).</summary>
+    /// <summary>Copies a sales entry with its VAT lines and analytic lines.</summary>
     public class KopiowanieSprzedazWorker
     {
         public class Params : ContextBase { public Params(Context context) : base(context) { } }
@@ -176,6 +177,10 @@ namespace Soneta.Ksiega
             var d = new SprzedazEwidencja();
             CoreModule.GetInstance(Param.Session).DokEwidencja.AddRow(d);
             d.Definicja = z.Definicja; d.Podmiot = z.Podmiot; d.NumerDokumentu = z.NumerDokumentu; d.Opis = z.Opis;
+            foreach (var e in z.NagEwidencjiVAT.Elementy.ToList())
+                EwidencjaVatModule.GetInstance(d).EleEwidencjiVATT.AddRow(new ElemEwidencjiVATSprzedaz(d) { DefinicjaStawki = e.DefinicjaStawki, Netto = e.Netto, VAT = e.VAT, Rodzaj = e.Rodzaj });
+            foreach (var o in z.OpisAnalityczny.ToList())
+                KsiegaModule.GetInstance(d).OpisAnalityczny.AddRow(new ElementOpisuEwidencji(d) { Wymiar = o.Wymiar, Symbol = o.Symbol, Opis = o.Opis, Kwota = o.Kwota });
             return d;
         }
     }
