@@ -12,6 +12,8 @@ using Soneta.Handel;
 using Soneta.Tools;
 using baniGPOS;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaOdswiezRozrachukiBS), typeof(Zaplata))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -11,6 +11,8 @@ using Soneta.Handel;
 using Soneta.Tools;
 using baniGPOS;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaOperacjeNaDokumentach), typeof(DokEwidencji))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -13,6 +13,8 @@ using System.Data.SqlClient;
 using Soneta.Handel;
 using tordeNor.Rozliczenia;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaZaplataProfitRoom2), typeof(Zaplata))]
+
 namespace tordeNor
 {
   /// <summary>

@@ -13,6 +13,8 @@ using Soneta.Handel;
 using Soneta.Tools;
 using tordeNor.Rozliczenia;
 using baniGPOS;
+
+[assembly: Worker(typeof(tordeNor.FunkcjaZaplataProfitRoomOdswiezBSId), typeof(Zaplata))]
 namespace tordeNor
 {
 	/// <summary>

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Soneta.SrodkiTrwale;
 
+[assembly: Worker(typeof(tordeNor.FunkcjaWybierzDokumentBS), typeof(Zaplata))]
+
 namespace tordeNor
 {
     /// <summary>

@@ -117,8 +117,8 @@ namespace Soneta.Kasa
         public Date Data { get; set; }
         public Currency KwotaDokumentu { get; set; }
         public Currency KwotaZaplaty { get; set; }
-        /// <summary>The host marks the settled payment.</summary>
-        protected internal override void OnAdded() => Dokument.Rozliczono = true;
+        /// <summary>The host marks both settled sides.</summary>
+        protected internal override void OnAdded() => Dokument.Rozliczono = Zaplata.Rozliczono = true;
     }
 
     public class RozrachunekIdx : Row { public IRozliczalny Dokument { get; set; } }
