@@ -183,10 +183,13 @@ namespace tordeNor
 
         /// <summary>
         /// Adds the reservation's headers of the month of data (of that total unless kwota is 0)
-        /// to Naglowki and returns the first of them, or null.
+        /// to Naglowki and returns the first of them, or null. An empty reservation (the part after a
+        /// list's trailing '|') finds none.
         /// </summary>
         public NaglowkiRow GetNaglowekRezerwacjaCM(string rezerwacja, decimal kwota, DateTime data)
         {
+            if (string.IsNullOrEmpty(rezerwacja))
+                return null;
             int ile = Naglowki.Count;
             WczytajNaglowki(FromTo.Month(data), "n.NrRezerwacji = @NrRezerwacji" + (kwota != 0 ? " and n.Razem = @Razem" : ""),
                 "@NrRezerwacji", rezerwacja, "@Razem", kwota);

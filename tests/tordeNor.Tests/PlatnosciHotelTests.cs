@@ -17,7 +17,7 @@ namespace tordeNor.Tests
     {
         const string Naglowki =
             "insert into Naglowki (Id, Numer, DataWystawienia, Razem, NrRezerwacji, NIP, KorektaId) values (1, 'A/1', '2026-01-05 00:00:00', 100, 'R1', '526-025-02-74', 0), " +
-            "(2, 'A/2', '2026-01-20 00:00:00', 50, 'R2', '5260250274', 1), (3, 'A/3', '2026-02-02 00:00:00', 100, 'R1', '', 0);\n";
+            "(2, 'A/2', '2026-01-20 00:00:00', 50, 'R2', '5260250274', 1), (3, 'A/3', '2026-02-02 00:00:00', 100, 'R1', '', 0), (4, 'B/1', '2026-01-10 00:00:00', 30, '', '', 0);\n";
         static readonly Date Dzien = new Date(2026, 1, 15);
 
         readonly AddInHost host = new AddInHost();
@@ -43,7 +43,7 @@ namespace tordeNor.Tests
         CoreModule Core => CoreModule.GetInstance(host.Session);
         T Add<T>(Table table, T row) where T : Row { table.AddRow(row); return row; }
 
-        /// <summary>The hotel database: the three headers and the test's further rows.</summary>
+        /// <summary>The hotel database: four headers (B/1 a bill of no reservation) and the test's further rows.</summary>
         void Hotel(string rows = "") => hotel = new HotelDatabase(host.Session, Naglowki + rows);
 
         int[] Linki(Zaplata zap) => Convert.ToString(hotel.Execute("select group_concat(BSId) from (select BSId from dbo.BaniaRozliczenia where Zaplataid = " + zap.ID + " order by BSId)"))
@@ -89,10 +89,10 @@ namespace tordeNor.Tests
             rez.ZaczytajDokumenty();
             rez.PokazZaimportowane = true;
             var lista = rez.ListaDokumentow.Select(e => (e.Id, e.Zaimportowana)).ToArray();
-            rez.WybraneElementy = rez.ListaDokumentow.Where(e => !e.Zaimportowana).ToArray();
+            rez.WybraneElementy = rez.ListaDokumentow.Where(e => e.Id == 2).ToArray();
             rez.Zapisz();
 
-            Assert.Equal(new[] { (1, true), (2, false) }, lista);
+            Assert.Equal(new[] { (1, true), (2, false), (4, false) }, lista);
             Assert.Equal(("2|", 2), ((string)zap.Features["BSIds"], (int)zap.Features["BSId"]));
             Assert.Equal(new[] { 2 }, Linki(zap));
         }
