@@ -117,8 +117,12 @@ namespace Soneta.Kasa
         public Date Data { get; set; }
         public Currency KwotaDokumentu { get; set; }
         public Currency KwotaZaplaty { get; set; }
-        /// <summary>The host marks both settled sides.</summary>
-        protected internal override void OnAdded() => Dokument.Rozliczono = Zaplata.Rozliczono = true;
+        /// <summary>The host marks the payment settled, and the other side once its settlements cover its amount.</summary>
+        protected internal override void OnAdded()
+        {
+            Dokument.Rozliczono = true;
+            Zaplata.Rozliczono = Zaplata.Rozliczenia.Sum(r => r.Dokument.Kwota.Value) >= Zaplata.Kwota.Value;
+        }
     }
 
     public class RozrachunekIdx : Row { public IRozliczalny Dokument { get; set; } }

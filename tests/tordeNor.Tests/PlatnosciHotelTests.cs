@@ -49,7 +49,7 @@ namespace tordeNor.Tests
         int[] Linki(Zaplata zap) => Convert.ToString(hotel.Execute("select group_concat(BSId) from (select BSId from dbo.BaniaRozliczenia where Zaplataid = " + zap.ID + " order by BSId)"))
             .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
 
-        /// <summary>An incoming payment of the bank register "08 mBank", linked to the given headers.</summary>
+        /// <summary>An incoming payment of 150 on the bank register "08 mBank", linked to the given headers.</summary>
         Zaplata Zaplata(string bsIds = "", Date? data = null)
         {
             var rejestr = Kasa.EwidencjeSP.WgSymbolu["08 mBank"].FirstOrDefault() ?? Add(Kasa.EwidencjeSP, new EwidencjaSP { Symbol = "08 mBank" });
@@ -65,6 +65,7 @@ namespace tordeNor.Tests
             var def = Core.DefDokumentow.WgSymbolu["FID"] ?? Add(Core.DefDokumentow, new DefinicjaDokumentu { Symbol = "FID" });
             var dok = Add(Core.DokEwidencja, new SprzedazEwidencja { Definicja = def, NumerDokumentu = "A/" + id });
             dok.Features["SprFidelioId"] = id;
+            dok.Platnosci.GetFirst().Kwota = 150;
             return dok;
         }
 
