@@ -103,7 +103,6 @@ namespace Soneta.Business
         public Guid Guid { get; } = Guid.NewGuid();
         public Session Session { get; internal set; }
         public Table Table { get; internal set; }
-        public Module Module => Table?.Module;
         public FeatureCollection Features => features ?? (features = new FeatureCollection(this));
         public bool IsLive => Table != null;
         public SubTable<Attachment> Attachments => Db.BusinessModule.GetInstance(this).Attachments.Where(a => a.Parent == this);
@@ -185,7 +184,6 @@ namespace Soneta.Business
         protected Key<T> Key(params string[] paths) => new Key<T>(All, (r, v) => Match(r, paths, v));
         protected SubKey<T> SubKey(params string[] paths) => new SubKey<T>(All, (r, v) => Match(r, paths, v));
         protected Key<T> Key(Func<T, object[], bool> test) => new Key<T>(All, test);
-        protected SubKey<T> SubKey(Func<T, object[], bool> test) => new SubKey<T>(All, test);
         static bool Match(T row, string[] paths, object[] values)
         {
             for (int i = 0; i < paths.Length && i < values.Length; i++)
@@ -220,7 +218,6 @@ namespace Soneta.Business
         public int Count => Source().Count();
         public bool IsEmpty => !Source().Any();
         public Row GetFirst() => Source().FirstOrDefault();
-        public SubTable this[RowCondition condition] => new SubTable(() => Source().Where(condition.Test));
         public View CreateView() => new View(() => Source().ToList());
         public IEnumerator GetEnumerator() => Source().ToList().GetEnumerator();
     }
@@ -245,8 +242,6 @@ namespace Soneta.Business
         IEnumerable<Row> Rows => source().Where(Condition.Test);
         public int Count => Rows.Count();
         public Row GetFirst() => Rows.FirstOrDefault();
-        public object this[int index] => Rows.ElementAt(index);
-        public Row[] ToArray() => Rows.ToArray();
         public IEnumerator<Row> GetEnumerator() => Rows.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -77,7 +77,6 @@ namespace Soneta.Core
 
     public class ProceduraVAT : Row
     {
-        public ProceduraVAT(TypProceduryVAT typ, string kod) { Typ = typ; Kod = kod; }
         public TypProceduryVAT Typ { get; }
         public string Kod { get; }
         public override string ToString() => Kod;

@@ -15,9 +15,7 @@ namespace Soneta.Types
         public static Date Today => new Date(DateTime.Today);
         public int Year => d.Year;
         public int Month => d.Month;
-        public int Day => d.Day;
         public bool IsEmpty => d == DateTime.MinValue;
-        public DayOfWeek DayOfWeek => d.DayOfWeek;
         public Date AddDays(int n) => new Date(d.AddDays(n));
         public Date AddMonths(int n) => new Date(d.AddMonths(n));
         public Date AddYears(int n) => new Date(d.AddYears(n));
@@ -73,7 +71,6 @@ namespace Soneta.Types
         public Date FirstDay => new Date(Year, Month, 1);
         public Date LastDay => FirstDay.LastDayMonth();
         public FromTo ToFromTo() => new FromTo(FirstDay, LastDay);
-        public YearMonth AddMonths(int n) => new YearMonth(FirstDay.AddMonths(n));
         public int CompareTo(object o) => o is YearMonth y ? (Year * 12 + Month).CompareTo(y.Year * 12 + y.Month) : 1;
         public static bool operator ==(YearMonth a, YearMonth b) => a.Year == b.Year && a.Month == b.Month;
         public static bool operator !=(YearMonth a, YearMonth b) => !(a == b);
@@ -85,12 +82,10 @@ namespace Soneta.Types
     public struct Currency : IComparable
     {
         public Currency(decimal value) { Value = value; Symbol = "PLN"; }
-        public Currency(double value) : this((decimal)value) { }
         public Currency(decimal value, string symbol) { Value = value; Symbol = symbol; }
         public decimal Value { get; }
         public string Symbol { get; }
         public static readonly Currency Zero = new Currency(0m);
-        public bool IsZero => Value == 0;
         public static implicit operator Currency(decimal v) => new Currency(v);
         public static explicit operator decimal(Currency c) => c.Value;
         public static Currency operator +(Currency a, Currency b) => new Currency(a.Value + b.Value, a.Symbol);

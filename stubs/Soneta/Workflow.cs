@@ -81,7 +81,6 @@ namespace Soneta.Business.Db
 
     public class DictionaryItem : Row
     {
-        public DictionaryItem(string category, string value) { Category = category; Value = value; }
         public string Category { get; }
         public string Value { get; }
     }
