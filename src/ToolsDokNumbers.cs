@@ -34,6 +34,11 @@ namespace tordeNor
             }
         }
 
+        public object GetListPlikJPK()
+        {
+            return new FileDialogInfo() { Title = "Wybierz plik JPK", DefaultExt = "xml" };
+        }
+
         public List<DoksToolsNumber> Dokumenty { get; private set; } = new List<DoksToolsNumber>();
 
         void Wczytaj()

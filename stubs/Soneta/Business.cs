@@ -103,6 +103,7 @@ namespace Soneta.Business
         public Guid Guid { get; } = Guid.NewGuid();
         public Session Session { get; internal set; }
         public Table Table { get; internal set; }
+        public Module Module => Table?.Module;
         public FeatureCollection Features => features ?? (features = new FeatureCollection(this));
         public bool IsLive => Table != null;
         public SubTable<Attachment> Attachments => Db.BusinessModule.GetInstance(this).Attachments.Where(a => a.Parent == this);
@@ -218,6 +219,7 @@ namespace Soneta.Business
         public int Count => Source().Count();
         public bool IsEmpty => !Source().Any();
         public Row GetFirst() => Source().FirstOrDefault();
+        public SubTable this[RowCondition condition] => new SubTable(() => Source().Where(condition.Test));
         public View CreateView() => new View(() => Source().ToList());
         public IEnumerator GetEnumerator() => Source().ToList().GetEnumerator();
     }

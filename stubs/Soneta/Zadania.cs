@@ -1,6 +1,4 @@
 // Stand-in for the host ERP's service module (Soneta.Zadania): devices, planned inspections, tasks.
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using Soneta.Business;
 using Soneta.Types;
@@ -35,7 +33,6 @@ namespace Soneta.Zadania
 
     public class Urzadzenie : GuidedRow
     {
-        internal readonly List<Tuple<string, Date, object>> Historia = new List<Tuple<string, Date, object>>();
         public Urzadzenie(RodzajUrządzenia rodzaj) { Rodzaj = rodzaj; }
         public RodzajUrządzenia Rodzaj { get; }
         public TypUrzadzenia TypUrzadzenia { get; set; }
@@ -58,8 +55,8 @@ namespace Soneta.Zadania
         public Cecha this[string name] => new Cecha(u, name);
         public object this[Date data]
         {
-            get => u.Historia.Where(h => h.Item1 == name && h.Item2 <= data).OrderBy(h => h.Item2).LastOrDefault()?.Item3;
-            set { u.Historia.RemoveAll(h => h.Item1 == name && h.Item2 == data); u.Historia.Add(Tuple.Create(name, data, value)); }
+            get => ((Row)u).Features[name, data];
+            set => ((Row)u).Features[name, data] = value;
         }
         public static explicit operator string(Cecha c) => (string)((Row)c.u).Features[c.name];
     }
