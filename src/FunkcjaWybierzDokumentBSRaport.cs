@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
 using Soneta.Business;
 using Soneta.Core;
 using Soneta.Kasa;
@@ -18,14 +19,9 @@ namespace tordeNor
         /// </summary>
         internal static List<DokEwidencji> Dokumenty(Session ses, int[] ids)
         {
-            var lista = new List<DokEwidencji>();
-            if (ids.Length == 0)
-                return lista;
             var cm = CoreModule.GetInstance(ses);
             var FpDef = cm.DefDokumentow.WgSymbolu["FID"];
-            foreach (DokEwidencji d in cm.DokEwidencja.WgDefinicja[FpDef][new FieldCondition.In("Features.SprFidelioId", ids)])
-                lista.Add(d);
-            return lista;
+            return cm.DokEwidencja.WgDefinicja[FpDef][new FieldCondition.In("Features.SprFidelioId", ids)].ToList();
         }
 
         /// <summary>

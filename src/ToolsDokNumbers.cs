@@ -59,12 +59,7 @@ namespace tordeNor
                 var nag = wgNumeru[d.Numer].FirstOrDefault();
                 d.PHId = nag == null ? 0 : nag.Id;
                 d.NIP2 = nag == null ? "" : nag.NIP;
-                foreach (DokEwidencji e in cm.DokEwidencja.WgNumeruDokumentu[d.Numer])
-                    if (e is Soneta.EwidencjaVat.SprzedazEwidencja)
-                    {
-                        d.Ewidencja = e;
-                        break;
-                    }
+                d.Ewidencja = cm.DokEwidencja.WgNumeruDokumentu[d.Numer].OfType<Soneta.EwidencjaVat.SprzedazEwidencja>().FirstOrDefault();
             }
             Dokumenty = lista;
         }

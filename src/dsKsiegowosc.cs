@@ -137,7 +137,7 @@ namespace tordeNor
         /// Appends the rows of the query to the table; parametry are name/value pairs, and only
         /// those the query names are passed.
         /// </summary>
-        void Wczytaj(DataTable t, string sql, params object[] parametry)
+        internal static void Wczytaj(string polaczenie, DataTable t, string sql, params object[] parametry)
         {
             using (var da = new SqlDataAdapter(sql, polaczenie))
             {
@@ -154,7 +154,7 @@ namespace tordeNor
         /// </summary>
         void WczytajNaglowki(FromTo okres, string warunek, params object[] parametry)
         {
-            Wczytaj(Naglowki, warunek == null ? nagQuery : "select * from (" + nagQuery + ") n where " + warunek,
+            Wczytaj(polaczenie, Naglowki, warunek == null ? nagQuery : "select * from (" + nagQuery + ") n where " + warunek,
                 new object[] { "@DataOd", (DateTime)okres.From, "@DataDo", (DateTime)okres.To }.Concat(parametry).ToArray());
         }
 
@@ -168,8 +168,8 @@ namespace tordeNor
         {
             Elementy.Clear();
             Platnosci.Clear();
-            Wczytaj(Elementy, elemQuery, "@Id", nag.Id);
-            Wczytaj(Platnosci, platQuery, "@Id", nag.Id);
+            Wczytaj(polaczenie, Elementy, elemQuery, "@Id", nag.Id);
+            Wczytaj(polaczenie, Platnosci, platQuery, "@Id", nag.Id);
         }
 
         /// <summary>

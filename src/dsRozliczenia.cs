@@ -44,12 +44,8 @@ namespace tordeNor.Rozliczenia
         public List<DravonixRozliczenia> GetRozliczenia(FromTo okres, RozliczeniaProfitExtender.RodzajListyType rodzaj, Session ses)
         {
             var t = new DataTable();
-            using (var da = new SqlDataAdapter("select Zaplataid, BSId, KorektaId from dbo.BaniaRozliczenia where Data >= @DataOd and Data <= @DataDo", polaczenie))
-            {
-                da.SelectCommand.Parameters.AddWithValue("@DataOd", (DateTime)okres.From);
-                da.SelectCommand.Parameters.AddWithValue("@DataDo", (DateTime)okres.To);
-                da.Fill(t);
-            }
+            dsKsiegowosc.Wczytaj(polaczenie, t, "select Zaplataid, BSId, KorektaId from dbo.BaniaRozliczenia where Data >= @DataOd and Data <= @DataDo",
+                "@DataOd", (DateTime)okres.From, "@DataDo", (DateTime)okres.To);
 
             var ids = t.Rows.Cast<DataRow>().SelectMany(r => new[] { Convert.ToInt32(r["BSId"]), Convert.ToInt32(r["KorektaId"]) }).Where(i => i != 0).Distinct().ToArray();
             var dokumenty = new Dictionary<int, DokEwidencji>();
@@ -61,14 +57,9 @@ namespace tordeNor.Rozliczenia
             foreach (DataRow r in t.Rows)
             {
                 DokEwidencji dok, dok2;
-                Zaplata zap = null;
                 dokumenty.TryGetValue(Convert.ToInt32(r["BSId"]), out dok);
                 dokumenty.TryGetValue(Convert.ToInt32(r["KorektaId"]), out dok2);
-                try
-                {
-                    zap = (Zaplata)km.Zaplaty[Convert.ToInt32(r["Zaplataid"])];
-                }
-                catch { }
+                Zaplata zap = km.Zaplaty[Convert.ToInt32(r["Zaplataid"])];
 
                 bool rozliczona = zap != null && zap.Rozliczono;
                 if (rodzaj == RozliczeniaProfitExtender.RodzajListyType.Wszystko

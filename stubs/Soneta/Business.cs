@@ -33,10 +33,10 @@ namespace Soneta.Business
         internal object FeatureDefault(Row row, string name)
         {
             var f = features.LastOrDefault(x => x.Item2 == name && x.Item1.IsInstanceOfType(row));
-            if (f == null) return null;
-            if (f.Item3 == typeof(string)) return "";
-            return f.Item3.IsValueType ? Activator.CreateInstance(f.Item3) : null;
+            return f == null ? null : DefaultOf(f.Item3);
         }
+        /// <summary>What an unset value of the type reads as: "" for text, the type's default for a value type.</summary>
+        internal static object DefaultOf(Type t) => t == typeof(string) ? "" : t.IsValueType ? Activator.CreateInstance(t) : null;
         internal List<Row> Rows(Type table) { if (!Data.TryGetValue(table, out var l)) Data[table] = l = new List<Row>(); return l; }
     }
 
@@ -119,22 +119,23 @@ namespace Soneta.Business
     {
         readonly Row row;
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        readonly Dictionary<string, SortedDictionary<Date, object>> dated = new Dictionary<string, SortedDictionary<Date, object>>();
         internal FeatureCollection(Row row) { this.row = row; }
         public object this[string name]
         {
-            get => values.TryGetValue(name, out var v) ? v : row.Session?.Login.IsHistory(row, name) == true ? new HistoryFeature(this, name, Dates(name)) : row.Session?.Login.FeatureDefault(row, name);
+            get => values.TryGetValue(name, out var v) ? v : row.Session?.Login.IsHistory(row, name) == true ? new HistoryFeature(this, name, History(name).Keys.ToList()) : row.Session?.Login.FeatureDefault(row, name);
             set => values[name] = value;
         }
-        IEnumerable<Date> Dates(string name) => values.Keys.Where(k => k.StartsWith(name + "@")).Select(k => Date.Parse(k.Substring(name.Length + 1))).OrderBy(d => d).ToList();
+        SortedDictionary<Date, object> History(string name) => dated.TryGetValue(name, out var h) ? h : dated[name] = new SortedDictionary<Date, object>();
         /// <summary>A history feature: the value set for the latest date up to the given one.</summary>
         public object this[string name, Date date]
         {
             get
             {
-                var h = Dates(name).Where(d => d <= date).ToList();
-                return h.Count > 0 ? values[name + "@" + h.Max()] : row.Session?.Login.FeatureDefault(row, name);
+                var h = History(name).Where(kv => kv.Key <= date).ToList();
+                return h.Count > 0 ? h.Last().Value : row.Session?.Login.FeatureDefault(row, name);
             }
-            set => values[name + "@" + date] = value;
+            set => History(name)[date] = value;
         }
     }
 

@@ -35,7 +35,7 @@ namespace Soneta.CRM
         public Kontrahent Zamiennik { get; set; }
         public SubTable<Kontrahent> PodmiotyZastąpione => CRMModule.GetInstance(this).Kontrahenci.Where(k => k.Zamiennik == this);
         public SubTable<Lokalizacja> Lokalizacje => CRMModule.GetInstance(this).Lokalizacje.Where(l => l.Kontrahent == this);
-        public IEnumerable<PowiazanieSlownikowe> PowiazaniaKontElementu => KsiegaModule.GetInstance(this).Konta.Select(k => k.PowiazanieKontaSlownikowe).Where(p => p?.Element == this).ToList();
+        public SubTable<PowiazanieSlownikowe> PowiazaniaKontElementu => KsiegaModule.GetInstance(this).PowiazaniaSlownikowe.Where(p => p.Element == this);
         public override string ToString() => Kod;
     }
 

@@ -53,7 +53,7 @@ namespace Soneta.Core.DbTuples
             {
                 if (values.TryGetValue(name, out var v)) return v;
                 var t = tuple.Definicja?.Fields.FirstOrDefault(f => f.Name == name)?.Type;
-                return t == typeof(string) ? "" : t != null && t.IsValueType ? Activator.CreateInstance(t) : null;
+                return t == null ? null : Login.DefaultOf(t);
             }
             set => values[name] = value;
         }

@@ -72,7 +72,9 @@ namespace Soneta.Kasa
         public Date DataDokumentu { get; set; }
         public Date DataRozliczenia { get; set; } = Date.MaxValue;
         public string NumerDokumentu { get; set; }
-        public bool Rozliczono { get; set; }
+        protected bool? rozliczono;
+        /// <summary>Settled once a settlement lists it, until something sets it.</summary>
+        public virtual bool Rozliczono { get => rozliczono ?? Rozliczenia.Any(); set => rozliczono = value; }
         public StanRozliczenia StanRozliczenia { get; set; }
         public List<RozliczenieSP> Rozliczenia => Module.RozliczeniaSP.Where(r => r.Dokument == this || r.Zaplata == this).ToList();
         public SubTable<ZapisKsiegowy> ZapisyKsiegowe => KsiegaModule.GetInstance(this).ZapisyKsiegowe.Where(z => z.ElementKsiegowalny == this);
@@ -97,6 +99,8 @@ namespace Soneta.Kasa
         public Zaplata(IDokument dokument) { Dokument = dokument; }
         public KierunekPlatnosci Kierunek { get; set; }
         public bool Rozliczana { get; set; } = true;
+        /// <summary>A bank payment is settled once its settlements cover its amount.</summary>
+        public override bool Rozliczono { get => rozliczono ?? Rozliczenia.Any() && Rozliczenia.Sum(r => r.Dokument.Kwota.Value) >= Kwota.Value; set => rozliczono = value; }
         public SubTable<ElemOpisuAnalitycznego> OpisAnalityczny => KsiegaModule.GetInstance(this).OpisAnalityczny.Where(e => e is ElementOpisuZrodla z && z.Zrodlo == this);
     }
 
@@ -117,12 +121,6 @@ namespace Soneta.Kasa
         public Date Data { get; set; }
         public Currency KwotaDokumentu { get; set; }
         public Currency KwotaZaplaty { get; set; }
-        /// <summary>The host marks the payment settled, and the other side once its settlements cover its amount.</summary>
-        protected internal override void OnAdded()
-        {
-            Dokument.Rozliczono = true;
-            Zaplata.Rozliczono = Zaplata.Rozliczenia.Sum(r => r.Dokument.Kwota.Value) >= Zaplata.Kwota.Value;
-        }
     }
 
     public class RozrachunekIdx : Row { public IRozliczalny Dokument { get; set; } }
@@ -143,6 +141,6 @@ namespace Soneta.Kasa
     {
         public DokEwidencji[] DokEwidencji { get; set; }
         public NaliczaniePrzelewowCore.Params Pars { get; set; }
-        public object Nalicz() => DokEwidencji.SelectMany(d => KasaModule.GetInstance(d).Platnosci.Where(p => p.Ewidencja == d)).ToArray();
+        public object Nalicz() => DokEwidencji.SelectMany(d => d.Platnosci).ToArray();
     }
 }

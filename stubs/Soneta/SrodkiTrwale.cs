@@ -49,7 +49,7 @@ namespace Soneta.SrodkiTrwale
         /// <summary>History records, the latest one dated on or before the given date first.</summary>
         public Key<SrodekTrwalyBaseHistoria> Historia => new Key<SrodekTrwalyBaseHistoria>(
             () => SrodkiTrwaleModule.GetInstance(this).Historia.Where(h => h.Srodek == this).OrderByDescending(h => h.Data), (h, v) => h.Data <= (Date)v[0]);
-        public SrodekTrwalyBaseHistoria Last => SrodkiTrwaleModule.GetInstance(this).Historia.Where(h => h.Srodek == this).OrderBy(h => h.Data).LastOrDefault();
+        public SrodekTrwalyBaseHistoria Last => Historia[Date.MaxValue];
         public MiejsceUzytkowania MiejsceUzytkowania => Last?.MiejsceUzytkowania;
         public OT OT => SrodkiTrwaleModule.GetInstance(this).DokumentyST.OfType<OT>().FirstOrDefault(d => d.Srodek == this);
         /// <summary>The host gives a new asset its first history record.</summary>
