@@ -134,27 +134,36 @@ namespace tordeNor
     public class Wiersz : DataRow
     {
         internal Wiersz(DataRowBuilder b) : base(b) { }
-        protected T G<T>([CallerMemberName] string kolumna = null) => (T)this[kolumna];
+        /// <summary>The column's value; a database null throws StrongTypingException, as generated typed rows do.</summary>
+        protected T G<T>([CallerMemberName] string kolumna = null)
+        {
+            if (IsNull(kolumna))
+                throw new StrongTypingException("Kolumna " + kolumna + " w tabeli " + Table.TableName + " jest pusta (DBNull).", null);
+            return (T)Convert.ChangeType(this[kolumna], typeof(T));
+        }
         protected void S(object wartosc, [CallerMemberName] string kolumna = null) => this[kolumna] = wartosc;
     }
 
     /// <summary>
-    /// Typed table of T rows; its columns are T's properties, defaulting to "" or 0.
+    /// Typed table of T rows; unless filled from a query, its columns are T's properties, defaulting to "" or 0.
     /// </summary>
     public class Tabela<T> : DataTable, IEnumerable<T> where T : Wiersz
     {
         readonly Func<DataRowBuilder, T> nowy;
 
-        public Tabela(string nazwa, Func<DataRowBuilder, T> nowy) : base(nazwa)
+        public Tabela(string nazwa, Func<DataRowBuilder, T> nowy, bool kolumny = true) : base(nazwa)
         {
             this.nowy = nowy;
-            foreach (PropertyInfo p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
-                Columns.Add(p.Name, p.PropertyType).DefaultValue = p.PropertyType == typeof(string) ? "" : Activator.CreateInstance(p.PropertyType);
+            if (kolumny)
+                foreach (PropertyInfo p in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    Columns.Add(p.Name, p.PropertyType).DefaultValue = p.PropertyType == typeof(string) ? "" : Activator.CreateInstance(p.PropertyType);
         }
 
         protected override Type GetRowType() => typeof(T);
         protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => nowy(builder);
         public new T NewRow() => (T)base.NewRow();
+        public int Count => Rows.Count;
+        public T this[int i] => (T)Rows[i];
         public IEnumerator<T> GetEnumerator() => Rows.Cast<T>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Soneta.Business;
 using Soneta.Core;
 using Soneta.CRM;
@@ -17,90 +15,64 @@ namespace tordeNor
     /// </summary>
     public class dsKsiegowosc : DataSet
     {
-        public class Tabela<T> : DataTable, IEnumerable<T> where T : DataRow
-        {
-            readonly Func<DataRowBuilder, T> nowy;
-            public Tabela(string nazwa, Func<DataRowBuilder, T> nowy) : base(nazwa) { this.nowy = nowy; }
-            public int Count => Rows.Count;
-            public T this[int i] => (T)Rows[i];
-            protected override Type GetRowType() => typeof(T);
-            protected override DataRow NewRowFromBuilder(DataRowBuilder b) => nowy(b);
-            public IEnumerator<T> GetEnumerator() => Rows.Cast<T>().GetEnumerator();
-            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        }
-
-        /// <summary>
-        /// Column getters throw StrongTypingException on a database null, as generated typed rows do.
-        /// </summary>
-        public class Wiersz : DataRow
-        {
-            protected internal Wiersz(DataRowBuilder b) : base(b) { }
-            protected T Pole<T>([CallerMemberName] string kolumna = null)
-            {
-                if (IsNull(kolumna))
-                    throw new StrongTypingException("Kolumna " + kolumna + " w tabeli " + Table.TableName + " jest pusta (DBNull).", null);
-                return (T)Convert.ChangeType(this[kolumna], typeof(T));
-            }
-        }
-
         public class NaglowkiRow : Wiersz
         {
             internal NaglowkiRow(DataRowBuilder b) : base(b) { }
-            public int Id => Pole<int>();
-            public string Numer => Pole<string>();
-            public int KntId => Pole<int>();
-            public int KorektaId => Pole<int>();
-            public string OpisDok { get => Pole<string>(); set => this["OpisDok"] = value; }
-            public string KorOpisDok => Pole<string>();
-            public DateTime DataWystawienia => Pole<DateTime>();
-            public DateTime DataSprzedazy => Pole<DateTime>();
-            public DateTime DataParagonu => Pole<DateTime>();
-            public string kasjer => Pole<string>();
-            public string PunktSprzedazy => Pole<string>();
-            public string SposobZaplaty => Pole<string>();
-            public decimal RozliczonoZaliczke => Pole<decimal>();
-            public decimal WartoscZaliczekWRezerwacji => Pole<decimal>();
-            public string KorNrDokumentu => Pole<string>();
-            public string Segment => Pole<string>();
-            public string JpkKody => Pole<string>();
-            public string Nazwisko => Pole<string>();
-            public string NIP => Pole<string>();
-            public decimal Razem => Pole<decimal>();
-            public string KodKraju => Pole<string>();
-            public string KodPocztowy => Pole<string>();
-            public string Miejscowosc => Pole<string>();
-            public string UlicaNumer => Pole<string>();
-            public string NrRezerwacji => Pole<string>();
+            public int Id => G<int>();
+            public string Numer => G<string>();
+            public int KntId => G<int>();
+            public int KorektaId => G<int>();
+            public string OpisDok { get => G<string>(); set => S(value); }
+            public string KorOpisDok => G<string>();
+            public DateTime DataWystawienia => G<DateTime>();
+            public DateTime DataSprzedazy => G<DateTime>();
+            public DateTime DataParagonu => G<DateTime>();
+            public string kasjer => G<string>();
+            public string PunktSprzedazy => G<string>();
+            public string SposobZaplaty => G<string>();
+            public decimal RozliczonoZaliczke => G<decimal>();
+            public decimal WartoscZaliczekWRezerwacji => G<decimal>();
+            public string KorNrDokumentu => G<string>();
+            public string Segment => G<string>();
+            public string JpkKody => G<string>();
+            public string Nazwisko => G<string>();
+            public string NIP => G<string>();
+            public decimal Razem => G<decimal>();
+            public string KodKraju => G<string>();
+            public string KodPocztowy => G<string>();
+            public string Miejscowosc => G<string>();
+            public string UlicaNumer => G<string>();
+            public string NrRezerwacji => G<string>();
         }
 
         public class ElementyRow : Wiersz
         {
             internal ElementyRow(DataRowBuilder b) : base(b) { }
-            public decimal Netto => Pole<decimal>();
-            public decimal VAT => Pole<decimal>();
-            public string Stawka => Pole<string>();
-            public int JpkGtu => Pole<int>();
-            public string Grupa => Pole<string>();
-            public string Opis => Pole<string>();
-            public int TwrId => Pole<int>();
-            public string Konto => Pole<string>();
-            public decimal ZaliczkaNetto => Pole<decimal>();
-            public decimal ZaliczkaVAT => Pole<decimal>();
+            public decimal Netto => G<decimal>();
+            public decimal VAT => G<decimal>();
+            public string Stawka => G<string>();
+            public int JpkGtu => G<int>();
+            public string Grupa => G<string>();
+            public string Opis => G<string>();
+            public int TwrId => G<int>();
+            public string Konto => G<string>();
+            public decimal ZaliczkaNetto => G<decimal>();
+            public decimal ZaliczkaVAT => G<decimal>();
         }
 
         public class PlatnosciRow : Wiersz
         {
             internal PlatnosciRow(DataRowBuilder b) : base(b) { }
-            public int TworzRozrachunek => Pole<int>();
-            public decimal Kwota => Pole<decimal>();
-            public string Sposob => Pole<string>();
-            public DateTime Termin => Pole<DateTime>();
-            public int Zaplacono => Pole<int>();
+            public int TworzRozrachunek => G<int>();
+            public decimal Kwota => G<decimal>();
+            public string Sposob => G<string>();
+            public DateTime Termin => G<DateTime>();
+            public int Zaplacono => G<int>();
         }
 
-        public Tabela<NaglowkiRow> Naglowki { get; } = new Tabela<NaglowkiRow>("Naglowki", b => new NaglowkiRow(b));
-        public Tabela<ElementyRow> Elementy { get; } = new Tabela<ElementyRow>("Elementy", b => new ElementyRow(b));
-        public Tabela<PlatnosciRow> Platnosci { get; } = new Tabela<PlatnosciRow>("Platnosci", b => new PlatnosciRow(b));
+        public Tabela<NaglowkiRow> Naglowki { get; } = new Tabela<NaglowkiRow>("Naglowki", b => new NaglowkiRow(b), false);
+        public Tabela<ElementyRow> Elementy { get; } = new Tabela<ElementyRow>("Elementy", b => new ElementyRow(b), false);
+        public Tabela<PlatnosciRow> Platnosci { get; } = new Tabela<PlatnosciRow>("Platnosci", b => new PlatnosciRow(b), false);
 
         public dsKsiegowosc()
         {
