@@ -23,7 +23,7 @@ namespace Soneta.Business
         public Database Database { get; }
         public Operator Operator { get; }
         public Date CurrentDate { get; set; } = Date.Today;
-        public Session CreateSession(bool readOnly, bool config) => new Session(this, readOnly);
+        public Session CreateSession(bool readOnly, bool config) => new Session(this);
         /// <summary>Declares a feature of the rows of a type, as the database's feature definitions do.</summary>
         public void DeclareFeature(Type rowType, string name, Type type) => features.Add(Tuple.Create(rowType, name, type));
         readonly List<Tuple<Type, string>> history = new List<Tuple<Type, string>>();
@@ -43,9 +43,8 @@ namespace Soneta.Business
     public class Session : IDisposable
     {
         readonly Dictionary<Type, Module> modules = new Dictionary<Type, Module>();
-        internal Session(Login login, bool readOnly) { Login = login; ReadOnly = readOnly; }
+        internal Session(Login login) { Login = login; }
         public Login Login { get; }
-        public bool ReadOnly { get; }
         internal T GetModule<T>() where T : Module, new()
         {
             if (!modules.TryGetValue(typeof(T), out var m)) modules[typeof(T)] = m = new T { Session = this };
@@ -139,7 +138,7 @@ namespace Soneta.Business
         }
     }
 
-    public enum AttachmentType { Default, File, Link }
+    public enum AttachmentType { Default, File }
 
     public class Attachment : Row
     {
@@ -254,7 +253,6 @@ namespace Soneta.Business
         public static readonly RowCondition Empty = new Pred(r => true);
         internal abstract bool Test(Row row);
         public static RowCondition operator &(RowCondition a, RowCondition b) => new Pred(r => a.Test(r) && b.Test(r));
-        public static RowCondition operator |(RowCondition a, RowCondition b) => new Pred(r => a.Test(r) || b.Test(r));
         class Pred : RowCondition
         {
             readonly Func<Row, bool> f;

@@ -34,7 +34,7 @@ namespace Soneta.Core
         /// <summary>Rates are found by their value; the status and flag the callers pass do not narrow the search.</summary>
         public class DefinicjaStawkiVatTable : Table<DefinicjaStawkiVat>
         {
-            public DefinicjaStawkiVat this[StatusStawkiVat status, Percent stawka, bool flag] => this.FirstOrDefault(d => d.Kod == null && d.Stawka == stawka);
+            public DefinicjaStawkiVat this[StatusStawkiVat status, Percent stawka, bool flag] => this.FirstOrDefault(d => d.Kod == null && d.Stawka.Equals(stawka));
             public DefinicjaStawkiVat NiePodlega => this.FirstOrDefault(d => d.Kod == "NP");
             public DefinicjaStawkiVat Zwolniona => this.FirstOrDefault(d => d.Kod == "ZW");
         }
@@ -55,7 +55,7 @@ namespace Soneta.Core
     }
 
     public enum StronaKsiegowania { None = 0, Wn = 1, Winien = 1, Debet = 1, Ma = 2, Kredyt = 2 }
-    public enum TypDokumentu { HandlowyWeWy, SprzedażEwidencja, ZakupPaliw }
+    public enum TypDokumentu { HandlowyWeWy, SprzedażEwidencja }
     public enum DokEwidencjiDef { Sprzedaz, Zakup, KsiegaPrzychodowRozchodow }
     public enum StatusStawkiVat { Normalny, Opodatkowana, Towaru, Obowiązujący, Obowiazuje, Aktywna }
     public enum TypProceduryVAT { Kod, GTU, JPK }
@@ -77,6 +77,7 @@ namespace Soneta.Core
 
     public class ProceduraVAT : Row
     {
+        public ProceduraVAT(TypProceduryVAT typ, string kod) { Typ = typ; Kod = kod; }
         public TypProceduryVAT Typ { get; }
         public string Kod { get; }
         public override string ToString() => Kod;
@@ -132,7 +133,9 @@ namespace Soneta.Core
         public Row Podmiot { get; set; }
         public CoreModule.DaneKontrahentaRow DaneKontrahenta { get; set; }
         public Date DataDokumentu { get; set; }
-        public Date DataEwidencji { get; set; }
+        Date? dataEwidencji;
+        /// <summary>The host fills a new entry's register date from its receipt date.</summary>
+        public Date DataEwidencji { get => dataEwidencji ?? DataWplywu; set => dataEwidencji = value; }
         public Date DataOperacji { get; set; }
         public Date DataWplywu { get; set; }
         public string Opis { get; set; }

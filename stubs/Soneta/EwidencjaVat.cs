@@ -24,6 +24,7 @@ namespace Soneta.EwidencjaVat
     /// <summary>When the VAT obligation arises.</summary>
     public class DefinicjaPOVAT : Row
     {
+        public DefinicjaPOVAT(TypTytułuObowiązkuVAT typ, string kod) { Typ = typ; Kod = kod; }
         public TypTytułuObowiązkuVAT Typ { get; }
         public string Kod { get; }
     }

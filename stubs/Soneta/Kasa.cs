@@ -127,7 +127,8 @@ namespace Soneta.Kasa
 
     public class RozrachunkiIdx : Table<RozrachunekIdx>
     {
-        public View Nierozliczone(IPodmiotKasowy podmiot, FromTo okres, Date naDzien) => Where(r => ((RozrachunekBase)r.Dokument).Podmiot == podmiot && !((RozrachunekBase)r.Dokument).Rozliczono).CreateView();
+        /// <summary>The subject's documents dated in the period with no settlement dated up to the day.</summary>
+        public View Nierozliczone(IPodmiotKasowy podmiot, FromTo okres, Date naDzien) => Where(r => r.Dokument is RozrachunekBase d && d.Podmiot == podmiot && okres.Contains(d.DataDokumentu) && !d.Rozliczenia.Any(s => s.Data <= naDzien)).CreateView();
         public RowCondition ZakresEx(bool a, bool b, bool c, bool d) => RowCondition.Empty;
     }
 

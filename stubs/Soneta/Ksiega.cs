@@ -165,7 +165,6 @@ namespace Soneta.Ksiega
         public decimal PerSaldo => Konto.Zapisy.Where(z => z.Data <= Param.Okres.To).Sum(z => z.Strona == StronaKsiegowania.Ma ? -z.KwotaZapisu.Value : z.KwotaZapisu.Value);
     }
 
-    /// <summary>Copies the sales entry of the context into a new entry (its header only).</summary>
     /// <summary>Copies a sales entry with its VAT lines and analytic lines.</summary>
     public class KopiowanieSprzedazWorker
     {

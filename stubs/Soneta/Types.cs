@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Soneta.Types
 {
-    public struct Date : IComparable, IComparable<Date>, IEquatable<Date>
+    public struct Date : IComparable<Date>, IEquatable<Date>
     {
         readonly DateTime d;
         public Date(DateTime dt) { d = dt.Date; }
@@ -30,17 +30,12 @@ namespace Soneta.Types
         public static bool operator >(Date a, Date b) => a.d > b.d;
         public static bool operator <=(Date a, Date b) => a.d <= b.d;
         public static bool operator >=(Date a, Date b) => a.d >= b.d;
-        public static int operator -(Date a, Date b) => (int)(a.d - b.d).TotalDays;
         public static Date operator +(Date a, int n) => a.AddDays(n);
-        public static Date operator -(Date a, int n) => a.AddDays(-n);
-        public static Date Parse(string s) => new Date(DateTime.Parse(s, CultureInfo.InvariantCulture));
         public int CompareTo(Date o) => d.CompareTo(o.d);
-        public int CompareTo(object o) => o is Date x ? CompareTo(x) : 1;
         public bool Equals(Date o) => d == o.d;
         public override bool Equals(object o) => o is Date x && x.d == d || o is DateTime t && t == d;
         public override int GetHashCode() => d.GetHashCode();
         public override string ToString() => IsEmpty ? "" : d.ToString("yyyy-MM-dd");
-        public string ToString(string format) => d.ToString(format);
     }
 
     public struct FromTo : IEquatable<FromTo>
@@ -62,7 +57,7 @@ namespace Soneta.Types
         public override string ToString() => From + ".." + To;
     }
 
-    public struct YearMonth : IComparable
+    public struct YearMonth
     {
         public YearMonth(Date d) { Year = d.Year; Month = d.Month; }
         public YearMonth(int year, int month) { Year = year; Month = month; }
@@ -71,15 +66,12 @@ namespace Soneta.Types
         public Date FirstDay => new Date(Year, Month, 1);
         public Date LastDay => FirstDay.LastDayMonth();
         public FromTo ToFromTo() => new FromTo(FirstDay, LastDay);
-        public int CompareTo(object o) => o is YearMonth y ? (Year * 12 + Month).CompareTo(y.Year * 12 + y.Month) : 1;
-        public static bool operator ==(YearMonth a, YearMonth b) => a.Year == b.Year && a.Month == b.Month;
-        public static bool operator !=(YearMonth a, YearMonth b) => !(a == b);
-        public override bool Equals(object o) => o is YearMonth y && y == this;
+        public override bool Equals(object o) => o is YearMonth y && y.Year == Year && y.Month == Month;
         public override int GetHashCode() => Year * 12 + Month;
         public override string ToString() => Year + "-" + Month.ToString("00");
     }
 
-    public struct Currency : IComparable
+    public struct Currency
     {
         public Currency(decimal value) { Value = value; Symbol = "PLN"; }
         public Currency(decimal value, string symbol) { Value = value; Symbol = symbol; }
@@ -87,7 +79,6 @@ namespace Soneta.Types
         public string Symbol { get; }
         public static readonly Currency Zero = new Currency(0m);
         public static implicit operator Currency(decimal v) => new Currency(v);
-        public static explicit operator decimal(Currency c) => c.Value;
         public static Currency operator +(Currency a, Currency b) => new Currency(a.Value + b.Value, a.Symbol);
         public static Currency operator -(Currency a, Currency b) => new Currency(a.Value - b.Value, a.Symbol);
         public static Currency operator -(Currency a) => new Currency(-a.Value, a.Symbol);
@@ -96,28 +87,17 @@ namespace Soneta.Types
         public static Currency operator /(Currency a, decimal b) => new Currency(a.Value / b, a.Symbol);
         public static bool operator ==(Currency a, Currency b) => a.Value == b.Value;
         public static bool operator !=(Currency a, Currency b) => a.Value != b.Value;
-        public static bool operator <(Currency a, Currency b) => a.Value < b.Value;
-        public static bool operator >(Currency a, Currency b) => a.Value > b.Value;
-        public static bool operator <=(Currency a, Currency b) => a.Value <= b.Value;
-        public static bool operator >=(Currency a, Currency b) => a.Value >= b.Value;
-        public int CompareTo(object o) => o is Currency c ? Value.CompareTo(c.Value) : 1;
         public override bool Equals(object o) => o is Currency c && c.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString("0.00", CultureInfo.InvariantCulture) + " " + Symbol;
     }
 
-    public struct Percent : IComparable
+    public struct Percent
     {
         public Percent(decimal value) { Value = value; }
         public Percent(decimal numerator, decimal denominator) { Value = numerator / denominator; }
         public decimal Value { get; }
         public static readonly Percent Zero = new Percent(0m);
-        public static explicit operator decimal(Percent p) => p.Value;
-        public static bool operator ==(Percent a, Percent b) => a.Value == b.Value;
-        public static bool operator !=(Percent a, Percent b) => a.Value != b.Value;
-        public static decimal operator *(decimal a, Percent p) => a * p.Value;
-        public static decimal operator *(Percent p, decimal a) => a * p.Value;
-        public int CompareTo(object o) => o is Percent p ? Value.CompareTo(p.Value) : 1;
         public override bool Equals(object o) => o is Percent p && p.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => (Value * 100).ToString("0.##", CultureInfo.InvariantCulture) + "%";

@@ -56,7 +56,13 @@ namespace Soneta.Workflow.Dms
         public BasicDocument(BasicDocumentDefinition definition, Register register) { Definition = definition; Register = register; }
         public BasicDocumentDefinition Definition { get; }
         public Register Register { get; }
-        public DbTupleDefinition DocumentType { get; set; }
+        DbTupleDefinition documentType;
+        /// <summary>Setting the type gives a document that has no form a form of that definition.</summary>
+        public DbTupleDefinition DocumentType
+        {
+            get => documentType;
+            set { documentType = value; if (value != null && DbTuple == null) CoreModule.GetInstance(this).Tuples.AddRow(new DbTuple(value, this)); }
+        }
         public DbTuple DbTuple => CoreModule.GetInstance(this).Tuples.FirstOrDefault(t => t.BasicDocument == this);
         public Row BusinessEntity { get; set; }
         public string ForeignSign { get; set; }
@@ -81,6 +87,7 @@ namespace Soneta.Business.Db
 
     public class DictionaryItem : Row
     {
+        public DictionaryItem(string category, string value) { Category = category; Value = value; }
         public string Category { get; }
         public string Value { get; }
     }

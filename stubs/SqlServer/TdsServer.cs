@@ -18,7 +18,7 @@ namespace SqlServer
 	/// file, which is attached once more as dbo. Only what the SqlClient needs: pre-login without
 	/// encryption, login, SQL batches, sp_executesql calls, result sets, row counts and errors.
 	/// </summary>
-	public class TdsServer : IDisposable
+	public class TdsServer
 	{
 		static readonly Encoding U = Encoding.Unicode;
 		static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
@@ -51,8 +51,6 @@ namespace SqlServer
 			listener?.Stop();
 			lock (clients) { clients.ForEach(c => c.Close()); clients.Clear(); }
 		}
-
-		public void Dispose() => Stop();
 
 		void Serve(TcpClient c)
 		{

@@ -125,6 +125,26 @@ namespace tordeNor.Tests
             }
         }
 
+        // The header's JPK codes, but for empty ones and TP, become the entry's procedures; a sale before the issue date takes the operation-date rule.
+        [Fact]
+        public void ImportujBetasi_LinksTheJpkCodes_AndTheOperationDateRule()
+        {
+            using (Hotel(Dok(2, "2/01/2026", 0, "", "gotówka", 0) + "update Naglowki set DataSprzedazy = '2026-01-01 00:00:00', JpkKody = 'MPP;;TP';"))
+            {
+                var mpp = new ProceduraVAT(TypProceduryVAT.Kod, "MPP");
+                Core.ProceduryVAT.AddRow(new ProceduraVAT(TypProceduryVAT.Kod, "TP"));
+                Core.ProceduryVAT.AddRow(mpp);
+                var povat = new DefinicjaPOVAT(TypTytułuObowiązkuVAT.Sprzedaż, "Standard - wg daty operacji");
+                EwidencjaVatModule.GetInstance(host.Session).DefinicjePOVAT.AddRow(povat);
+
+                Import();
+
+                var d = Assert.Single(Wpisy);
+                Assert.Same(mpp, Assert.Single(d.ProceduryVAT).Procedura);
+                Assert.Same(povat, d.NagEwidencjiVAT.DefinicjaPowstaniaObowiazku);
+            }
+        }
+
         [Fact]
         public void ImportujBetasi_ReRunSkipsImportedHeaders_AndCorrectionModeRefillsThePayments()
         {

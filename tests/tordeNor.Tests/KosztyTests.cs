@@ -192,8 +192,7 @@ namespace tordeNor.Tests
             var b = new Baza();
             var f = b.Koszt();
             var offeredBefore = b.Host.IsOffered(typeof(DbTuple), "Predekretuj", f);
-            var dok = b.Zakup();
-            f.Fields["DokumentKsiegowy"] = dok;
+            var dok = b.Host.Run(typeof(DbTuple), "Twórz dokument księgowy", f);
             var cx = b.Host.NewContext();
             cx.Set(f);
 
@@ -393,8 +392,9 @@ namespace tordeNor.Tests
         {
             var b = Imprezy();
             var forms = b.Core.Tuples.ToArray();
+            b.Add(BusinessModule.GetInstance(b.S).Dictionary, new DictionaryItem("F.ImprezaGrupowa", "Wesele"));
 
-            b.Host.Run(typeof(DbTuple), "Oznacz Imprezę", forms[2], p => { var q = (FunkcjaImprezaSprawdzona.ImprezaSprawdzonaParms)p; q.Impreza = "Wesele"; q.Sprawdzona = true; });
+            b.Host.Run(typeof(DbTuple), "Oznacz Imprezę", forms[2], p => { var q = (FunkcjaImprezaSprawdzona.ImprezaSprawdzonaParms)p; q.Impreza = ((string[])q.GetListImpreza()).Single(); q.Sprawdzona = true; });
 
             Assert.Equal(new object[] { false, true, true, false }, forms.Select(f => f.Features["ImprezaSprawdzona"]));
         }
@@ -424,6 +424,7 @@ namespace tordeNor.Tests
 
             Assert.Equal((rodzaj, typ, umowa.BusinessEntity), (nowy.Definition.Name, nowy.DocumentType, nowy.BusinessEntity));
             Assert.Equal(pole, umowa.DbTuple.Relations.Single(r => r.Host == nowy).Definicja.Name);
+            Assert.Same(umowa, nowy.DbTuple.Fields["Umowa"]);
         }
 
         // J30

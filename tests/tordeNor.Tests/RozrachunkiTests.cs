@@ -270,8 +270,8 @@ namespace tordeNor.Tests
             var knt = Add(CRMModule.GetInstance(host.Session).Kontrahenci, new Kontrahent { Kod = "K1" });
             var konto = Konto("201-K1");
             Add(Ksiega.PowiazaniaSlownikowe, new PowiazanieSlownikowe(konto, knt));
-            var zgodna = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 100 });
-            var bezZapisu = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 40 });
+            var zgodna = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 100, DataDokumentu = Dzien });
+            var bezZapisu = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 40, DataDokumentu = Dzien });
             foreach (var p in new[] { zgodna, bezZapisu }) Add(Kasa.RozrachunkiIdx, new RozrachunekIdx { Dokument = p });
             Zapis(konto, Ma, 100, element: zgodna);
             var rozPke = Kompensata(zgodna, "ROZ/1", StanEwidencji.Zaksięgowany, new Date(2027, 1, 5));
@@ -289,6 +289,7 @@ namespace tordeNor.Tests
             ext.NaprawRozrachunki();
 
             Assert.Equal(new[] { 0m, -40m, 40m }, wszystkie.Select(r => r.Roznica));
+            Assert.Equal(RozrachunkiAnaliza.KierunekAnalizy.obustronny, wszystkie[0].Kierunek);
             Assert.Equal(new object[] { bezPlatnosci, bezZapisu }, new object[] { niezgodne[0].Zapis, niezgodne[1].Platnosc });
             Assert.Empty(ext.ListaRozrachunkow);
             Assert.Equal(bezZapisu.ID, (int)bezPlatnosci.Features["RozPolacz"]);
