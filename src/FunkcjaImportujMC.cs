@@ -60,19 +60,10 @@ namespace tordeNor
                 {
                     if (row.Typ == "N")
                     {
-                        // The payment of the previous document is completed only when the next "N"
-                        // arrives, so the last document in the file keeps its default payment.
+                        // The payment of the previous document is completed when the next "N"
+                        // arrives; the last document's once the file ends.
                         if (zak != null)
-                        {
-                            Soneta.Kasa.Platnosc p = (Soneta.Kasa.Platnosc)zak.Platnosci.CreateView().GetFirst();
-                            p.Termin = data;
-                            // A due date on the operation date means cash; any other date means
-                            // transfer.
-                            if (data != zak.DataOperacji)
-                                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Przelew];
-                            else
-                                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Gotówka];
-                        }
+                            ZakonczPlatnosc(zak, data);
                         zak = new Soneta.EwidencjaVat.ZakupEwidencja();
                         cm.DokEwidencja.AddRow(zak);
                         zak.Definicja = cm.DefDokumentow.WgSymbolu["300"];
@@ -98,6 +89,24 @@ namespace tordeNor
                     t.CommitUI();
                 }
             }
+            if (zak != null)
+                using (ITransaction t = cx.Session.Logout(true))
+                {
+                    ZakonczPlatnosc(zak, data);
+                    t.CommitUI();
+                }
+        }
+
+        static void ZakonczPlatnosc(Soneta.EwidencjaVat.ZakupEwidencja zak, Date data)
+        {
+            Soneta.Kasa.Platnosc p = (Soneta.Kasa.Platnosc)zak.Platnosci.CreateView().GetFirst();
+            p.Termin = data;
+            // A due date on the operation date means cash; any other date means
+            // transfer.
+            if (data != zak.DataOperacji)
+                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Przelew];
+            else
+                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Gotówka];
         }
     }
 }

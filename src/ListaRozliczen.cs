@@ -4,8 +4,7 @@ using Soneta.Ksiega;
 namespace tordeNor
 {
     /// <summary>
-    /// Settlements made by an action, in the pattern of ListaObiektowST: GetResoult gives null
-    /// for none, the settlement itself for one, or this list for several.
+    /// Settlements made by an action, in the pattern of ListaObiektowST.
     /// </summary>
     public class ListaRozliczen
     {
@@ -26,21 +25,5 @@ namespace tordeNor
                 lista.Add(row);
             }
         }
-
-        public object GetResoult()
-        {
-            if (lista.Count == 0)
-                return null;
-            if (lista.Count == 1)
-                return lista[0];
-            return this;
-        }
-
-        public object Pokaz()
-        {
-            return WybranyElement;
-        }
-
-        public RozliczenieKsiegowe WybranyElement { get; set; }
     }
 }

@@ -5,7 +5,7 @@ using Soneta.Core;
 using System;
 using Soneta.EwidencjaVat;
 
-[assembly: Worker(typeof(tordeNor.PrzygotujPrzelewDok), typeof(DokEwidencji))]
+[assembly: Worker(typeof(tordeNor.PrzygotujPrzelewDok), typeof(ZakupEwidencja))]
 
 namespace tordeNor
 {
@@ -25,8 +25,7 @@ namespace tordeNor
         [Action("Przygotuj Przelew", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Mode = ActionMode.ReadOnlySession, Description = "Przygotuj Przelew")]
         public Object PrzygotujPrzelew()
         {
-            // Uses the purchase record from the context rather than Dokument; a context without
-            // one gives a cast of null.
+            // Uses the purchase record from the context, which the host sets with Dokument.
             ZakupEwidencja ze = (ZakupEwidencja)Context[typeof(ZakupEwidencja)];
             NaliczaniePrzelewowEwidencjaWorker nal = new NaliczaniePrzelewowEwidencjaWorker();
             // The worker is given this single record and the parameters shown to the user, and its

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Soneta.Business;
 using Soneta.Core;
 using Soneta.CRM;
@@ -145,12 +146,14 @@ namespace tordeNor
         }
 
         /// <summary>
-        /// inList is a ready SQL list, e.g. ('A/1','B/2').
+        /// inList is a ready SQL list, e.g. ('A/1','B/2'); its values are passed as parameters.
         /// </summary>
         public void GetDoksByNumers(string inList)
         {
             Naglowki.Clear();
-            WczytajNaglowki(FromTo.All, "n.Numer in " + inList);
+            var numery = Regex.Matches(inList, "'((?:[^']|'')*)'").Cast<Match>().Select(m => m.Groups[1].Value.Replace("''", "'")).ToList();
+            var nazwy = numery.Select((n, i) => "@n" + i).ToList();
+            WczytajNaglowki(FromTo.All, "n.Numer in (" + string.Join(",", nazwy) + ")", nazwy.SelectMany((n, i) => new object[] { n, numery[i] }).ToArray());
         }
 
         /// <summary>
@@ -224,7 +227,7 @@ namespace tordeNor
                 return null;
 
             CRMModule crm = CRMModule.GetInstance(ses);
-            Kontrahent kntEnova = null;
+            Kontrahent knt = null;
 
             // ID 0 is skipped: replaced customers keep the feature set to 0.
             if (kntId != 0)
@@ -233,16 +236,16 @@ namespace tordeNor
                 View view = crm.Kontrahenci.WgKodu[rowWarunek].CreateView();
                 view.LoadingRowsCount = 1;
                 if (view.Count > 0)
-                    kntEnova = (Kontrahent)view.GetFirst();
+                    knt = (Kontrahent)view.GetFirst();
             }
 
-            if (kntEnova == null && nip != "")
+            if (knt == null && nip != "")
             {
                 RowCondition rw = new FieldCondition.Equal("Blokada", false);
-                kntEnova = (Kontrahent)crm.Kontrahenci.WgEuVAT[nip][rw].CreateView().GetFirst();
-                if (kntEnova == null)
-                    kntEnova = (Kontrahent)crm.Kontrahenci.WgNIP[nip][rw].CreateView().GetFirst();
-                if (kntEnova == null)
+                knt = (Kontrahent)crm.Kontrahenci.WgEuVAT[nip][rw].CreateView().GetFirst();
+                if (knt == null)
+                    knt = (Kontrahent)crm.Kontrahenci.WgNIP[nip][rw].CreateView().GetFirst();
+                if (knt == null)
                     foreach (Kontrahent k in crm.Kontrahenci)
                     {
                         string kNIP = nip.Replace("-", "");
@@ -250,7 +253,7 @@ namespace tordeNor
                         {
                             if (!k.Blokada && (kNIP == k.NIP.Replace("-", "").Trim() || kNIP == k.EuVAT.Replace("-", "").Trim()))
                             {
-                                kntEnova = k;
+                                knt = k;
                                 break;
                             }
                         }
@@ -259,10 +262,10 @@ namespace tordeNor
                         }
                     }
 
-                if (kntEnova != null && !tylkoSzukaj)
+                if (knt != null && !tylkoSzukaj)
                     using (ITransaction t = ses.Logout(true))
                     {
-                        kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                        knt.Features[RezultatImportuBetasi.F_BSID] = kntId;
                         t.CommitUI();
                     }
             }
@@ -272,59 +275,59 @@ namespace tordeNor
             string kod = nazwa.Substring(0, Math.Min(nazwa.Length, 20));
             string normKod = kod.Substring(0, Math.Min(kod.Length, 12)) + "_" + kntId;
 
-            if (kntEnova == null)
+            if (knt == null)
             {
-                kntEnova = crm.Kontrahenci.WgKodu[kod];
-                if (kntEnova == null)
-                    kntEnova = crm.Kontrahenci.WgKodu[normKod];
+                knt = crm.Kontrahenci.WgKodu[kod];
+                if (knt == null)
+                    knt = crm.Kontrahenci.WgKodu[normKod];
 
-                if (kntEnova != null)
+                if (knt != null)
                 {
-                    if (kntEnova.Blokada)
-                        kntEnova = null;
+                    if (knt.Blokada)
+                        knt = null;
                     else if (!tylkoSzukaj)
                         using (ITransaction t = ses.Logout(true))
                         {
-                            kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                            knt.Features[RezultatImportuBetasi.F_BSID] = kntId;
                             t.CommitUI();
                         }
                 }
             }
 
             bool dodany = false;
-            if (kntEnova == null && !tylkoSzukaj)
+            if (knt == null && !tylkoSzukaj)
             {
                 using (ITransaction t = ses.Logout(true))
                 {
-                    kntEnova = new Kontrahent();
-                    crm.Kontrahenci.AddRow(kntEnova);
+                    knt = new Kontrahent();
+                    crm.Kontrahenci.AddRow(knt);
                     while (crm.Kontrahenci.WgKodu[normKod] != null)
                         normKod += "_";
-                    kntEnova.Kod = normKod;
+                    knt.Kod = normKod;
                     if (nip.Length <= 13 || (kodKraju != "" && nip.Length < 18))
-                        kntEnova.EuVAT = nip;
-                    kntEnova.Nazwa = nazwa;
+                        knt.EuVAT = nip;
+                    knt.Nazwa = nazwa;
                     try
                     {
-                        kntEnova.Adres.KodKraju = kodKraju;
+                        knt.Adres.KodKraju = kodKraju;
                     }
                     catch { }
                     try
                     {
-                        kntEnova.Adres.KodPocztowyS = kodPocztowy;
+                        knt.Adres.KodPocztowyS = kodPocztowy;
                     }
                     catch { }
                     try
                     {
-                        kntEnova.Adres.Miejscowosc = miejscowosc;
+                        knt.Adres.Miejscowosc = miejscowosc;
                     }
                     catch { }
 
-                    kntEnova.Adres.ParseUlicaNumer(ulica);
+                    knt.Adres.ParseUlicaNumer(ulica);
 
-                    kntEnova.Features[RezultatImportuBetasi.F_BSID] = kntId;
+                    knt.Features[RezultatImportuBetasi.F_BSID] = kntId;
                     if (nip == "")
-                        kntEnova.StatusPodmiotu = StatusPodmiotu.Finalny;
+                        knt.StatusPodmiotu = StatusPodmiotu.Finalny;
                     t.CommitUI();
                     dodany = true;
                 }
@@ -332,9 +335,9 @@ namespace tordeNor
 
             // Differences are recorded only for customers that already existed; the bits are read
             // back by RezultatImportuBetasi.ZapiszDecyzjeKnt.
-            if (!dodany && kntEnova != null && el != null)
+            if (!dodany && knt != null && el != null)
             {
-                el.KntEnova = kntEnova;
+                el.KntEnova = knt;
                 el.IdFidelio = kntId;
                 el.NazwaFidelio = nazwa;
                 el.NipFidelio = nip;
@@ -346,26 +349,26 @@ namespace tordeNor
                 el.NIPnieprawidlowy = nip != "" && !NipPoprawny(nip, kodKraju);
 
                 string normN = nip.Replace("-", "");
-                if (normN != kntEnova.NIP.Replace("-", "").Trim() && normN != kntEnova.EuVAT.Replace("-", "").Trim())
+                if (normN != knt.NIP.Replace("-", "").Trim() && normN != knt.EuVAT.Replace("-", "").Trim())
                 {
                     el.FlagaZmian |= 0x1000;
                     el.Różnice += "|NIP";
                 }
-                if (nazwa.ToUpper() != kntEnova.Nazwa.Trim().ToUpper())
+                if (nazwa.ToUpper() != knt.Nazwa.Trim().ToUpper())
                 {
                     el.FlagaZmian |= 0x100;
                     el.Różnice += "|Nazwa";
                 }
-                if (kodPocztowy != kntEnova.Adres.KodPocztowyS ||
-                    miejscowosc.ToUpper() != kntEnova.Adres.Miejscowosc.ToUpper() ||
-                    kodKraju != kntEnova.Adres.KodKraju ||
-                    !ulica.ToUpper().Contains(kntEnova.Adres.Ulica.ToUpper()) && !ulica.ToUpper().Contains(kntEnova.Adres.NrDomu.ToUpper()))
+                if (kodPocztowy != knt.Adres.KodPocztowyS ||
+                    miejscowosc.ToUpper() != knt.Adres.Miejscowosc.ToUpper() ||
+                    kodKraju != knt.Adres.KodKraju ||
+                    !ulica.ToUpper().Contains(knt.Adres.Ulica.ToUpper()) && !ulica.ToUpper().Contains(knt.Adres.NrDomu.ToUpper()))
                 {
                     el.FlagaZmian |= 0x10;
                     el.Różnice += "|Adres";
                 }
             }
-            return kntEnova;
+            return knt;
         }
     }
 }

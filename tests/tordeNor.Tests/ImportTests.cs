@@ -178,8 +178,8 @@ namespace tordeNor.Tests
             Assert.Equal(new[] { "FV/1/2024", "FV/2/2024" }, zakupy.Select(z => z.NumerDokumentu));
             Assert.All(zakupy, z => Assert.Same(dostawca, z.Podmiot));
             Assert.Equal(new[] { 1000m, 50m }, zakupy.Select(z => Assert.Single(z.NagEwidencjiVAT.Elementy).Netto.Value));
-            var pl = Assert.Single(zakupy[0].Platnosci);
-            Assert.Equal((new Date(2024, 3, 19), SposobZaplaty.Przelew), (pl.Termin, pl.SposobZaplaty.Typ));
+            Assert.Equal(new[] { (new Date(2024, 3, 19), SposobZaplaty.Przelew), (new Date(2024, 3, 6), SposobZaplaty.Gotówka) },
+                zakupy.Select(z => Assert.Single(z.Platnosci)).Select(pl => (pl.Termin, pl.SposobZaplaty.Typ)));
         }
 
         [Fact]

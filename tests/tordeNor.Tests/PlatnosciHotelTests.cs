@@ -210,19 +210,20 @@ namespace tordeNor.Tests
         [Fact]
         public void OperacjeNaDokumentach_ShowsPerJpkRowTheSalesEntry_AndWhetherTheTaxNumbersDiffer()
         {
-            Hotel();
+            Hotel("insert into Naglowki (Id, Numer, DataWystawienia, NIP) values (5, 'C''1', '2026-01-21 00:00:00', '');");
             var dok = Fid(1);
             dok.DaneKontrahenta = new CoreModule.DaneKontrahentaRow { EuVAT = "5260250274" };
             var jpk = Path.Combine(folder, "jpk.xml");
             File.WriteAllText(jpk, "<JPK xmlns=\"http://crd.gov.pl/wzor/2021/12/27/11148/\"><Ewidencja>" +
                 "<SprzedazWiersz><NrKontrahenta>526-025-02-74</NrKontrahenta><DowodSprzedazy>A/1</DowodSprzedazy><DataWystawienia>2026-01-05</DataWystawienia></SprzedazWiersz>" +
                 "<SprzedazWiersz><KodKrajuNadaniaTIN>PL</KodKrajuNadaniaTIN><NrKontrahenta>1234567890</NrKontrahenta><DowodSprzedazy>A/2</DowodSprzedazy><DataWystawienia>2026-01-20</DataWystawienia></SprzedazWiersz>" +
+                "<SprzedazWiersz><NrKontrahenta>brak</NrKontrahenta><DowodSprzedazy>C'1</DowodSprzedazy><DataWystawienia>2026-01-21</DataWystawienia></SprzedazWiersz>" +
                 "</Ewidencja></JPK>");
 
             var tools = (ToolsDokNumbers)host.Run(typeof(DokEwidencji), "Operacje na Dokumentach", dok);
             tools.PlikJPK = jpk;
 
-            Assert.Equal(new[] { ("A/1", dok, 1, false, false, false), ("A/2", (DokEwidencji)null, 2, true, true, false) },
+            Assert.Equal(new[] { ("A/1", dok, 1, false, false, false), ("A/2", (DokEwidencji)null, 2, true, true, false), ("C'1", (DokEwidencji)null, 5, false, false, false) },
                 tools.Dokumenty.Select(d => (d.Numer, d.Ewidencja, d.PHId, d.roznica, d.NIPnieprawidlowy, d.roznica2)));
         }
 

@@ -346,14 +346,15 @@ namespace tordeNor.Tests
         }
 
         [Fact]
-        public void PrzygotujPrzelew_ReturnsTheTransfersOfThePurchaseEntry()
+        public void PrzygotujPrzelew_ReturnsTheTransfersOfThePurchaseEntry_AndIsNotOfferedOnASale()
         {
             var dok = Add(Core.DokEwidencja, new ZakupEwidencja());
             var platnosc = dok.Platnosci.GetFirst();
 
-            var wynik = (object[])host.Run(typeof(DokEwidencji), "Przygotuj Przelew", dok);
+            var wynik = (object[])host.Run(typeof(ZakupEwidencja), "Przygotuj Przelew", dok);
 
             Assert.Same(platnosc, wynik.Single());
+            Assert.False(host.IsOffered(typeof(SprzedazEwidencja), "Przygotuj Przelew", Add(Core.DokEwidencja, new SprzedazEwidencja())));
         }
 
         [Fact]
