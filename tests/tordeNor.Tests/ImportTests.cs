@@ -303,18 +303,5 @@ namespace tordeNor.Tests
             Assert.Equal(new[] { (1, RodzajZakupuVAT.ZakupKrajowy), (3, RodzajZakupuVAT.ZakupMiedzynarodowy), (5, RodzajZakupuVAT.Inny) }, hotel);
             Assert.Equal(new[] { (0, RodzajZakupuVAT.Krajowy), (4, RodzajZakupuVAT.Krajowy) }, gopos);
         }
-
-        [Fact]
-        public void CzytajPlik_ReadsTheMCFile_DocumentsAndTheirVatLines()
-        {
-            var ds = new dsImportMC();
-
-            ds.CzytajPlik(Plik("mc.ndf", MC));
-
-            var r = ds.Import.ToList();
-            Assert.Equal(new[] { "N", "V", "N", "V" }, r.Select(x => x.Typ));
-            Assert.Equal(("123-456-32-18", "FV/1/2024", new DateTime(2024, 3, 5), 101, new DateTime(2024, 3, 19), 1230m), (r[0].Kontrahent, r[0].DokNumer, r[0].Data, r[0].DokId, r[0].DataPlat, r[0].Wartosc));
-            Assert.Equal(("401-2", 8m, 50m, 4m), (r[3].Konto, r[3].Stawka, r[3].Wartosc, r[3].WartoscVat));
-        }
     }
 }

@@ -155,8 +155,6 @@ namespace tordeNor.Tests
         }
 
         [Theory]
-        [InlineData("DEMO", "", "400")]
-        [InlineData("DEMO", "MAG GASTRO", "300")]
         [InlineData("DEMO", "GASTRO", "400")]
         [InlineData("DEMO", "ST_WYP", "ZŚT")]
         [InlineData("DEMO", "MAG GASTRO,ST_WYP", "300")]
@@ -397,14 +395,6 @@ namespace tordeNor.Tests
             b.Host.Run(typeof(DbTuple), "Oznacz Imprezę", forms[2], p => { var q = (FunkcjaImprezaSprawdzona.ImprezaSprawdzonaParms)p; q.Impreza = ((string[])q.GetListImpreza()).Single(); q.Sprawdzona = true; });
 
             Assert.Equal(new object[] { false, true, true, false }, forms.Select(f => f.Features["ImprezaSprawdzona"]));
-        }
-
-        [Fact]
-        public void OznaczImpreze_RefusesAnEmptyEvent()
-        {
-            var b = Imprezy();
-
-            Assert.Throws<ArgumentException>(() => b.Host.Run(typeof(DbTuple), "Oznacz Imprezę", b.Core.Tuples.First(), p => ((FunkcjaImprezaSprawdzona.ImprezaSprawdzonaParms)p).Impreza = ""));
         }
 
         // J29

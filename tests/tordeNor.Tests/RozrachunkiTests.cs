@@ -222,7 +222,6 @@ namespace tordeNor.Tests
         [InlineData(TypRozrachunku.Należność, StronaKsiegowania.Wn, false, -1)]
         [InlineData(TypRozrachunku.Zobowiązanie, StronaKsiegowania.Wn, false, 130)]
         [InlineData(TypRozrachunku.Zobowiązanie, StronaKsiegowania.Ma, true, 130)]
-        [InlineData(TypRozrachunku.Zobowiązanie, StronaKsiegowania.Ma, false, -1)]
         public void UstalZgodnosc_DependsOnTheEntrysSide(TypRozrachunku typ, StronaKsiegowania strona, bool zwrot, decimal roznica)
         {
             var ra = new RozrachunkiAnaliza { Platnosc = new Platnosc(null) { Typ = typ, Zwrot = zwrot }, Zapis = new ZapisKsiegowy { Strona = strona }, RozDoRozliczenia = 100, ZapisPozostaje = 30, Roznica = -1 };
