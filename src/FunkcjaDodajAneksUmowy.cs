@@ -26,7 +26,7 @@ namespace tordeNor
 
 
 
-        [Action("Dodaj aneks", Mode = ActionMode.ReadOnlySession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Add)]
+        [Action("Dodaj aneks", Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Add)]
         public BasicDocument TworzAneks()
         {
             // The new annex or protocol is created first so the relation row added below can point
@@ -36,7 +36,7 @@ namespace tordeNor
             return aneksprotokol;
         }
 
-        [Action("Dodaj protokół", Mode = ActionMode.ReadOnlySession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Performance)]
+        [Action("Dodaj protokół", Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Performance)]
         public BasicDocument TworzProtokół()
         {
 

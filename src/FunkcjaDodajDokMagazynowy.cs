@@ -55,9 +55,9 @@ namespace tordeNor {
                     ele.Netto = (Currency)item.Features["KwotaNetto"];
                     ele.Rodzaj = RodzajZakupuVAT.Towary;
                     ele.DefinicjaStawki = item.Features["StawkaVatDef"] as DefinicjaStawkiVat;
-                    // The 0% relation never gets a "KwotaVAT" feature during import, so this cast
-                    // must cope with an unset value for that line.
-                    ele.VAT = (Currency)item.Features["KwotaVAT"];
+                    // The 0% relation never gets a "KwotaVAT" feature during import, so an unset
+                    // value reads as zero VAT for that line.
+                    ele.VAT = item.Features["KwotaVAT"] as Currency? ?? Currency.Zero;
                     // A relation without a host account gets no analytic description; otherwise
                     // the description amount equals that line's net amount.
                     if (item.Host != null) {

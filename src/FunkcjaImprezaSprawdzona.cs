@@ -49,7 +49,7 @@ namespace tordeNor
                 parms = value;
             }
         }
-        [Action("Oznacz Imprezę", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Priority = 1000, Icon = ActionIcon.Sound, Mode = ActionMode.ReadOnlySession, Description = "Impreza Sprawdzona")]
+        [Action("Oznacz Imprezę", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Priority = 1000, Icon = ActionIcon.Sound, Mode = ActionMode.SingleSession, Description = "Impreza Sprawdzona")]
         public void Funkcja()
         {
             CoreModule core = CoreModule.GetInstance(cx);

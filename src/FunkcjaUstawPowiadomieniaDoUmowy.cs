@@ -87,9 +87,9 @@ namespace tordeNor
               Task task = (Task)rel.Features["Powiadomienie"];
 
               task.Start = (Date)rel.Features["DataFaktury"];
-              // On update the line is added to Description again, so each run appends another
-              // "Wystaw fakturę".
-              task.Description.Add("Wystaw fakturę");
+              // On update the line is added to Description only when it is not there yet.
+              if (!task.Description.Contains("Wystaw fakturę"))
+                task.Description.Add("Wystaw fakturę");
               task.Progress = TaskProgress.Green;
 
               task.Notification = (Date)rel.Features["DataFaktury"];
@@ -132,7 +132,8 @@ namespace tordeNor
             Task task = (Task)umowa.Features["PowiadomienieKoniec"];
 
             task.Start = (Date)dataPowiadomienia;
-            task.Description.Add("Kończąca się umowa");
+            if (!task.Description.Contains("Kończąca się umowa"))
+              task.Description.Add("Kończąca się umowa");
             task.Progress = TaskProgress.Green;
 
             task.Notification = (Date)dataPowiadomienia;

@@ -21,7 +21,7 @@ namespace tordeNor
         public DbTupleRel Rel { get; set; }
 
 
-        [Action("Wystaw Faktrę", Mode = ActionMode.ReadOnlySession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Settings)]
+        [Action("Wystaw Faktrę", Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText, Icon = ActionIcon.Settings)]
         public DokumentHandlowy Funkcja()
         {
             // The invoice uses definition "FV", the company warehouse and a single line of one

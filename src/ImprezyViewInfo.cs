@@ -81,7 +81,7 @@ namespace tordeNor
                 // Contractor and period cannot be expressed as field conditions here, so they are
                 // checked per row and the matching Guids collected.
                 bool warunek = pars.Kontrahent==null || 
-                    pars.Kontrahent != null && dbTuple.BasicDocument.BusinessEntity != null && 
+                    pars.Kontrahent != null && dbTuple.BasicDocument != null && dbTuple.BasicDocument.BusinessEntity != null && 
                     dbTuple.BasicDocument.BusinessEntity.ID == pars.Kontrahent.ID;
 
                 if (pars.ImprezaSprawdzona != ZDSParms.ImprezaStan.Wszystkie)

@@ -384,6 +384,19 @@ namespace tordeNor.Tests
             Assert.Equal(ids, Ids(view));
         }
 
+        [Fact]
+        public void Imprezy_FiltersByContractor_PastAFormWithoutADocument()
+        {
+            var b = Imprezy();
+            b.Add(b.Core.Tuples, new DbTuple(b.Core.TuplesDefs.WgNazwa["WFWorkflows", "Koszt"], null)).Features["ImprezaGrupowa"] = "Bal";
+            var cx = b.Host.NewContext();
+            cx.Set(new ZDSParms(cx) { ImprezaSprawdzona = ZDSParms.ImprezaStan.Wszystkie, Kontrahent = b.Knt("A"), Okres = FromTo.All });
+
+            var view = b.Host.ShowView("ImprezyViewInfo", cx);
+
+            Assert.Equal("1,3", Ids(view));
+        }
+
         // J28
         [Fact]
         public void OznaczImpreze_MarksEveryCostOfTheEvent()
