@@ -42,8 +42,8 @@ namespace tordeNor
         Mode = ActionMode.RunOne,Target=ActionTarget.Menu)]
         public void Funkcja()
         {
-            // Nothing is done without an account; a null Wymiar still passes this test.
-            if (Parms.Konto != null && Parms.Wymiar != "")
+            // Nothing is done without an account or a dimension.
+            if (Parms.Konto != null && !string.IsNullOrEmpty(Parms.Wymiar))
             {
                 var ok = false;
 

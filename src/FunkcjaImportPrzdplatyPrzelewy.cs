@@ -164,9 +164,9 @@ namespace tordeNor
                         string opisZapisuNormlized = Normalizuj(zapis.Opis);
                         // Prefix match in either direction, so a transfer title that is truncated
                         // or extended relative to the entry description still pairs up. An entry
-                        // whose normalized description is empty is a prefix of every title and
-                        // would match first.
-                        if (opisZapisuNormlized.StartsWith(opis) || opis.StartsWith(opisZapisuNormlized))
+                        // whose normalized description is empty would be a prefix of every title,
+                        // so it is skipped.
+                        if (opisZapisuNormlized != "" && (opisZapisuNormlized.StartsWith(opis) || opis.StartsWith(opisZapisuNormlized)))
                         {
                             return zapis;
                         }

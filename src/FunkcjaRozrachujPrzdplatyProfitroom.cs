@@ -307,7 +307,7 @@ namespace tordeNor
         /// Pairs deferred-cost entries (type 1802) with the cost-invoice entries (type 1202) whose
         /// document is the cost's "DokumentKoszt".
         /// </summary>
-        [Soneta.Business.ActionAttribute("Rozrachuj RMK", Target = ActionTarget.ToolbarWithText, Mode = ActionMode.ReadOnlySession | ActionMode.Progress)]
+        [Soneta.Business.ActionAttribute("Rozrachuj RMK", Target = ActionTarget.ToolbarWithText, Mode = ActionMode.SingleSession | ActionMode.Progress)]
         public ListaRozliczen RozrachujRMK()
         {
             ListaRozliczen result = new ListaRozliczen();

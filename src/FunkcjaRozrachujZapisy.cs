@@ -25,7 +25,7 @@ namespace tordeNor
         [Context]
         public ZapisKsiegowy[] Zapisy { get; set; }
 
-        [Action("Rozrachuj Zapisy(zaznaczone)", Target = ActionTarget.ToolbarWithText, Mode = ActionMode.ReadOnlySession | ActionMode.SingleSession)]
+        [Action("Rozrachuj Zapisy(zaznaczone)", Target = ActionTarget.ToolbarWithText, Mode = ActionMode.SingleSession)]
         public RozliczenieKsiegowe Rozrachuj()
         {
             RozliczenieKsiegowe rozliczenie = null;

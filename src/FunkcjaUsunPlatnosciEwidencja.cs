@@ -46,7 +46,7 @@ namespace tordeNor
             }
             using (Soneta.Business.ITransaction t = Dok.Session.Logout(true))
             {
-                foreach (Platnosc platnosc in Dok.Platnosci)
+                foreach (Platnosc platnosc in new System.Collections.Generic.List<Platnosc>(Dok.Platnosci))
                 {
                     platnosc.Delete();
 

@@ -77,7 +77,7 @@ namespace tordeNor
             get { return parms; }
             set { parms = value; }
         }
-        [Action("PrzywrocRozrachunki", Target = ActionTarget.Menu, Mode = ActionMode.ReadOnlySession)]
+        [Action("PrzywrocRozrachunki", Target = ActionTarget.Menu, Mode = ActionMode.SingleSession)]
         public void Funkcja()
         {
             KsiegaModule km = KsiegaModule.GetInstance(Context.Session);
@@ -105,7 +105,7 @@ namespace tordeNor
                 if (pair.Item1.ElementKsiegowalny is Platnosc)
                 {
                     Platnosc platnosc = (Platnosc)pair.Item1.ElementKsiegowalny;
-                    foreach (RozliczenieSP r in platnosc.Rozliczenia)
+                    foreach (RozliczenieSP r in new List<RozliczenieSP>(platnosc.Rozliczenia))
                     {
                         // A cash or bank payment has no register entry: it is skipped.
                         if (!(r.Zaplata.Dokument is DokEwidencji))

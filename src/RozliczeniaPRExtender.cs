@@ -67,7 +67,7 @@ namespace tordeNor
                 {
                     // The group ID is the payment ID of the last settlement row; when no
                     // settlement row is selected, the ID of the last entry is used.
-                    if (ra.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek)
+                    if (ra.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek && ra.Platnosc != null)
                     {
                         id = ra.Platnosc.ID;
                     }
@@ -85,7 +85,7 @@ namespace tordeNor
                     {
                         foreach (var ra in SelectedRozAnaliza)
                         {
-                            if (ra.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek)
+                            if (ra.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek && ra.Platnosc != null)
                             {
                                 ra.Platnosc.Features["RozPolacz"] = id;
                             }
@@ -153,7 +153,7 @@ namespace tordeNor
                     row.Param.Bufor = true;
                     row.Param.Okres = new FromTo(NaDzien, NaDzien);
                     if (row.PerSaldo != 0)
-                        if (kb.PowiazanieKontaSlownikowe.Element is Kontrahent)
+                        if (kb.PowiazanieKontaSlownikowe?.Element is Kontrahent)
                         {
                             Kontrahent k = (Kontrahent)kb.PowiazanieKontaSlownikowe.Element;
                             // A customer can own several matching accounts but is analysed only
@@ -250,8 +250,8 @@ namespace tordeNor
         
         public void NaprawRozrachunki()
         {
-          // Throws when nothing is selected, because SelectedRozAnaliza is then null.
-          foreach (var ra in SelectedRozAnaliza)
+          // Nothing is done when nothing is selected, because SelectedRozAnaliza is then null.
+          foreach (var ra in SelectedRozAnaliza ?? new RozrachunkiAnaliza[0])
             {
                 ra.UzgodnijDoZapisow();
             }

@@ -79,8 +79,8 @@ namespace tordeNor
                 if (Zapis != null)
                 {
                     // Used only when neither side has a contractor subject; takes the dictionary
-                    // element linked to the entry's account.
-                    if (Zapis.Konto.PowiazanieKontaSlownikowe.Element is Kontrahent) return Zapis.Konto.PowiazanieKontaSlownikowe.Element as Kontrahent;
+                    // element linked to the entry's account, if it has one.
+                    if (Zapis.Konto.PowiazanieKontaSlownikowe?.Element is Kontrahent) return Zapis.Konto.PowiazanieKontaSlownikowe.Element as Kontrahent;
                 }
                 return null;
             }
@@ -140,11 +140,10 @@ namespace tordeNor
 
 
             // Draft entries can point at another entry; follow that chain until a non-draft entry
-            // or one with no source is reached. The cast assumes every link in a draft chain is
-            // itself a ledger entry.
+            // or one whose source is not a ledger entry is reached.
             if (Zapis.TypDziennika == TypDziennika.Brudnopis)
             {
-                while (Z.TypDziennika == TypDziennika.Brudnopis && Z.ElementKsiegowalny != null)
+                while (Z.TypDziennika == TypDziennika.Brudnopis && Z.ElementKsiegowalny is ZapisKsiegowy)
                 {
                     Z = (ZapisKsiegowy)Z.ElementKsiegowalny;
                 }
@@ -236,7 +235,7 @@ namespace tordeNor
             if (Platnosc != null)
             {
 
-                foreach (RozliczenieSP r in Platnosc.Rozliczenia)
+                foreach (RozliczenieSP r in new System.Collections.Generic.List<RozliczenieSP>(Platnosc.Rozliczenia))
                 {
                     // Only settlements against registry documents can have their state toggled.
                     if (!(r.Zaplata.Dokument is Soneta.Core.DokEwidencji))
@@ -287,7 +286,7 @@ namespace tordeNor
             {
                 // The same clearing as above, seen from the payment side; documents with no
                 // registry entry are skipped.
-                foreach (RozliczenieSP r in Zaplata.Rozliczenia)
+                foreach (RozliczenieSP r in new System.Collections.Generic.List<RozliczenieSP>(Zaplata.Rozliczenia))
                 {
                     if (r.Dokument.Ewidencja == null)
                         continue;
@@ -334,8 +333,9 @@ namespace tordeNor
         {
             get {
                 // Reads the RozPolacz feature from the payment when analysing from the settlement
-                // side, otherwise from the entry. A null feature value makes the cast throw.
-                if (Kierunek == KierunekAnalizy.rozrachunek) return (int)Platnosc.Features["RozPolacz"];
+                // side (a row with no payment reads as not linked), otherwise from the entry. A
+                // null feature value makes the cast throw.
+                if (Kierunek == KierunekAnalizy.rozrachunek && Platnosc != null) return (int)Platnosc.Features["RozPolacz"];
                 if (Zapis != null) return (int)Zapis.Features["RozPolacz"];
                 return 0;
             }

@@ -103,7 +103,7 @@ namespace tordeNor
                     return Platnosc.Podmiot as Soneta.CRM.Kontrahent;
                 else if (Zaplata != null && Zaplata.Podmiot is Soneta.CRM.Kontrahent)
                     return Zaplata.Podmiot as Soneta.CRM.Kontrahent;
-                else if (Zapis != null && (Zapis.Konto.PowiazanieKontaSlownikowe.Element is Soneta.CRM.Kontrahent))
+                else if (Zapis != null && (Zapis.Konto.PowiazanieKontaSlownikowe?.Element is Soneta.CRM.Kontrahent))
                     return (Zapis.Konto.PowiazanieKontaSlownikowe.Element as Soneta.CRM.Kontrahent);
                 return null;
             }
@@ -176,9 +176,8 @@ namespace tordeNor
             ZapisKsiegowy zapiszp = Zapis;
             if (Zapis.TypDziennika == TypDziennika.Wystawienia)
             {
-                // The loop condition tests Zapis, not zapiszp, so it only stops once zapiszp is no
-                // longer an issue-journal entry.
-                while (zapiszp.TypDziennika == TypDziennika.Wystawienia && Zapis.ElementKsiegowalny != null)
+                // Follows the chain while its source is another ledger entry.
+                while (zapiszp.TypDziennika == TypDziennika.Wystawienia && zapiszp.ElementKsiegowalny is ZapisKsiegowy)
                 {
                     zapiszp = (ZapisKsiegowy)zapiszp.ElementKsiegowalny;
                     if ((bool)zapiszp.Features["Rozliczony"])
@@ -186,15 +185,14 @@ namespace tordeNor
                     }
                 }
             }
-            // The type is tested on zapiszp, but the assigned element is read from Zapis.
             if (zapiszp.ElementKsiegowalny is Platnosc)
             {
-                Platnosc = Zapis.ElementKsiegowalny as Platnosc;
+                Platnosc = zapiszp.ElementKsiegowalny as Platnosc;
                 this.RozDoRozliczenia = DoRozliczenia(naDzien, Platnosc);
             }
             if (zapiszp.ElementKsiegowalny is Zaplata)
             {
-                Zaplata = Zapis.ElementKsiegowalny as Zaplata;
+                Zaplata = zapiszp.ElementKsiegowalny as Zaplata;
                 this.RozDoRozliczenia = DoRozliczenia(naDzien, Zaplata);
             }
         }
@@ -235,7 +233,7 @@ namespace tordeNor
             {
 
                 //Platnosc jest rozliczona
-                foreach (RozliczenieSP polacznia in Platnosc.Rozliczenia)
+                foreach (RozliczenieSP polacznia in new List<RozliczenieSP>(Platnosc.Rozliczenia))
                 {
                     if (polacznia.Zaplata.Dokument is DokEwidencji)
                     {
@@ -285,7 +283,7 @@ namespace tordeNor
             }
             else if (Zaplata != null)
             {
-                foreach (RozliczenieSP polacznia in Zaplata.Rozliczenia)
+                foreach (RozliczenieSP polacznia in new List<RozliczenieSP>(Zaplata.Rozliczenia))
                 {
                     if (polacznia.Dokument.Ewidencja != null)
                     {
@@ -333,9 +331,9 @@ namespace tordeNor
         {
             get
             {
-                // For settlement-only rows the feature is read from the payment, so Platnosc must
-                // be set for them.
-                if (Kierunek == KierunekAnalizy.rozrachunek)
+                // For settlement-only rows the feature is read from the payment; one with no
+                // payment reads as not linked.
+                if (Kierunek == KierunekAnalizy.rozrachunek && Platnosc != null)
                     return (int)Platnosc.Features["RozPolacz"];
                 else if (Zapis != null)
                     return (int)Zapis.Features["RozPolacz"];
@@ -403,7 +401,7 @@ namespace tordeNor
                 int pwid = 0;
                 foreach (RozrachunkiAnaliza raa in SelectedRozAnaliza)
                 {
-                    if (raa.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek)
+                    if (raa.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek && raa.Platnosc != null)
                         ppid = raa.Platnosc.ID;
                     else if (raa.Zapis != null)
                         pwid = raa.Zapis.ID;
@@ -420,7 +418,7 @@ namespace tordeNor
                     {
                         foreach (RozrachunkiAnaliza raa in SelectedRozAnaliza)
                         {
-                            if (raa.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek)
+                            if (raa.Kierunek == RozrachunkiAnaliza.KierunekAnalizy.rozrachunek && raa.Platnosc != null)
                                 raa.Platnosc.Features["RozPolacz"] = ppid;
                             else if (raa.Zapis != null)
                                 raa.Zapis.Features["RozPolacz"] = ppid;
@@ -478,7 +476,7 @@ namespace tordeNor
                     obr.Param = new ObrotyKontaWorker.Params(Context);
                     obr.Param.Bufor = true;
                     obr.Param.Okres = new FromTo(naDzien, naDzien);
-                    if (obr.PerSaldo != 0.00m && kb1.PowiazanieKontaSlownikowe.Element is Soneta.CRM.Kontrahent)
+                    if (obr.PerSaldo != 0.00m && kb1.PowiazanieKontaSlownikowe?.Element is Soneta.CRM.Kontrahent)
                     {
                         Soneta.CRM.Kontrahent kon1 = kb1.PowiazanieKontaSlownikowe.Element as Soneta.CRM.Kontrahent;
                         // A counterparty with several matching accounts is analysed only once.
@@ -573,11 +571,11 @@ namespace tordeNor
             Context.Session.InvokeChanged();
         }
         /// <summary>
-        /// SelectedRozAnaliza must be set, as it is iterated without a null check.
+        /// Repairs the selected rows; nothing is done when none is selected.
         /// </summary>
         public void NaprawRozrachunki()
         {
-            foreach (RozrachunkiAnaliza ra in SelectedRozAnaliza)
+            foreach (RozrachunkiAnaliza ra in SelectedRozAnaliza ?? new RozrachunkiAnaliza[0])
             {
                 ra.UzgodnijDoZapisow();
             }

@@ -160,10 +160,11 @@ namespace tordeNor.Tests
             return plik;
         }
 
-        RozliczenieKsiegowe Importuj(string akcja, string konto, string tytul, string opisZaplaty, out ZapisKsiegowy faktura, out ZapisKsiegowy zaplata)
+        RozliczenieKsiegowe Importuj(string akcja, string konto, string tytul, string opisZaplaty, out ZapisKsiegowy faktura, out ZapisKsiegowy zaplata, bool bezOpisu = false)
         {
             var k = Konto(konto);
             faktura = Zapis(k, Wn, 200, opis: "Faktura FV/9/2026");
+            if (bezOpisu) Zapis(k, Ma, 200, opis: " ");
             zaplata = Zapis(k, Ma, 200, opis: opisZaplaty);
             var plik = Przelewy(tytul, "FV/9/2026;");
             try { host.Run(typeof(ZapisKsiegowy), akcja, new object[0], p => ((WybierzPlikParms)p).Plik = plik, Cx()); }
@@ -199,6 +200,14 @@ namespace tordeNor.Tests
             var r = Importuj("Import Przelewów XLS", "215", tytul, opis, out _, out var zaplata);
 
             Assert.Equal(rozliczony, r?.Zapis2 == zaplata);
+        }
+
+        [Fact]
+        public void ImportPrzelewowXLS_PassesOverAnEntryWithNoDescription()
+        {
+            var r = Importuj("Import Przelewów XLS", "215", "Zaliczka za pobyt 12.03", "Zaliczka za pobyt", out _, out var zaplata, bezOpisu: true);
+
+            Assert.Same(zaplata, r.Zapis2);
         }
 
         /// <summary>A payment's open amount on a day counts the settlements dated up to that day, in PLN.</summary>
@@ -293,6 +302,33 @@ namespace tordeNor.Tests
             Assert.Empty(ext.ListaRozrachunkow);
             Assert.Equal(bezZapisu.ID, (int)bezPlatnosci.Features["RozPolacz"]);
             Assert.Equal(Tuple.Create(0, false, StanEwidencji.Zaksięgowany), Tuple.Create(Kasa.RozliczeniaSP.Count, rozPke.IsLive, rozPke.Ewidencja.Stan));
+        }
+
+        [Fact]
+        public void RozrachunkiAnaliza_FollowsADraftToItsPayment_LinksAPaymentItemRow_PassesOverAnUnlinkedAccount()
+        {
+            var knt = Add(CRMModule.GetInstance(host.Session).Kontrahenci, new Kontrahent { Kod = "K1" });
+            var konto = Konto("201-K1");
+            Add(Ksiega.PowiazaniaSlownikowe, new PowiazanieSlownikowe(konto, knt));
+            Zapis(Konto("201-X"), Wn, 10);
+            var platnosc = Add(Kasa.Platnosci, new Naleznosc(null) { Podmiot = knt, KwotaKsiegi = 100, DataDokumentu = Dzien });
+            var zaplata = Add(Kasa.Zaplaty, new Zaplata { Podmiot = knt, DataDokumentu = Dzien });
+            foreach (var d in new RozrachunekBase[] { platnosc, zaplata }) Add(Kasa.RozrachunkiIdx, new RozrachunekIdx { Dokument = d });
+            var szkic = Zapis(konto, Ma, 100, element: platnosc);
+            szkic.TypDziennika = TypDziennika.Brudnopis;
+            var ext = (RozrachunkiAnalizaExtender)host.Extender("RozrachunkiAnalizaExtender", host.NewContext());
+            ext.Konto = "201";
+            ext.NaDzien = new Date(2026, 12, 31);
+
+            ext.AnalizujRorzrachunki();
+            var wiersze = ext.SelectedRozAnaliza = ext.ListaRozrachunkow.ToArray();
+            ext.PolaczRozrachunki();
+            ext.SelectedRozAnaliza = null;
+            ext.NaprawRozrachunki();
+            ((RozliczeniaPRExtender)host.Extender("RozliczeniaPRExtender", host.NewContext())).NaprawRozrachunki();
+
+            Assert.Equal(new object[] { platnosc, zaplata }, wiersze.Select(r => (object)r.Platnosc ?? r.Zaplata));
+            Assert.Equal(new[] { szkic.ID, 0 }, wiersze.Select(r => r.RozPolacz));
         }
 
         [Fact]
