@@ -27,7 +27,7 @@ namespace tordeNor
         /// Creates one asset per cost-allocation line whose dimension is "ST" or "ŚT"; other lines
         /// add null to the list.
         /// </summary>
-        [Action("Twórz ŚT", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Icon = ActionIcon.Edit, Mode = ActionMode.ReadOnlySession, Description = "Twórz ŚT lub WYP")]
+        [Action("Twórz ŚT", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Icon = ActionIcon.Edit, Mode = ActionMode.SingleSession, Description = "Twórz ŚT lub WYP")]
         public Object FunckcjaDodajST()
         {
             ListaST listaSt = new ListaST();

@@ -89,7 +89,7 @@ namespace tordeNor
       
         public object PokazSt()
         {
-            return GetST(WybranyST);
+            return WybranyST == null ? null : GetST(WybranyST);
         }
 
         /// <summary>

@@ -99,7 +99,9 @@ namespace tordeNor
         {
             get
             {
-                // Scans every warehouse and returns the first linked to this place, or null.
+                // Scans every warehouse and returns the first linked to this place, or null (also
+                // when there is no place).
+                if (Miejsce == null) return null;
                 foreach (Magazyn m in MagazynyModule.GetInstance(Miejsce).Magazyny)
                 {
                     if ((MiejsceUzytkowania)m.Features["MiejsceUzytkowania"] == Miejsce)

@@ -114,7 +114,7 @@ namespace Soneta.Core
         }
     }
 
-    public enum StanEwidencji { Bufor, Wprowadzony, Prenumerata, Zatwierdzony, Zaksięgowany }
+    public enum StanEwidencji { Bufor, Wprowadzony, Zatwierdzony, Zaksięgowany }
 
     public class ChangeInfo
     {

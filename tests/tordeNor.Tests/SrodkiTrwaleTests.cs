@@ -78,7 +78,7 @@ namespace tordeNor.Tests
 
             Assert.Same(ew, dekret.Ewidencja);
             Assert.Same(okres, cx[typeof(OkresObrachunkowy)]);
-            ew.Stan = StanEwidencji.Prenumerata;
+            ew.Stan = StanEwidencji.Zaksięgowany; // pre-posted
             Assert.False(host.IsOffered(typeof(DokumentST), "Predekretuj", dok));
         }
 
@@ -110,6 +110,7 @@ namespace tordeNor.Tests
             Assert.Equal(new[] { "SrodekWyposazenie DODANY-Krzesło W001/0524", "SrodekTrwaly DODANY-Serwer 0001/S/24" },
                 lista.Srodki.Select(s => s.GetType().Name + " " + s.Nazwa + " " + s.NumerInwentarzowy));
             Assert.All(lista.Srodki, s => Assert.Same(ze, s.PozyskanieDokument));
+            Assert.Null(lista.PokazSt()); // nothing selected on the list
         }
 
         [Fact]
@@ -139,6 +140,10 @@ namespace tordeNor.Tests
             host.Run(typeof(SrodekTrwalyBase), "Utwórz Urządzenia", srodek);
 
             Assert.Equal(new[] { "A7_1", "A7_2" }, Zad(host).Urzadzenia.WgInwentarz[srodek].Select(u => u.Identyfikator));
+            var bezMiejsca = Srodek<SrodekTrwaly>(host, "ST/2");
+            bezMiejsca.Features["Serwisowany"] = true;
+            host.Run(typeof(SrodekTrwalyBase), "Utwórz Urządzenia", bezMiejsca);
+            Assert.Equal("ST/2", Assert.Single(Zad(host).Urzadzenia.WgInwentarz[bezMiejsca]).Identyfikator);
         }
 
         [Fact]
