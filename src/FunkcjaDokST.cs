@@ -46,7 +46,7 @@ namespace tordeNor
         /// </summary>
         public static bool IsVisiblePredekretuj(DokumentST dok)
         {
-            return (dok.Zatwierdzony && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Zaksięgowany) && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Zatwierdzony));
+            return (dok.Zatwierdzony && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Predekretowany) && (dok.Ewidencja.Stan != Soneta.Core.StanEwidencji.Zatwierdzony));
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Soneta.Core
         }
     }
 
-    public enum StanEwidencji { Bufor, Wprowadzony, Zatwierdzony, Zaksięgowany }
+    public enum StanEwidencji { Bufor, Wprowadzony, Predekretowany, Zatwierdzony, Zaksięgowany }
 
     public class ChangeInfo
     {

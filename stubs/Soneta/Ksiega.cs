@@ -137,7 +137,7 @@ namespace Soneta.Ksiega
         public Zaplata Zrodlo { get; }
     }
 
-    /// <summary>Pre-posts a register entry: the result is a posting of that entry.</summary>
+    /// <summary>Pre-posts a register entry: the result is a posting of that entry, and the entry is pre-posted.</summary>
     public class ManagerKsiegowan
     {
         readonly Context context;
@@ -147,6 +147,7 @@ namespace Soneta.Ksiega
         {
             var d = new DekretBase { Ewidencja = Ewidencja };
             KsiegaModule.GetInstance(context).Dekrety.AddRow(d);
+            Ewidencja.Stan = StanEwidencji.Predekretowany;
             return d;
         }
     }

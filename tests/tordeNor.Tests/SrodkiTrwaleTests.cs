@@ -78,7 +78,6 @@ namespace tordeNor.Tests
 
             Assert.Same(ew, dekret.Ewidencja);
             Assert.Same(okres, cx[typeof(OkresObrachunkowy)]);
-            ew.Stan = StanEwidencji.Zaksięgowany; // pre-posted
             Assert.False(host.IsOffered(typeof(DokumentST), "Predekretuj", dok));
         }
 
