@@ -33,7 +33,7 @@ namespace tordeNor
     public ImportPRParms Parms { get; set; }
 
     public decimal SumWartosc { get; set; }
-    public string PRRezerwacje { get; set; }
+    public string PRRezerwacje { get; set; } = "";
 
     [Action("Dodaj ProfitRoom",
     Description = "Dodaj ProfitRoom",
@@ -141,6 +141,8 @@ namespace tordeNor
 
 
           }
+          cmd.Dispose();
+          dsq.conn.Dispose();
 
           this.CzytajPlikCSV(sc);
           ile = this.ZnajdzRezerwacje();
@@ -300,14 +302,14 @@ namespace tordeNor
           char myChar = Convert.ToChar(ascii);
           // Tab is tried first, then comma, then semicolon; the fallbacks apply only to lines
           // longer than 10 characters.
-          string[] delimeters = lines[l].Replace('"', ' ').Split(myChar);
+          string[] delimeters = lines[l].Replace("\"", "").Split(myChar);
           if (delimeters.Length <= 1 && lines[l].Length > 10)
           {
-            delimeters = lines[l].Replace('"', ' ').Split(',');
+            delimeters = lines[l].Replace("\"", "").Split(',');
           }
           if (delimeters.Length <= 1 && lines[l].Length > 10)
           {
-            delimeters = lines[l].Replace('"', ' ').Split(';');
+            delimeters = lines[l].Replace("\"", "").Split(';');
           }
           if (delimeters.Length > 1)
           {
@@ -395,7 +397,8 @@ namespace tordeNor
                   }
                 }
               }
-              RozliczeniePR.Add(nr);
+              if (nr.IdTrasakcji != 0)
+                RozliczeniePR.Add(nr);
             }
           }
         }

@@ -88,12 +88,11 @@ public void PowiazZPlatnosciami()
 			}
 		}
 		/// <summary>
-		/// Splits a '|'-separated id list; Int32.Parse throws on an empty segment, such as one from
-		/// a trailing '|'.
+		/// Splits a '|'-separated id list, e.g. "5|9|"; empty segments are skipped.
 		/// </summary>
 		private int[] getIds(String BSIds)
 		{
-			var ss = BSIds.Split('|');
+			var ss = BSIds.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 			var ids = new int[ss.Length];
 			for(var s= 0;s<ss.Length;s++)
 			{
@@ -113,7 +112,7 @@ public void PowiazZPlatnosciami()
 				var output = new List<ElementOpisuEwidencji>();
 				var cm = CoreModule.GetInstance(this.Cx);
 				var FpDef = cm.DefDokumentow.WgSymbolu["FID"];
-				var bsids = (string)Zaplata.Features["BSIds"];
+				var bsids = (string)Zaplata.Features["BSIds"] ?? "";
 				var ids = this.getIds(bsids);
 				var apptCond = new FieldCondition.In("Features.SprFidelioId", ids);
 				var pr = cm.DokEwidencja.WgDefinicja[FpDef][apptCond];

@@ -231,7 +231,7 @@ namespace tordeNor.Tests
         /// After the "L.p." header: a short row takes a document number from column 8; otherwise the reservation follows the
         /// title's last ':' (or the one before a trailing ':'); "PremiumHotel" in column 10, or as the title's reservation,
         /// makes it a Przelewy24 file with the reservation in the next column; a row too short for column 10 takes it from
-        /// the column that names "kod rezerwacji".
+        /// the column that names "kod rezerwacji". Quotes around the fields are dropped.
         /// </summary>
         [Theory]
         [InlineData("1\t501\t2026-01-14\t2026-01-14\t12345\t\t\t\tA/1", "A/1", "ProfitRoom")]
@@ -240,6 +240,7 @@ namespace tordeNor.Tests
         [InlineData("1\t501\t2026-01-14\t2026-01-14\t12345\t\t\t\t\tp24\tPremiumHotel\tR5", "R5", "Przelewy24")]
         [InlineData("1\t501\t2026-01-14\t2026-01-14\t12345\t\t\t\t\tSklep: PremiumHotel\tR6", "R6", "Przelewy24")]
         [InlineData("1\t501\t2026-01-14\t2026-01-14\t12345\t\t\t\t\tKod rezerwacji: R7", "R7", "ProfitRoom")]
+        [InlineData("\"1\",\"501\",\"2026-01-14\",\"2026-01-14\",\"12345\",\"\",\"\",\"\",\"\",\"p24\",\"PremiumHotel\",\"R5\"", "R5", "Przelewy24")]
         public void CzytajPlikCSV_TakesTheReservationByTheRowsLayout(string wiersz, string rezerwacja, string typ)
         {
             var f = new FunkcjaZaplataProfitRoom2();
@@ -248,6 +249,18 @@ namespace tordeNor.Tests
 
             var r = f.RozliczeniePR.Single();
             Assert.Equal((rezerwacja, 123.45m, new Date(2026, 1, 14), typ), (r.NrRezerwacji, r.Wartosc, r.DataWplaty, f.TypImportu));
+        }
+
+        [Fact]
+        public void RezerwacjeProfitRoom_ListsTheProfitroomLinesOfTheLinkedEntries()
+        {
+            var dok = Fid(1);
+            var linia = Add(Soneta.Ksiega.KsiegaModule.GetInstance(host.Session).OpisAnalityczny, new Soneta.Ksiega.ElementOpisuEwidencji(dok) { Wymiar = "FP", Symbol = "Karta *ProfitRoom" });
+            var zap = Zaplata("1|");
+
+            var f = (FunkcjaZaplataProfitRoomOdswiezBSId)host.Extender("FunkcjaZaplataProfitRoomOdswiezBSId", host.NewContext(), zap);
+
+            Assert.Same(linia, f.Rezerwacje.Single());
         }
 
         /// <summary>The register's linked headers: stored lists end with '|', and an empty, unparsable or 0 part links none.</summary>
