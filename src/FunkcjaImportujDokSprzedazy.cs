@@ -127,7 +127,7 @@ namespace tordeNor
                 String kNIP = K_NIP.Replace("-", "");
                 try
                 {
-                  if (kNIP == k.NIP.Replace("-", "").Trim() || kNIP == k.EuVAT.Replace("-", "").Trim())
+                  if (!k.Blokada && (kNIP == k.NIP.Replace("-", "").Trim() || kNIP == k.EuVAT.Replace("-", "").Trim()))
                   {
                     kntEnova = k;
                     break;

@@ -88,10 +88,10 @@ namespace tordeNor
 
         dsImportMC importTable;
         /// <summary>
-        /// ReadOnlySession mode, so every write below goes through its own Logout transaction.
+        /// Every write below goes through its own Logout transaction.
         /// </summary>
         [Action("Importuj zakupy GP", Description = "Importuj zakupy MC", Icon = ActionIcon.Money,
-        Mode= ActionMode.ReadOnlySession, Target = ActionTarget.ToolbarWithText)]
+        Mode= ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText)]
         public void FunkcjaImportujMC() {
 
 			//wczytuje kontrahentow
@@ -224,19 +224,18 @@ namespace tordeNor
                     var rwGPKnt = (importTable.GPKnt.Select(filtr))[0] as dsImportMC.GPKntRow;
                     RowCondition rc = new Soneta.Business.FieldCondition.Equal("Blokada", false);
 					// EU VAT number is tried before the domestic NIP, and blocked suppliers are
-					// excluded.
-					knt = module.Kontrahenci.WgEuVAT[rwGPKnt.NIP][rc].CreateView().GetFirst() as Kontrahent;
-                    if (knt == null) {
+					// excluded; an empty number matches no supplier.
+					knt = rwGPKnt.NIP == "" ? null : module.Kontrahenci.WgEuVAT[rwGPKnt.NIP][rc].CreateView().GetFirst() as Kontrahent;
+                    if (knt == null && rwGPKnt.NIP != "") {
 						knt = module.Kontrahenci.WgNIP[rwGPKnt.NIP][rc].CreateView().GetFirst() as Kontrahent; ;
 					}
-                    if (knt == null) {
+                    if (knt == null && rwGPKnt.NIP != "") {
                         // Fallback full scan compares numbers with dashes removed; suppliers
-                        // missing NIP or EuVAT throw and are skipped by the empty catch. This scan
-                        // does not exclude blocked suppliers.
+                        // missing NIP or EuVAT throw and are skipped by the empty catch.
                         foreach (Kontrahent item in module.Kontrahenci) {
                             var NIP = rwGPKnt.NIP.Replace("-", "");
                             try {
-								if (NIP == item.NIP.Replace("-", "").Trim() || NIP == item.EuVAT.Replace("-", "").Trim()) {
+								if (!item.Blokada && (NIP == item.NIP.Replace("-", "").Trim() || NIP == item.EuVAT.Replace("-", "").Trim())) {
                                     knt = item;
                                     break;
                                 }
@@ -254,6 +253,7 @@ namespace tordeNor
 							} else
 								knt.Kod = rwGPKnt.Nazwa;
 							knt.Nazwa = rwGPKnt.Nazwa;
+							knt.EuVAT = rwGPKnt.NIP;
 							knt.Adres.ParseUlicaNumer(rwGPKnt.Ulica);
 
 							knt.Adres.KodPocztowyS = rwGPKnt.KodP;

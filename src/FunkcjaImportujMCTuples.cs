@@ -194,15 +194,13 @@ namespace tordeNor
             }
             if (knt == null)
             {
-                // The fallback scan ignores the "Blokada" condition, so it can return a blocked
-                // supplier.
                 foreach (Kontrahent k in cr.Kontrahenci)
                 {
                     string n = NIP.Replace("-", "");
                     try
                     {
                         // A supplier with null NIP or EuVAT throws here; the empty catch skips it.
-                        if ((n == k.NIP.Replace("-", "").Trim()) || (n == k.EuVAT.Replace("-", "").Trim()))
+                        if (!k.Blokada && ((n == k.NIP.Replace("-", "").Trim()) || (n == k.EuVAT.Replace("-", "").Trim())))
                         {
                             knt = k;
                             break;

@@ -375,6 +375,7 @@ namespace tordeNor
 				if (docModIdImport.Contains(idDokImport))
 				{
 					Trace.WriteLine("Dokument juz istnieje w liście importowanych. idę dalej!  ", "Import Sprzedazy");
+					ses.Dispose();
 					continue;
 				}
 					
@@ -447,6 +448,7 @@ namespace tordeNor
 					if (kntImp.Blokada)
 					{
 						DodajBlad("Zablokowany kontrahent " + kntImp.Kod) ;
+						ses.Dispose();
 						continue;
 					}
 					docEw.Podmiot = kntImp;
@@ -626,6 +628,7 @@ namespace tordeNor
 						DodajBlad(e.Message + "|" + e.StackTrace);
 					}
 				}
+				ses.Dispose();
 				ses = null;
 			}
 			// Gaps are computed after all documents so the whole file is covered; the customer

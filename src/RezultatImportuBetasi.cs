@@ -191,9 +191,8 @@ namespace tordeNor
 
         /// <summary>
         /// Groups imported documents by series and lists the numbers missing between neighbours in
-        /// the order they were imported. With numbers 3, 4, 7 the gap is "5,6,". Gaps are found
-        /// only when a series arrives in ascending order. A number of 0 is treated as "no previous
-        /// number", and nothing before the first number is reported.
+        /// numeric order. With numbers 3, 4, 7 the gap is "5,6,". A number of 0 is treated as "no
+        /// previous number", and nothing before the first number is reported.
         /// </summary>
         public void PrzeanalizujNumeryDok()
         {
@@ -217,6 +216,7 @@ namespace tordeNor
             {
                 string NumeryDoUzup = "";
                 int numer = 0;
+                dokWg[k].Sort();
                 foreach (int numerDok in dokWg[k])
                 {
                     // numer is 0 only before the first document of the series, so the first
@@ -470,15 +470,15 @@ namespace tordeNor
         /// <summary>
         /// Finds an existing register entry by document number and prepares it to be filled again.
         /// Entries that were posted lose their postings, entered ones go back to the buffer, and
-        /// payments and analytic lines are removed. Returns null when no entry has that number, and
-        /// the caller then skips the document.
+        /// payments, analytic lines and procedure codes are removed. Returns null when no sales
+        /// entry has that number, and the caller then skips the document.
         /// </summary>
         public SprzedazEwidencja ZnajdzDoPoprawy(Session ses, string numer)
         {
             SprzedazEwidencja nowy = null;
 
             CoreModule coreModule = CoreModule.GetInstance(ses);
-            foreach (SprzedazEwidencja v in coreModule.DokEwidencja.WgNumeruDokumentu[numer])
+            foreach (SprzedazEwidencja v in coreModule.DokEwidencja.WgNumeruDokumentu[numer].OfType<SprzedazEwidencja>())
             {
                 if (v != null)
                 {
@@ -510,6 +510,12 @@ namespace tordeNor
                 }
 
                 foreach (var y in nowy.OpisAnalityczny)
+                {
+                    y.Delete();
+                }
+
+                // GTU links stay: a correction does not build them again from the lines.
+                foreach (var y in nowy.ProceduryVAT.Where(r => r.Procedura?.Typ != TypProceduryVAT.GTU))
                 {
                     y.Delete();
                 }
@@ -574,10 +580,12 @@ namespace tordeNor
                 if (popraw == false && idZaimportowanychWbazie != null && idZaimportowanychWbazie.Contains(id))
                 {
                     Trace.WriteLine("Dokument juz istnieje w liście importowanych w bazie danych. idę dalej!  ", "Import Sprzedazy");
+                    ses.Dispose();
                 }
                 else if (sprzedazIdImport.Contains(id))
                 {
                     Trace.WriteLine("Dokument juz istnieje w liście importowanych. idę dalej!  ", "Import Sprzedazy");
+                    ses.Dispose();
                 }
                 else
                 {
@@ -679,6 +687,7 @@ namespace tordeNor
                             if (kontrahent.Blokada)
                             {
                                 this.DodajBlad("Zablokowany kontrahent " + kontrahent.Kod);
+                                ses.Dispose();
                                 continue;
                             }
 
@@ -693,7 +702,10 @@ namespace tordeNor
                     {
                         ewidencja = ZnajdzDoPoprawy(ses, numer);
                         if (ewidencja == null)
+                        {
+                            ses.Dispose();
                             continue;
+                        }
                     }
 
 
@@ -1170,10 +1182,15 @@ namespace tordeNor
                         else
                         {
                             // When correcting, the earlier reversing copy is found by its marked
-                            // number and refilled. Its analytic lines are built again from the
-                            // invoice with their signs reversed.
+                            // number and refilled; without one the copy is skipped. Its analytic
+                            // lines are built again from the invoice with their signs reversed.
                             sp2 = ZnajdzDoPoprawy(ses, "[storno]" + paragon2.NumerDokumentu);
-
+                            if (sp2 == null)
+                            {
+                                ewidencja.Session.Dispose();
+                                ses.Dispose();
+                                continue;
+                            }
                         }
 
                         using (ITransaction t = ses.Logout(true))
@@ -1326,9 +1343,10 @@ namespace tordeNor
                             Trace.WriteLine(" Wystąpił błąd :" + e, "Import Sprzedazy");
                             this.DodajBlad(e.Message + "|" + e.StackTrace);
                         }
-
+                        ewidencja.Session.Dispose();
                     }
 
+                    ses.Dispose();
                     ses = null;
                 }
             }

@@ -144,15 +144,14 @@ namespace tordeNor
             {
                 string brak = "";
                 int poprzedni = 0;
+                slownik[ser].Sort();
                 foreach (int nr in slownik[ser])
                 {
-                    // A parsed number of 0 (unparseable part) resets tracking, so no gap is
-                    // reported across it.
+                    // A parsed number of 0 (unparseable part) sorts first and starts no gap.
                     if (poprzedni != 0)
                     {
-                        // Gaps are detected only between consecutive entries in list order; the
-                        // list is never sorted, so numbers arriving out of order report no gap or
-                        // a wrong range. Example: 3 then 6 yields "4,5,".
+                        // Gaps are detected between neighbours of the sorted list. Example: 3
+                        // then 6 yields "4,5,".
                         if (nr - poprzedni != 1)
                         {
                             for (int i = poprzedni + 1; i < nr; i++)
@@ -321,7 +320,7 @@ namespace tordeNor
                             string szzn = nip.Replace("-", "");
                             try
                             {
-                                if (szzn == kont.NIP.Replace("-", "").Trim() || szzn == kont.EuVAT.Replace("-", "").Trim())
+                                if (!kont.Blokada && (szzn == kont.NIP.Replace("-", "").Trim() || szzn == kont.EuVAT.Replace("-", "").Trim()))
                                 {
                                     ret = kont;
                                     break;
@@ -670,7 +669,7 @@ namespace tordeNor
                 // Purchase documents whose foreign number starts with "O " are skipped entirely.
                 if(doc.ForeginNumber.StartsWith("O ") && Typ== CommonDocument.DocType.ZAKUP)
                 {
-
+                    ses.Dispose();
                 }
                 else
                 {
@@ -682,6 +681,7 @@ namespace tordeNor
                     if (importDokIdy.Contains(koid) && koid != 0)
                     {
                         Trace.WriteLine("Dokument juz istnieje w liście importowanych. idę dalej!  ", "Import GoPOS");
+                        ses.Dispose();
                         continue;
                     }
                     importDokIdy.Add(koid);
@@ -788,6 +788,7 @@ namespace tordeNor
                             DodajBlad("Zablokowany kontrahent "+ kont.Kod);
                             // Leaves the transaction without CommitUI, so the new register row is
                             // not committed. The document is recorded as an error.
+                            ses.Dispose();
                             continue;
                         }
                         de.Podmiot = kont;
@@ -964,7 +965,7 @@ namespace tordeNor
 
                                         var kasa = Soneta.Kasa.KasaModule.GetInstance(de.Session);
                                         kasa.Platnosci.AddRow(pl);
-                                        pl.SposobZaplaty = Soneta.Kasa.KasaModule.GetInstance(pl).SposobyZaplaty[SposobZaplaty.Przelew];
+                                        pl.SposobZaplaty = Soneta.Kasa.KasaModule.GetInstance(pl).SposobyZaplaty[pl1.IsTransfer ? SposobZaplaty.Przelew : SposobZaplaty.Gotówka];
 
                                         if (pl1.pricePaid.amount > 0M)
                                         {
@@ -1054,6 +1055,7 @@ namespace tordeNor
                             DodajBlad(ex.Message + "|" + ex.StackTrace);
                         }
                     }
+                    ses.Dispose();
                     ses = null;
                 }
             }

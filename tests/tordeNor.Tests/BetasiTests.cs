@@ -165,5 +165,24 @@ namespace tordeNor.Tests
                 Assert.Equal(123m, d.VAT_Brutto.Value);
             }
         }
+
+        // Correction mode passes over a purchase entry of the same number, links the JPK codes once, and corrects an invoice to a receipt whose reversing copy is gone.
+        [Fact]
+        public void ImportujBetasi_CorrectionMode_RelinksTheCodesOnce_AndGoesOnWithoutTheReversingCopy()
+        {
+            using (Hotel(Dok(1, "1/01/2026", 0, "", "gotówka", 0) + "update Naglowki set OpisDok = 'Faktura do paragonu', JpkKody = 'MPP';"))
+            {
+                Core.DokEwidencja.AddRow(new ZakupEwidencja { NumerDokumentu = "1/01/2026" });
+                var mpp = new ProceduraVAT(TypProceduryVAT.Kod, "MPP");
+                Core.ProceduryVAT.AddRow(mpp);
+                var r = Import();
+                Wpisy.Single(d => d.NumerDokumentu.StartsWith("[storno]")).Delete();
+                r.Popraw = true;
+
+                Assert.Equal("zakończono", r.ZapiszDecyzjeKnt());
+
+                Assert.Same(mpp, Assert.Single(Assert.Single(Wpisy).ProceduryVAT).Procedura);
+            }
+        }
     }
 }

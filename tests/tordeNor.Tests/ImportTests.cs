@@ -57,6 +57,18 @@ namespace tordeNor.Tests
             return d;
         }
 
+        // "Importuj zakupy GP": a sheet of the given rows and the supplier file.
+        void ZakupyGP(string csv, params object[][] wiersze)
+        {
+            var xlsx = Path.Combine(dir, "gp.xlsx");
+            using (var p = new ExcelPackage(new FileInfo(xlsx)))
+            {
+                p.Workbook.Worksheets.Add("GP").Cells["A1"].LoadFromArrays(new[] { new object[] { "Kontrahent", "Numer", "Magazyny", "Data", "Netto8", "Brutto8", "Netto23", "Brutto23" } }.Concat(wiersze));
+                p.Save();
+            }
+            host.Run(typeof(DbTuple), "Importuj zakupy GP", new object[0], p => { var g = (FunkcjaImportujGPTuples.ImportGPParms)p; g.Sciezka = xlsx; g.SciezkaKontrahenci = csv; });
+        }
+
         // GoPOS: the service folder with outlet 2 and the documents; "Importuj GoPOS" on the sales register of May 2024.
         static CommonDocument Doc(int id, string nr, Customer c, params decimal[] stawki) => new CommonDocument
         {
@@ -142,16 +154,9 @@ namespace tordeNor.Tests
         {
             ZakupMC();
             var hurt = Knt("HURT", "", "Hurtownia");
-            var xlsx = Path.Combine(dir, "gp.xlsx");
-            using (var p = new ExcelPackage(new FileInfo(xlsx)))
-            {
-                p.Workbook.Worksheets.Add("GP").Cells["A1"].LoadFromArrays(new[] { new object[] { "Kontrahent", "Numer", "Magazyny", "Data", "Netto8", "Brutto8", "Netto23", "Brutto23" },
-                    new object[] { "HURT", "12345", "M1", new DateTime(2024, 3, 5), 100, 108, 1000, 1230 }, new object[] { "NOWY", "777", "M2", new DateTime(2024, 3, 6), 0, 0, 10, 12.3 } });
-                p.Save();
-            }
             var csv = Plik("knt.csv", "Nazwa;NIP;Ulica;KodP;Miasto\nNOWY;123-456-32-18;Długa 5;00-001;Warszawa\n");
 
-            host.Run(typeof(DbTuple), "Importuj zakupy GP", new object[0], p => { var g = (FunkcjaImportujGPTuples.ImportGPParms)p; g.Sciezka = xlsx; g.SciezkaKontrahenci = csv; });
+            ZakupyGP(csv, new object[] { "HURT", "12345", "M1", new DateTime(2024, 3, 5), 100, 108, 1000, 1230 }, new object[] { "NOWY", "777", "M2", new DateTime(2024, 3, 6), 0, 0, 10, 12.3 });
 
             var forms = Core.Tuples.ToList();
             Assert.Equal(new[] { "Zakup_12345", "Zakup_777" }, WorkflowModule.GetInstance(host.Session).WFWorkflows.Select(w => w.Name));
@@ -161,6 +166,23 @@ namespace tordeNor.Tests
             Assert.Equal(new object[] { 1338m, 12.3m }, forms.Select(f => f.Fields["Wartość"]));
             Assert.Equal(new[] { 2, 1 }, forms.Select(f => f.Relations.Count));
             Assert.Equal(new Currency(230m), forms[0].Relations.Last().Features["KwotaVAT"]);
+        }
+
+        // A new supplier keeps its tax number, so a long name's next row finds it; an empty tax number matches no supplier.
+        [Fact]
+        public void ImportujZakupyGP_FindsTheNewSupplierAgain_AndNoneByAnEmptyTaxNumber()
+        {
+            ZakupMC();
+            Knt("HURT", "", "Hurtownia");
+            const string dlugi = "Hurtownia Owocowa Nowak i Syn";
+            var csv = Plik("knt.csv", "Nazwa;NIP;Ulica;KodP;Miasto\n" + dlugi + ";123-456-32-18;Długa 5;00-001;Warszawa\nSklep Jana;;Krótka 1;00-002;Kraków\n");
+
+            ZakupyGP(csv, new object[] { dlugi, "1", "M1", new DateTime(2024, 3, 5), 0, 0, 10, 12.3 }, new object[] { dlugi, "2", "M1", new DateTime(2024, 3, 6), 0, 0, 10, 12.3 },
+                new object[] { "Sklep Jana", "3", "M1", new DateTime(2024, 3, 7), 0, 0, 10, 12.3 });
+
+            var dostawcy = Core.Tuples.Select(f => (Kontrahent)f.Fields["Kontrahent"]).ToList();
+            Assert.Same(dostawcy[0], dostawcy[1]);
+            Assert.Equal(("123-456-32-18", "Sklep Jana"), (dostawcy[0].EuVAT, dostawcy[2].Nazwa));
         }
 
         [Fact]
@@ -275,7 +297,7 @@ namespace tordeNor.Tests
         }
 
         [Fact]
-        public void PrzeanalizujNumeryDok_ListsTheGaps_PerSeriesInImportOrder_OrSortedWithCorrectionsApart()
+        public void PrzeanalizujNumeryDok_ListsTheGaps_PerSeries_OrWithCorrectionsApart()
         {
             var gp = new RezultatImportuGP(host.NewContext(), FromTo.Empty, null, default, null, true);
             foreach (var n in new[] { "1/05/2024", "3/05/2024", "6/05/2024", "FV/9/2024", "FV/7/2024", "PA/1/2024", "PA/3/2024" }) gp.DodajDok(n, false);
@@ -286,7 +308,7 @@ namespace tordeNor.Tests
             gp.PrzeanalizujNumeryDok();
             xml.PrzeanalizujNumeryDok();
 
-            Assert.Equal(new[] { "*/05/2024 2,4,5,", "PA/*/2024 2," }, gp.BrakiNumeracji.Select(b => b.Seria + " " + b.Numery));
+            Assert.Equal(new[] { "*/05/2024 2,4,5,", "FV/*/2024 8,", "PA/*/2024 2," }, gp.BrakiNumeracji.Select(b => b.Seria + " " + b.Numery));
             Assert.Equal(("4,6,7,", "2,3,"), (xml.BrakujaceNumery, xml.BrakujaceKorekty));
         }
 
