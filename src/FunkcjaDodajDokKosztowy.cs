@@ -21,24 +21,12 @@ using Soneta.KadryPlace.UI;
 
 
 using Soneta.Reflection;
-using System.Windows.Forms;
-using Soneta.Business.UI;
-using Soneta.Kasa;
-using Soneta.Core;
 using Soneta.Tables;
-using Soneta.Types;
-using Soneta.Business;
 using Soneta.Business.Db;
-using Soneta.Business.UI;
 using Soneta.Business.Umow;
-using Soneta.Core;
-using Soneta.CRM;
 using Soneta.Handel;
-using Soneta.Ksiega;
 using Soneta.Magazyny;
 using Soneta.Simple;
-using Soneta.KadryPlace;
-using Soneta.KadryPlace.UI;
 using Soneta.Zadania;
 
 using Soneta.Prac;
