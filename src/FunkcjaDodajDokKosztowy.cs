@@ -184,7 +184,7 @@ namespace tordeNor
                                 continue;
                             var d = new Soneta.EwidencjaVat.ElemEwidencjiVATZakup(dokz);
                             evm.EleEwidencjiVATT.AddRow(d);
-                            ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzyRow)d).DefinicjaStawki = ((Soneta.Core.DokEwidencji)dok).Module.DefStawekVat[Soneta.Core.StatusStawkiVat.Normalny, new Soneta.Types.Percent(vp.VatRate/100), false];
+                            ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzyRow)d).DefinicjaStawki = dok.Module.DefStawekVat[Soneta.Core.StatusStawkiVat.Normalny, new Soneta.Types.Percent(vp.VatRate/100), false];
                             ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzy)d).Netto = vp.Subtotal;
                             ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzy)d).VAT = vp.Vat;
                         }
@@ -398,7 +398,7 @@ namespace tordeNor
             KsiegaModule KM = KsiegaModule.GetInstance(dokument.Session);
             ElementOpisuEwidencji op = new ElementOpisuEwidencji(dokument);
             KM.OpisAnalityczny.AddRow(op);
-            op.Kwota = (Currency)Kwota;
+            op.Kwota = Kwota;
             op.Wymiar = Wymiar;
             op.Symbol = Symbol;
 

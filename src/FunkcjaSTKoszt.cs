@@ -58,7 +58,7 @@ namespace tordeNor
                     using (ITransaction t = rel.Session.Logout(true))
                     {
                         // The next number depends on the asset type and the tuple date.
-                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(rel.Session, stTyp, ((DbTupleRel)rel).DbTuple.Data);
+                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(rel.Session, stTyp, rel.DbTuple.Data);
                         t.CommitUI();
                     }
                 }
@@ -72,7 +72,7 @@ namespace tordeNor
         public static SrodekTrwalyBase RelTworzST(DbTupleRel rel)
         {
             SrodekTrwalyBase st = null;
-            if (((DbTupleRel)rel).Definicja.Name == "SrodkiTrwale")
+            if (rel.Definicja.Name == "SrodkiTrwale")
             {
                 if (rel.Host == null)
                 {
@@ -121,7 +121,7 @@ namespace tordeNor
                             stm.SrodkiTrwale.AddRow(st);
                             st.Nazwa = name;
                             st.NumerInwentarzowy = niwn;
-                            st.PozyskanieDokument = (DokEwidencji)((DbTupleRel)rel).DbTuple.Fields["DokumentKsiegowy"];
+                            st.PozyskanieDokument = (DokEwidencji)rel.DbTuple.Fields["DokumentKsiegowy"];
                             st.Last.Odpowiedzialny = prc;
                             st.Last.MiejsceUzytkowania = miejce;
                             if (rodz != "")
@@ -130,7 +130,7 @@ namespace tordeNor
                                 // so the last one enumerated wins.
                                 foreach (RodzajST rd in stm.KRST.WgTyp[st.Typ, rodz])
                                 {
-                                    if (((DbTupleRel)rel).DbTuple.Data >= rd.DataOd)
+                                    if (rel.DbTuple.Data >= rd.DataOd)
                                     {
                                         // Tax-type assets take only classes based on value.
                                         if (st.Typ != TypSrodkaTrwalego.Podatkowa || ((st.Typ == TypSrodkaTrwalego.Podatkowa) && (rd.Podstawa == PodstawaKST.Wartość)))
@@ -139,7 +139,7 @@ namespace tordeNor
                                 }
                             }
                             // Ilosc must be set on the relation; a null value throws on the cast.
-                            st.Last.Ilosc = (int)((DbTupleRel)rel).Features["Ilosc"];
+                            st.Last.Ilosc = (int)rel.Features["Ilosc"];
                             rel.Host = st;
                             t.CommitUI();
                         }
@@ -181,7 +181,7 @@ namespace tordeNor
         public static DokumentST RelTworzOT(DbTupleRel rel)
         {
             DokumentST okst = null;
-            if (((DbTupleRel)rel).Definicja.Name == "SrodkiTrwale")
+            if (rel.Definicja.Name == "SrodkiTrwale")
             {
                 if ((rel.Host != null) && (((SrodekTrwalyBase)rel.Host).OT == null))
                 {

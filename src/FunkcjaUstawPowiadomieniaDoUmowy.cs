@@ -120,23 +120,23 @@ namespace tordeNor
           {
             Task task = new Task(umowa, def);
             bm.Tasks.AddRow(task);
-            task.Start = (Date)dataPowiadomienia;
+            task.Start = dataPowiadomienia;
             task.Description.Add("Kończąca się umowa");
             task.Progress = TaskProgress.Green;
 
-            task.Notification = (Date)dataPowiadomienia;
+            task.Notification = dataPowiadomienia;
             umowa.Features["PowiadomienieKoniec"] = task;
           }
           else if (umowa.Features["PowiadomienieKoniec"] != null)
           {
             Task task = (Task)umowa.Features["PowiadomienieKoniec"];
 
-            task.Start = (Date)dataPowiadomienia;
+            task.Start = dataPowiadomienia;
             if (!task.Description.Contains("Kończąca się umowa"))
               task.Description.Add("Kończąca się umowa");
             task.Progress = TaskProgress.Green;
 
-            task.Notification = (Date)dataPowiadomienia;
+            task.Notification = dataPowiadomienia;
           }
         }
 

@@ -109,7 +109,7 @@ namespace tordeNor
                 }
             }
             // If no row passes, the In condition gets an empty list and the view shows nothing.
-            view.Condition &= (RowCondition)new FieldCondition.In("Guid", guids.ToArray());
+            view.Condition &= new FieldCondition.In("Guid", guids.ToArray());
             return view;
         }
     }
