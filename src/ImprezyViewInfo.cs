@@ -15,17 +15,17 @@ namespace tordeNor
         public ImprezyViewInfo()
         {
             this.ResourceName = "Imprezy";
-            this.InitContext += this.TowaryProdukcjaViewInfo_InitContext;
-            this.CreateView += this.TowaryProdukcjaViewInfo_CreateView;
+            this.InitContext += this.ImprezyViewInfo_InitContext;
+            this.CreateView += this.ImprezyViewInfo_CreateView;
 
         }
 
-        private void TowaryProdukcjaViewInfo_InitContext(object sender, ContextEventArgs args)
+        private void ImprezyViewInfo_InitContext(object sender, ContextEventArgs args)
         {
             args.Context.TryAdd<ZDSParms>(() => new ZDSParms(args.Context));
         }
 
-        private void TowaryProdukcjaViewInfo_CreateView(object sender, Soneta.Business.CreateViewEventArgs args)
+        private void ImprezyViewInfo_CreateView(object sender, Soneta.Business.CreateViewEventArgs args)
         {
             // The current month is put into the context before the parameters are read.
             FromTo ft = Soneta.Types.FromTo.Month(Soneta.Types.Date.Today);

@@ -14,15 +14,15 @@ namespace tordeNor
         public WFKosztySTViewInfo()
         {
             base.ResourceName = "WFKosztyST";
-            base.InitContext += new ContextEventHandler(this.TowaryProdukcjaViewInfo_InitContext);
-            base.CreateView += new CreateViewEventHandler(this.TowaryProdukcjaViewInfo_CreateView);
+            base.InitContext += new ContextEventHandler(this.WFKosztySTViewInfo_InitContext);
+            base.CreateView += new CreateViewEventHandler(this.WFKosztySTViewInfo_CreateView);
         }
-        private void TowaryProdukcjaViewInfo_InitContext(object sender, ContextEventArgs args)
+        private void WFKosztySTViewInfo_InitContext(object sender, ContextEventArgs args)
         {
             args.Context.TryAdd<KosztySTParms>((() => new KosztySTParms(args.Context)));
         }
 
-        private void TowaryProdukcjaViewInfo_CreateView(object sender, CreateViewEventArgs args)
+        private void WFKosztySTViewInfo_CreateView(object sender, CreateViewEventArgs args)
         {
             // Puts the current month into the context as the default period.
             Soneta.Types.FromTo y = Soneta.Types.FromTo.Month(Soneta.Types.Date.Today);
