@@ -49,7 +49,7 @@ namespace tordeNor
             using (ITransaction t = Rel.Session.Logout(true))
             {
 
-                Rel.Features["NumerInwentarzowy"] = ZnajdzKolejnyNumerInentarzowy(Rel.Session, Typ, Rel.DbTuple.Data);
+                Rel.Features["NumerInwentarzowy"] = ZnajdzKolejnyNumerInwentarzowy(Rel.Session, Typ, Rel.DbTuple.Data);
                 t.CommitUI();
             }
 
@@ -67,7 +67,7 @@ namespace tordeNor
         /// with the same pattern, plus one. For example, ST/0007/2024 as the highest gives
         /// ST/0008/2024. Equipment numbers also carry the month, as in W/0003/05/2024.
         /// </summary>
-        public static string ZnajdzKolejnyNumerInentarzowy(Session session, string Typ, Soneta.Types.Date data)
+        public static string ZnajdzKolejnyNumerInwentarzowy(Session session, string Typ, Soneta.Types.Date data)
         {
             int maxNumerST = 0;
             int maxNumer = 0;

@@ -58,7 +58,7 @@ namespace tordeNor
                     using (ITransaction t = rel.Session.Logout(true))
                     {
                         // The next number depends on the asset type and the tuple date.
-                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(rel.Session, stTyp, rel.DbTuple.Data);
+                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInwentarzowy(rel.Session, stTyp, rel.DbTuple.Data);
                         t.CommitUI();
                     }
                 }

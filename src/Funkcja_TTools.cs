@@ -27,7 +27,7 @@ namespace tordeNor
                 using (ITransaction t = ŚT.Session.Logout(true))
                 {
 
-                    ŚT.Srodek.NumerInwentarzowy = FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(ŚT.Session, Typ, ŚT.Srodek.PozyskanieData);
+                    ŚT.Srodek.NumerInwentarzowy = FunkcjaRelST.ZnajdzKolejnyNumerInwentarzowy(ŚT.Session, Typ, ŚT.Srodek.PozyskanieData);
                     t.CommitUI();
                 }
             }

@@ -278,7 +278,7 @@ namespace tordeNor.Tests
             Add(core.TuplesRelations, new DbTupleRel(koszt, new DbTupleFieldDefinition("SrodkiTrwale", typeof(SrodekTrwalyBase)))).Features["NumerInwentarzowy"] = "ST/0009/2024";
             var data = new Date(2024, 5, 10);
 
-            var numer = kind is string typ ? FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(host.Session, typ, data)
+            var numer = kind is string typ ? FunkcjaRelST.ZnajdzKolejnyNumerInwentarzowy(host.Session, typ, data)
                 : new FunkcjaTworzŚT().numerKolejny((TypSrodkaTrwalego)kind, data, host.Session);
 
             Assert.Equal(expected, numer);
