@@ -77,14 +77,14 @@ namespace tordeNor
                 if (rel.Host == null)
                 {
                     string stTyp = (string)rel.Features["STTyp"];
-                    string niwn = (string)rel.Features["NumerInwentarzowy"];
+                    string numerInw = (string)rel.Features["NumerInwentarzowy"];
                     // An asset is never created without an inventory number; run the numbering
                     // action first.
-                    if (niwn == "")
+                    if (numerInw == "")
                         return null;
 
                     SrodkiTrwaleModule stm = SrodkiTrwaleModule.GetInstance(rel.Session);
-                    st = stm.SrodkiTrwale.WgNumeruInwentarzowego[niwn];
+                    st = stm.SrodkiTrwale.WgNumeruInwentarzowego[numerInw];
                     // An existing asset with this number is reused, so a number never gives two
                     // assets.
                     if (st != null)
@@ -98,7 +98,7 @@ namespace tordeNor
                     else
                     {
                         string name = (string)rel.Features["Nazwa"];
-                        MiejsceUzytkowania miejce = (MiejsceUzytkowania)rel.Features["MiejsceUżytkowania"];
+                        MiejsceUzytkowania miejsce = (MiejsceUzytkowania)rel.Features["MiejsceUżytkowania"];
                         Pracownik prc = (Pracownik)rel.Features["Pracownik"];
                         using (ITransaction t = rel.Session.Logout(true))
                         {
@@ -120,10 +120,10 @@ namespace tordeNor
 
                             stm.SrodkiTrwale.AddRow(st);
                             st.Nazwa = name;
-                            st.NumerInwentarzowy = niwn;
+                            st.NumerInwentarzowy = numerInw;
                             st.PozyskanieDokument = (DokEwidencji)rel.DbTuple.Fields["DokumentKsiegowy"];
                             st.Last.Odpowiedzialny = prc;
-                            st.Last.MiejsceUzytkowania = miejce;
+                            st.Last.MiejsceUzytkowania = miejsce;
                             if (rodz != "")
                             {
                                 // Every class valid from on or before the tuple date is assigned,
