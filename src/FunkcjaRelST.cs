@@ -42,8 +42,7 @@ namespace tordeNor
         public void UstalNumerST()
         {
             // The STTyp feature must hold ST, WNIP or WYP; any other value yields an empty number.
-            object ST = Rel.Features["STTyp"];
-            string Typ = (string)ST;
+            string Typ = (string)Rel.Features["STTyp"];
 
 
             using (ITransaction t = Rel.Session.Logout(true))
