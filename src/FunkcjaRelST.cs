@@ -77,9 +77,9 @@ namespace tordeNor
 
             var stModule = SrodkiTrwaleModule.GetInstance(session);
 
-            var kndCondition  = new Soneta.Business.FieldCondition.Like("NumerInwentarzowy", Numer);
-            var STview = stModule.SrodkiTrwale.WgNumeruInwentarzowego[kndCondition].CreateView();
-            STview.Condition &= kndCondition;
+            var numerCondition  = new Soneta.Business.FieldCondition.Like("NumerInwentarzowy", Numer);
+            var STview = stModule.SrodkiTrwale.WgNumeruInwentarzowego[numerCondition].CreateView();
+            STview.Condition &= numerCondition;
 
             foreach (SrodekTrwalyBase ST in STview)
             {
@@ -95,12 +95,12 @@ namespace tordeNor
 
 
             var coreModule = Soneta.Core.CoreModule.GetInstance(session);
-            var testCondition = new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
+            var relCondition = new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
                                 new Soneta.Business.FieldCondition.Equal("Definicja.Name", "SrodkiTrwale") &
                                 new Soneta.Business.FieldCondition.Like("Features.NumerInwentarzowy", Numer);
 
 
-            var omView = coreModule.TuplesRelations.WgDefinicja[testCondition].CreateView();
+            var omView = coreModule.TuplesRelations.WgDefinicja[relCondition].CreateView();
             omView.Condition &= new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
                 new Soneta.Business.FieldCondition.Equal("Definicja.Name", "SrodkiTrwale") &
                 new Soneta.Business.FieldCondition.Like("Features.NumerInwentarzowy", Numer);
