@@ -53,7 +53,6 @@ namespace tordeNor
                 Rel.Host = faktura;
 
                 string opis ="zgodnie z umową "+ Rel.DbTuple.BasicDocument.ForeignSign;
-                Date dataZawarcia = Rel.DbTuple.BasicDocument.DateOfDispatch;
                 // The date is appended only when set, e.g. "zgodnie z umową X z dnia" followed by
                 // the dispatch date.
                 if (Rel.DbTuple.BasicDocument.DateOfDispatch!= Date.Empty)
