@@ -22,7 +22,7 @@ namespace tordeNor {
 
         [Action("Twórz dokument księgowy[MC]", Target= ActionTarget.ToolbarWithText)]
         public DokEwidencji DokumentKsi() {
-            DokEwidencji resValue = null;
+            DokEwidencji dok = null;
             // All rows are added inside one logged-out transaction, so nothing persists unless
             // CommitInWorkflowWay runs at the end.
             using (ITransaction trans = Tuple.Session.Logout(true)) {
@@ -30,17 +30,17 @@ namespace tordeNor {
                 // The fiscal period is looked up by the record date's year as its symbol and set
                 // in the context before any rows are created; a year with no period yields null
                 // here.
-                var year = ksiega.OkresyObrach.WgSymbolu[Tuple.Data.Year.ToString()];
-                Cx.Set(year);
+                var okres = ksiega.OkresyObrach.WgSymbolu[Tuple.Data.Year.ToString()];
+                Cx.Set(okres);
 
                 var cm = CoreModule.GetInstance(Tuple.Session);
-                resValue = new ZakupEwidencja();
-                cm.DokEwidencja.AddRow(resValue);
-                resValue.Podmiot=Tuple.Fields["Kontrahent"] as Soneta.CRM.Kontrahent;
-                resValue.DataWplywu=Tuple.Data;
-                resValue.NumerDokumentu = Tuple.Fields["NumerMC"] as string;
-                resValue.Opis = "Zakup magazynowy MC";
-                resValue.Definicja = cm.DefDokumentow.WgSymbolu["300"];
+                dok = new ZakupEwidencja();
+                cm.DokEwidencja.AddRow(dok);
+                dok.Podmiot=Tuple.Fields["Kontrahent"] as Soneta.CRM.Kontrahent;
+                dok.DataWplywu=Tuple.Data;
+                dok.NumerDokumentu = Tuple.Fields["NumerMC"] as string;
+                dok.Opis = "Zakup magazynowy MC";
+                dok.Definicja = cm.DefDokumentow.WgSymbolu["300"];
                 string tableName = "KontaMag";
 
                 View view = Tuple.Relations.CreateView();
@@ -49,7 +49,7 @@ namespace tordeNor {
                 // One VAT element per "KontaMag" relation, so the document has one line per VAT
                 // rate imported for the record.
                 foreach (DbTupleRel item in view) {
-                    var ele = new ElemEwidencjiVATZakup((ZakupEwidencja)resValue);
+                    var ele = new ElemEwidencjiVATZakup((ZakupEwidencja)dok);
                     var mod = EwidencjaVatModule.GetInstance(Tuple.Session);
                     mod.EleEwidencjiVATT.AddRow(ele);
                     ele.Netto = (Currency)item.Features["KwotaNetto"];
@@ -61,21 +61,21 @@ namespace tordeNor {
                     // A relation without a host account gets no analytic description; otherwise
                     // the description amount equals that line's net amount.
                     if (item.Host != null) {
-                        AddOpis("3", ((Soneta.Ksiega.Konto)item.Host).Symbol, resValue, ele.Netto);
+                        AddOpis("3", ((Soneta.Ksiega.Konto)item.Host).Symbol, dok, ele.Netto);
                     }
                 }
                 // Only the first payment row is updated; with no payment row the payment method
                 // and due date are left unset.
-                var platnosc = resValue.Platnosci.CreateView().GetFirst() as Platnosc;
+                var platnosc = dok.Platnosci.CreateView().GetFirst() as Platnosc;
                 if (platnosc != null) {
                     platnosc.SposobZaplaty = Tuple.Fields["Forma płatności"] as SposobZaplaty;
                     platnosc.Termin = Tuple.Termin;
                 }
                 // Storing the document back on the record links the two before the commit.
-                Tuple.Fields["DokumentKsiegowy"]=resValue;
+                Tuple.Fields["DokumentKsiegowy"]=dok;
                 GlobalTools.CommitInWorkflowWay(trans);
             }
-            return resValue;
+            return dok;
 
         }
 
