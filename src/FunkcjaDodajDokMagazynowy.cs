@@ -15,9 +15,9 @@ namespace tordeNor {
     /// the record's fields and its "KontaMag" relations.
     /// </summary>
     public class FunkcjaDodajDokMagazynowy {
-        [ContextAttribute()]
+        [Context]
         public DbTuple Tuple { get; set; }
-        [ContextAttribute()]
+        [Context]
         public Context Cx { get; set; }
 
         [Action("Twórz dokument księgowy[MC]", Target= ActionTarget.ToolbarWithText)]
