@@ -325,10 +325,10 @@ namespace tordeNor
                     foreach (Attachment att in Tuple.Attachments)
                     {
 
-                        Attachment webAat = new Attachment(dok, AttachmentType.Default);
-                        bm.Attachments.AddRow(webAat);
-                        webAat.Name = att.Name;
-                        webAat.LoadFromStream(att.SaveToStream());
+                        Attachment kopia = new Attachment(dok, AttachmentType.Default);
+                        bm.Attachments.AddRow(kopia);
+                        kopia.Name = att.Name;
+                        kopia.LoadFromStream(att.SaveToStream());
 
                     }
 
@@ -347,10 +347,10 @@ namespace tordeNor
                         foreach (Attachment att in Tuple.Attachments)
                         {
 
-                            Attachment webAat = new Attachment(plat, AttachmentType.Default);
-                            bm.Attachments.AddRow(webAat);
-                            webAat.Name = att.Name;
-                            webAat.LoadFromStream(att.SaveToStream());
+                            Attachment kopia = new Attachment(plat, AttachmentType.Default);
+                            bm.Attachments.AddRow(kopia);
+                            kopia.Name = att.Name;
+                            kopia.LoadFromStream(att.SaveToStream());
 
                         }
 
