@@ -426,12 +426,12 @@ namespace tordeNor
         {
 
             Soneta.Core.DokEwidencji dok = (Soneta.Core.DokEwidencji)Tuple.Fields["DokumentKsiegowy"];
-            KsiegaModule oe = KsiegaModule.GetInstance(Tuple.Session);
+            KsiegaModule km = KsiegaModule.GetInstance(Tuple.Session);
             // Same lookup as above: first the period index, then a scan through the periods. It
             // throws if the field holds no document.
-            OkresObrachunkowy OO = oe.OkresyObrach.WgOkresu[dok.DataEwidencji];
+            OkresObrachunkowy OO = km.OkresyObrach.WgOkresu[dok.DataEwidencji];
             if(OO == null)
-                foreach (Soneta.Ksiega.OkresObrachunkowy o in oe.OkresyObrach)
+                foreach (Soneta.Ksiega.OkresObrachunkowy o in km.OkresyObrach)
                 {
                     if (o.Okres.Contains(dok.DataEwidencji))
                     {
