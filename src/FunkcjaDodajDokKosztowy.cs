@@ -21,24 +21,12 @@ using Soneta.KadryPlace.UI;
 
 
 using Soneta.Reflection;
-using System.Windows.Forms;
-using Soneta.Business.UI;
-using Soneta.Kasa;
-using Soneta.Core;
 using Soneta.Tables;
-using Soneta.Types;
-using Soneta.Business;
 using Soneta.Business.Db;
-using Soneta.Business.UI;
 using Soneta.Business.Umow;
-using Soneta.Core;
-using Soneta.CRM;
 using Soneta.Handel;
-using Soneta.Ksiega;
 using Soneta.Magazyny;
 using Soneta.Simple;
-using Soneta.KadryPlace;
-using Soneta.KadryPlace.UI;
 using Soneta.Zadania;
 
 using Soneta.Prac;
@@ -196,7 +184,7 @@ namespace tordeNor
                                 continue;
                             var d = new Soneta.EwidencjaVat.ElemEwidencjiVATZakup(dokz);
                             evm.EleEwidencjiVATT.AddRow(d);
-                            ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzyRow)d).DefinicjaStawki = ((Soneta.Core.DokEwidencji)dok).Module.DefStawekVat[Soneta.Core.StatusStawkiVat.Normalny, new Soneta.Types.Percent(vp.VatRate/100), false];
+                            ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzyRow)d).DefinicjaStawki = dok.Module.DefStawekVat[Soneta.Core.StatusStawkiVat.Normalny, new Soneta.Types.Percent(vp.VatRate/100), false];
                             ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzy)d).Netto = vp.Subtotal;
                             ((Soneta.EwidencjaVat.ElemEwidencjiVATAkcyzy)d).VAT = vp.Vat;
                         }
@@ -337,10 +325,10 @@ namespace tordeNor
                     foreach (Attachment att in Tuple.Attachments)
                     {
 
-                        Attachment webAat = new Attachment(dok, AttachmentType.Default);
-                        bm.Attachments.AddRow(webAat);
-                        webAat.Name = att.Name;
-                        webAat.LoadFromStream(att.SaveToStream());
+                        Attachment kopia = new Attachment(dok, AttachmentType.Default);
+                        bm.Attachments.AddRow(kopia);
+                        kopia.Name = att.Name;
+                        kopia.LoadFromStream(att.SaveToStream());
 
                     }
 
@@ -359,10 +347,10 @@ namespace tordeNor
                         foreach (Attachment att in Tuple.Attachments)
                         {
 
-                            Attachment webAat = new Attachment(plat, AttachmentType.Default);
-                            bm.Attachments.AddRow(webAat);
-                            webAat.Name = att.Name;
-                            webAat.LoadFromStream(att.SaveToStream());
+                            Attachment kopia = new Attachment(plat, AttachmentType.Default);
+                            bm.Attachments.AddRow(kopia);
+                            kopia.Name = att.Name;
+                            kopia.LoadFromStream(att.SaveToStream());
 
                         }
 
@@ -410,7 +398,7 @@ namespace tordeNor
             KsiegaModule KM = KsiegaModule.GetInstance(dokument.Session);
             ElementOpisuEwidencji op = new ElementOpisuEwidencji(dokument);
             KM.OpisAnalityczny.AddRow(op);
-            op.Kwota = (Currency)Kwota;
+            op.Kwota = Kwota;
             op.Wymiar = Wymiar;
             op.Symbol = Symbol;
 
@@ -438,12 +426,12 @@ namespace tordeNor
         {
 
             Soneta.Core.DokEwidencji dok = (Soneta.Core.DokEwidencji)Tuple.Fields["DokumentKsiegowy"];
-            KsiegaModule oe = KsiegaModule.GetInstance(Tuple.Session);
+            KsiegaModule km = KsiegaModule.GetInstance(Tuple.Session);
             // Same lookup as above: first the period index, then a scan through the periods. It
             // throws if the field holds no document.
-            OkresObrachunkowy OO = oe.OkresyObrach.WgOkresu[dok.DataEwidencji];
+            OkresObrachunkowy OO = km.OkresyObrach.WgOkresu[dok.DataEwidencji];
             if(OO == null)
-                foreach (Soneta.Ksiega.OkresObrachunkowy o in oe.OkresyObrach)
+                foreach (Soneta.Ksiega.OkresObrachunkowy o in km.OkresyObrach)
                 {
                     if (o.Okres.Contains(dok.DataEwidencji))
                     {

@@ -42,14 +42,13 @@ namespace tordeNor
         public void UstalNumerST()
         {
             // The STTyp feature must hold ST, WNIP or WYP; any other value yields an empty number.
-            object ST = Rel.Features["STTyp"];
-            string Typ = (string)ST;
+            string Typ = (string)Rel.Features["STTyp"];
 
 
             using (ITransaction t = Rel.Session.Logout(true))
             {
 
-                Rel.Features["NumerInwentarzowy"] = ZnajdzKolejnyNumerInentarzowy(Rel.Session, Typ, Rel.DbTuple.Data);
+                Rel.Features["NumerInwentarzowy"] = ZnajdzKolejnyNumerInwentarzowy(Rel.Session, Typ, Rel.DbTuple.Data);
                 t.CommitUI();
             }
 
@@ -67,7 +66,7 @@ namespace tordeNor
         /// with the same pattern, plus one. For example, ST/0007/2024 as the highest gives
         /// ST/0008/2024. Equipment numbers also carry the month, as in W/0003/05/2024.
         /// </summary>
-        public static string ZnajdzKolejnyNumerInentarzowy(Session session, string Typ, Soneta.Types.Date data)
+        public static string ZnajdzKolejnyNumerInwentarzowy(Session session, string Typ, Soneta.Types.Date data)
         {
             int maxNumerST = 0;
             int maxNumer = 0;
@@ -78,9 +77,9 @@ namespace tordeNor
 
             var stModule = SrodkiTrwaleModule.GetInstance(session);
 
-            var kndCondition  = new Soneta.Business.FieldCondition.Like("NumerInwentarzowy", Numer);
-            var STview = stModule.SrodkiTrwale.WgNumeruInwentarzowego[kndCondition].CreateView();
-            STview.Condition &= kndCondition;
+            var numerCondition  = new Soneta.Business.FieldCondition.Like("NumerInwentarzowy", Numer);
+            var STview = stModule.SrodkiTrwale.WgNumeruInwentarzowego[numerCondition].CreateView();
+            STview.Condition &= numerCondition;
 
             foreach (SrodekTrwalyBase ST in STview)
             {
@@ -96,12 +95,12 @@ namespace tordeNor
 
 
             var coreModule = Soneta.Core.CoreModule.GetInstance(session);
-            var testCondition = new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
+            var relCondition = new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
                                 new Soneta.Business.FieldCondition.Equal("Definicja.Name", "SrodkiTrwale") &
                                 new Soneta.Business.FieldCondition.Like("Features.NumerInwentarzowy", Numer);
 
 
-            var omView = coreModule.TuplesRelations.WgDefinicja[testCondition].CreateView();
+            var omView = coreModule.TuplesRelations.WgDefinicja[relCondition].CreateView();
             omView.Condition &= new Soneta.Business.FieldCondition.Equal("DbTuple.Definicja.Symbol", "KOSZT") &
                 new Soneta.Business.FieldCondition.Equal("Definicja.Name", "SrodkiTrwale") &
                 new Soneta.Business.FieldCondition.Like("Features.NumerInwentarzowy", Numer);

@@ -58,7 +58,7 @@ namespace tordeNor
                     using (ITransaction t = rel.Session.Logout(true))
                     {
                         // The next number depends on the asset type and the tuple date.
-                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInentarzowy(rel.Session, stTyp, ((DbTupleRel)rel).DbTuple.Data);
+                        rel.Features["NumerInwentarzowy"] = FunkcjaRelST.ZnajdzKolejnyNumerInwentarzowy(rel.Session, stTyp, rel.DbTuple.Data);
                         t.CommitUI();
                     }
                 }
@@ -72,19 +72,19 @@ namespace tordeNor
         public static SrodekTrwalyBase RelTworzST(DbTupleRel rel)
         {
             SrodekTrwalyBase st = null;
-            if (((DbTupleRel)rel).Definicja.Name == "SrodkiTrwale")
+            if (rel.Definicja.Name == "SrodkiTrwale")
             {
                 if (rel.Host == null)
                 {
                     string stTyp = (string)rel.Features["STTyp"];
-                    string niwn = (string)rel.Features["NumerInwentarzowy"];
+                    string numerInw = (string)rel.Features["NumerInwentarzowy"];
                     // An asset is never created without an inventory number; run the numbering
                     // action first.
-                    if (niwn == "")
+                    if (numerInw == "")
                         return null;
 
                     SrodkiTrwaleModule stm = SrodkiTrwaleModule.GetInstance(rel.Session);
-                    st = stm.SrodkiTrwale.WgNumeruInwentarzowego[niwn];
+                    st = stm.SrodkiTrwale.WgNumeruInwentarzowego[numerInw];
                     // An existing asset with this number is reused, so a number never gives two
                     // assets.
                     if (st != null)
@@ -98,7 +98,7 @@ namespace tordeNor
                     else
                     {
                         string name = (string)rel.Features["Nazwa"];
-                        MiejsceUzytkowania miejce = (MiejsceUzytkowania)rel.Features["MiejsceUżytkowania"];
+                        MiejsceUzytkowania miejsce = (MiejsceUzytkowania)rel.Features["MiejsceUżytkowania"];
                         Pracownik prc = (Pracownik)rel.Features["Pracownik"];
                         using (ITransaction t = rel.Session.Logout(true))
                         {
@@ -120,17 +120,17 @@ namespace tordeNor
 
                             stm.SrodkiTrwale.AddRow(st);
                             st.Nazwa = name;
-                            st.NumerInwentarzowy = niwn;
-                            st.PozyskanieDokument = (DokEwidencji)((DbTupleRel)rel).DbTuple.Fields["DokumentKsiegowy"];
+                            st.NumerInwentarzowy = numerInw;
+                            st.PozyskanieDokument = (DokEwidencji)rel.DbTuple.Fields["DokumentKsiegowy"];
                             st.Last.Odpowiedzialny = prc;
-                            st.Last.MiejsceUzytkowania = miejce;
+                            st.Last.MiejsceUzytkowania = miejsce;
                             if (rodz != "")
                             {
                                 // Every class valid from on or before the tuple date is assigned,
                                 // so the last one enumerated wins.
                                 foreach (RodzajST rd in stm.KRST.WgTyp[st.Typ, rodz])
                                 {
-                                    if (((DbTupleRel)rel).DbTuple.Data >= rd.DataOd)
+                                    if (rel.DbTuple.Data >= rd.DataOd)
                                     {
                                         // Tax-type assets take only classes based on value.
                                         if (st.Typ != TypSrodkaTrwalego.Podatkowa || ((st.Typ == TypSrodkaTrwalego.Podatkowa) && (rd.Podstawa == PodstawaKST.Wartość)))
@@ -139,7 +139,7 @@ namespace tordeNor
                                 }
                             }
                             // Ilosc must be set on the relation; a null value throws on the cast.
-                            st.Last.Ilosc = (int)((DbTupleRel)rel).Features["Ilosc"];
+                            st.Last.Ilosc = (int)rel.Features["Ilosc"];
                             rel.Host = st;
                             t.CommitUI();
                         }
@@ -181,7 +181,7 @@ namespace tordeNor
         public static DokumentST RelTworzOT(DbTupleRel rel)
         {
             DokumentST okst = null;
-            if (((DbTupleRel)rel).Definicja.Name == "SrodkiTrwale")
+            if (rel.Definicja.Name == "SrodkiTrwale")
             {
                 if ((rel.Host != null) && (((SrodekTrwalyBase)rel.Host).OT == null))
                 {
