@@ -44,7 +44,7 @@ namespace tordeNor
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
             // Defaults to account "215" in the current accounting period. An RParams object in the
             // context with a non-null Konto overrides it.
-            KontoBase konto = (KontoBase) (ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)],"215"]);
+            KontoBase konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)],"215"];
 
             if (Cx.Contains(typeof(RParams)))
             {
@@ -108,8 +108,8 @@ namespace tordeNor
             // one.
             BSIdZapisyWn = new Dictionary<int, List<int>>();
             BSIdZapisyMa = new Dictionary<int, List<int>>();
-            SubTable wniesienia = ((KsiegaModule.ZapisKsiegowyTable)((KsiegaModule.KontoBaseRow)konto).Module.ZapisyKsiegowe).WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Wn)];
-            SubTable zwrot = ((KsiegaModule.ZapisKsiegowyTable)((KsiegaModule.KontoBaseRow)konto).Module.ZapisyKsiegowe).WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Ma)];
+            SubTable wniesienia = konto.Module.ZapisyKsiegowe.WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Wn)];
+            SubTable zwrot = konto.Module.ZapisyKsiegowe.WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Ma)];
 
             int nr = 0, mx = wniesienia.Count;
             foreach (ZapisKsiegowy zapis in wniesienia)
@@ -123,8 +123,8 @@ namespace tordeNor
                 // For type 1201 entries whose document number starts with "PK/" or "FK/", the IDs
                 // come from the "BSIds" of the document in "DokOrginal" and replace the entry's
                 // own IDs.
-                if ((int)((Soneta.Core.DokEwidencji)((Soneta.Ksiega.KsiegaModule.DekretBaseRow)((Soneta.Ksiega.KsiegaModule.ZapisKsiegowyRow)zapis).Dekret).Ewidencja).Definicja.Typ == 1201) {
-                    Soneta.Core.DokEwidencji dok = (DokEwidencji)((Soneta.Ksiega.KsiegaModule.DekretBaseRow)((Soneta.Ksiega.KsiegaModule.ZapisKsiegowyRow)zapis).Dekret).Ewidencja;
+                if ((int)zapis.Dekret.Ewidencja.Definicja.Typ == 1201) {
+                    Soneta.Core.DokEwidencji dok = zapis.Dekret.Ewidencja;
 
                     if ( dok.NumerDokumentu.StartsWith("PK/") || dok.NumerDokumentu.StartsWith("FK/") ) {
                         if (dok.Features["DokOrginal"] != null)
@@ -187,7 +187,7 @@ namespace tordeNor
                     using (Session session = zapis.Session.Login.CreateSession(false, false))
                     {
                         KsiegaModule m = KsiegaModule.GetInstance(session);
-                        ZapisKsiegowy zapisy = ((KsiegaModule.ZapisKsiegowyTable)m.ZapisyKsiegowe)[zapis.ID];
+                        ZapisKsiegowy zapisy = m.ZapisyKsiegowe[zapis.ID];
                         int[] bsIds = GetIds((string)zapisy.Features["BSIds"]);
                         // Only the first ID in the list is used to find a counter-entry.
                         int bsId = bsIds[0];
@@ -226,14 +226,14 @@ namespace tordeNor
                             {
                                 if (rozliczylem) { break; }
 
-                                ZapisKsiegowy zapisZastepowca = ((KsiegaModule.ZapisKsiegowyTable)m.ZapisyKsiegowe)[BSId];
+                                ZapisKsiegowy zapisZastepowca = m.ZapisyKsiegowe[BSId];
 
                                 // The pair is accepted when the sides differ, or when the sides
                                 // match and the amounts have opposite signs. For example, Wn +100
                                 // pairs with Wn -100.
                                 if (zapisZastepowca.Strona != zapisy.Strona ||
-                                    ( zapisZastepowca.Strona == zapisy.Strona && !(System.Math.Sign((double)zapisy.KwotaZapisu.Value)
-                                    == System.Math.Sign((double)zapisZastepowca.KwotaZapisu.Value)) )
+                                    ( zapisZastepowca.Strona == zapisy.Strona && !(System.Math.Sign(zapisy.KwotaZapisu.Value)
+                                    == System.Math.Sign(zapisZastepowca.KwotaZapisu.Value)) )
                                     )
                                 {
                                     try
@@ -282,7 +282,7 @@ namespace tordeNor
         {
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
             // There is no RParams override here: the account is always "210 - Profitroom".
-            KontoBase pr_konto = (KontoBase)(ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "210 - Profitroom"]);
+            KontoBase pr_konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "210 - Profitroom"];
 
             View v = ksiega.ZapisyKsiegowe.WgKonto[pr_konto].CreateView();
             v.Condition &= new FieldCondition.Equal("DataRozliczenia", Date.MaxValue);
@@ -312,7 +312,7 @@ namespace tordeNor
         {
             ListaRozliczen result = new ListaRozliczen();
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
-            KontoBase konto = (KontoBase)(ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "640"]);
+            KontoBase konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "640"];
 
             if (Cx.Contains(typeof(RParams)))
             {

@@ -27,11 +27,11 @@ namespace tordeNor
         public void TworzAneks()
         {
             // Flag and entry are saved in one transaction, so either both apply or neither does.
-            using (ITransaction t = ((Row)Wplata).Session.Logout(true))
+            using (ITransaction t = Wplata.Session.Logout(true))
             {
-                ((Zaplata)Wplata).Rozliczana = false;
+                Wplata.Rozliczana = false;
 
-                KsiegaModule mod = KsiegaModule.GetInstance(((Row)Wplata).Session);
+                KsiegaModule mod = KsiegaModule.GetInstance(Wplata.Session);
                 ElementOpisuZrodla eoz = new ElementOpisuZrodla(Wplata);
                 mod.OpisAnalityczny.AddRow(eoz);
                 eoz.Wymiar = "2";

@@ -113,7 +113,7 @@ namespace tordeNor
                         DokEwidencji dok = (DokEwidencji)r.Zaplata.Dokument;
                         // Only payments settled by a document whose definition symbol is "PKE" are
                         // touched; all other settlements stay.
-                        if (((IDokument)r.Zaplata.Dokument).Definicja.Symbol == "PKE")
+                        if (r.Zaplata.Dokument.Definicja.Symbol == "PKE")
                         {
                             if (dok.Stan == StanEwidencji.Zatwierdzony)
                             {
@@ -214,12 +214,12 @@ namespace tordeNor
                 {
                     Date date = zapis.Data;
                     ZapisKsiegowy zapisKsiegowy = zapis;
-                    if (((ZapisKsiegowy)zapis).TypDziennika == TypDziennika.DecyzjaKsiegowania)
+                    if (zapis.TypDziennika == TypDziennika.DecyzjaKsiegowania)
                     {
                         // Follows the chain of posting-decision entries back to the underlying
                         // entry; the date taken is that of the last entry in the chain not marked
                         // "Rozliczony".
-                        while (((ZapisKsiegowy)zapisKsiegowy).TypDziennika == TypDziennika.DecyzjaKsiegowania &&
+                        while (zapisKsiegowy.TypDziennika == TypDziennika.DecyzjaKsiegowania &&
                                zapisKsiegowy.ElementKsiegowalny != null)
                         {
                             zapisKsiegowy = (ZapisKsiegowy)zapisKsiegowy.ElementKsiegowalny;
