@@ -187,53 +187,53 @@ namespace tordeNor
                     using (Session session = zapis.Session.Login.CreateSession(false, false))
                     {
                         KsiegaModule m = KsiegaModule.GetInstance(session);
-                        ZapisKsiegowy zapisy = m.ZapisyKsiegowe[zapis.ID];
-                        int[] bsIds = GetIds((string)zapisy.Features["BSIds"]);
+                        ZapisKsiegowy zapisWSesji = m.ZapisyKsiegowe[zapis.ID];
+                        int[] bsIds = GetIds((string)zapisWSesji.Features["BSIds"]);
                         // Only the first ID in the list is used to find a counter-entry.
                         int bsId = bsIds[0];
                         if (bsId == 0) return;
                         bool rozliczylem = false;
 
-                        List<int> BSwy = null;
+                        List<int> kandydaci = null;
 
                         // A Ma entry is matched only against Wn entries. A Wn entry prefers Ma
                         // entries and falls back to other Wn entries.
-                        if (zapisy.Strona == StronaKsiegowania.Ma && BSIdZapisyWn.ContainsKey(bsId))
+                        if (zapisWSesji.Strona == StronaKsiegowania.Ma && BSIdZapisyWn.ContainsKey(bsId))
                         {
-                            BSwy = BSIdZapisyWn[bsId];
+                            kandydaci = BSIdZapisyWn[bsId];
                         }
-                        else if (zapisy.Strona == StronaKsiegowania.Wn)
+                        else if (zapisWSesji.Strona == StronaKsiegowania.Wn)
                         {
                             if (BSIdZapisyMa.ContainsKey(bsId))
                             {
-                                BSwy = BSIdZapisyMa[bsId];
+                                kandydaci = BSIdZapisyMa[bsId];
                             }
 
-                            if (BSwy == null && BSIdZapisyWn.ContainsKey(bsId))
+                            if (kandydaci == null && BSIdZapisyWn.ContainsKey(bsId))
                             {
-                                BSwy = BSIdZapisyWn[bsId];
+                                kandydaci = BSIdZapisyWn[bsId];
                                 // This removes the entry itself from the shared Wn list, so it
                                 // cannot pair with itself. The removal also persists for later
                                 // entries in the same pass.
-                                BSwy.Remove(zapisy.ID);
+                                kandydaci.Remove(zapisWSesji.ID);
                             }
                         }
 
 
-                        if (BSwy != null)
+                        if (kandydaci != null)
                         {
-                            foreach (int BSId in BSwy)
+                            foreach (int idKandydata in kandydaci)
                             {
                                 if (rozliczylem) { break; }
 
-                                ZapisKsiegowy zapisZastepowca = m.ZapisyKsiegowe[BSId];
+                                ZapisKsiegowy zapisPrzeciwny = m.ZapisyKsiegowe[idKandydata];
 
                                 // The pair is accepted when the sides differ, or when the sides
                                 // match and the amounts have opposite signs. For example, Wn +100
                                 // pairs with Wn -100.
-                                if (zapisZastepowca.Strona != zapisy.Strona ||
-                                    ( zapisZastepowca.Strona == zapisy.Strona && !(System.Math.Sign(zapisy.KwotaZapisu.Value)
-                                    == System.Math.Sign(zapisZastepowca.KwotaZapisu.Value)) )
+                                if (zapisPrzeciwny.Strona != zapisWSesji.Strona ||
+                                    ( zapisPrzeciwny.Strona == zapisWSesji.Strona && !(System.Math.Sign(zapisWSesji.KwotaZapisu.Value)
+                                    == System.Math.Sign(zapisPrzeciwny.KwotaZapisu.Value)) )
                                     )
                                 {
                                     try
@@ -242,13 +242,13 @@ namespace tordeNor
                                         // otherwise read-only session.
                                         using (ITransaction t = session.Logout(true))
                                         {
-                                            RozliczenieKsiegowe rozl = new RozliczenieKsiegowe(zapisy, zapisZastepowca);
+                                            RozliczenieKsiegowe rozl = new RozliczenieKsiegowe(zapisWSesji, zapisPrzeciwny);
                                             m.RozliczeniaKS.AddRow(rozl);
                                             t.CommitUI();
                                             lista.Dodaj(rozl);
                                         }
                                         rozliczylem = true;
-                                        System.Diagnostics.Trace.WriteLine("rozliczane :" + zapisy.ToString() + " z " + zapisZastepowca.ToString(), "Rozrachuj215");
+                                        System.Diagnostics.Trace.WriteLine("rozliczane :" + zapisWSesji.ToString() + " z " + zapisPrzeciwny.ToString(), "Rozrachuj215");
                                         // Only the first successful pairing is used for each
                                         // entry.
                                         break;
@@ -257,7 +257,7 @@ namespace tordeNor
                                     {
                                         // A failed pairing is only logged, and the next candidate
                                         // is tried.
-                                        System.Diagnostics.Trace.WriteLine("błąd podczas rozliczania faktura:" + zapis.ToString() + " zapłata :" + zapisZastepowca.ToString() + ". Komunikat :" + exp.Message, "Import PrzedpłatyPrzelewy");
+                                        System.Diagnostics.Trace.WriteLine("błąd podczas rozliczania faktura:" + zapis.ToString() + " zapłata :" + zapisPrzeciwny.ToString() + ". Komunikat :" + exp.Message, "Import PrzedpłatyPrzelewy");
                                     }
                                 }
                             }
@@ -325,8 +325,8 @@ namespace tordeNor
             int max = v.Count;
             if ( max > 0)
             {
-                List<ZapisKsiegowy> ks = new List<ZapisKsiegowy>();
-                List<ZapisKsiegowy> pr = new List<ZapisKsiegowy>();
+                List<ZapisKsiegowy> zapisyFakturKosztowych = new List<ZapisKsiegowy>();
+                List<ZapisKsiegowy> zapisyKosztowRmk = new List<ZapisKsiegowy>();
                 int cz = 1;
                 System.Diagnostics.Trace.Write("Analiza zapisów konta : " + konto, "Progress");
                 // The ID maps are not read in this method.
@@ -338,16 +338,16 @@ namespace tordeNor
                     System.Diagnostics.Trace.Write((100 * cz / max), "Progress");
                     if ((int)el.DefinicjaEwidencji.Typ == 1202)
                     {
-                        ks.Add(el);
+                        zapisyFakturKosztowych.Add(el);
                     }
                     else if ((int)el.DefinicjaEwidencji.Typ == 1802)
                     {
-                        pr.Add(el);
+                        zapisyKosztowRmk.Add(el);
                     }
                     cz++;
                 }
 
-                foreach (ZapisKsiegowy kosztRmkZapis in pr)
+                foreach (ZapisKsiegowy kosztRmkZapis in zapisyKosztowRmk)
                 {
                     if (kosztRmkZapis.Features["KosztRMKAlg"] != null)
                     {
@@ -355,7 +355,7 @@ namespace tordeNor
                         DokEwidencji ewidencja = (DokEwidencji)koszt.Features["DokumentKoszt"];
                         if (ewidencja != null)
                         {
-                            foreach (ZapisKsiegowy fakturaKosztowaZapis in ks)
+                            foreach (ZapisKsiegowy fakturaKosztowaZapis in zapisyFakturKosztowych)
                             {
                                 if (fakturaKosztowaZapis.Dekret.Ewidencja.ID == ewidencja.ID)
                                 {
