@@ -51,9 +51,9 @@ namespace tordeNor
             list.Condition &= new Soneta.Business.FieldCondition.FieldBool("Dekret.Ewidencja.Features.Koncowa");
 
 
-            foreach (ZapisKsiegowy zaliczka in list)
+            foreach (ZapisKsiegowy koncowa in list)
             {
-                string fnr = (string)zaliczka.Dekret.Ewidencja.Features["NrFakturyZaliczkowej"];
+                string fnr = (string)koncowa.Dekret.Ewidencja.Features["NrFakturyZaliczkowej"];
                 Soneta.Business.View fakturylist = tabela.WgKonto[k845].CreateView();
 
                 fakturylist.Condition &= new Soneta.Business.FieldCondition.Equal("DataRozliczenia", Soneta.Types.Date.MaxValue);
@@ -62,11 +62,11 @@ namespace tordeNor
                 // the number on the final invoice.
                 fakturylist.Condition &= new Soneta.Business.FieldCondition.Equal("Dekret.Ewidencja.Features.NrFakturyZaliczkowej", fnr);
 
-                foreach (ZapisKsiegowy faktura in fakturylist)
+                foreach (ZapisKsiegowy zaliczkowa in fakturylist)
                 {
                     // Only exact opposite balances are settled, for example 1000 against -1000.
                     // Partial amounts are left untouched.
-                    if (faktura.DoRozliczeniaSaldo == -zaliczka.DoRozliczeniaSaldo)
+                    if (zaliczkowa.DoRozliczeniaSaldo == -koncowa.DoRozliczeniaSaldo)
                     {
                         // Each pair gets its own transaction, so one failed pair is only traced
                         // and the rest still go ahead. A final invoice can match more than one
@@ -75,7 +75,7 @@ namespace tordeNor
                         {
                             using (ITransaction t = Cx.Session.Logout(true))
                             {
-                                var r = new Soneta.Ksiega.RozliczenieKsiegowe(faktura, zaliczka);
+                                var r = new Soneta.Ksiega.RozliczenieKsiegowe(zaliczkowa, koncowa);
                                 KM.RozliczeniaKS.AddRow(r);
                                 t.CommitUI();
                             }
@@ -84,7 +84,7 @@ namespace tordeNor
                         }
                         catch (Exception)
                         {
-                            Trace.WriteLine("Nie rozliczono zaliczki:" + fnr + " " + faktura + " " + zaliczka, "Błędy rozliczenia zaliczki 845");
+                            Trace.WriteLine("Nie rozliczono zaliczki:" + fnr + " " + zaliczkowa + " " + koncowa, "Błędy rozliczenia zaliczki 845");
                         }
                         
                     }
