@@ -23,19 +23,19 @@ namespace tordeNor
         [Action("Import Przelewów XLS", Target = ActionTarget.Menu)]
         public void UruchomImport()
         {
-            dsImportPrzelewyPrzedplaty DS195 = new dsImportPrzelewyPrzedplaty();
-            DS195.readFile(WybierzPlik.Plik, WybierzPlik.ZakresDat, WybierzPlik.IloscArkuszy);
+            dsImportPrzelewyPrzedplaty ds = new dsImportPrzelewyPrzedplaty();
+            ds.readFile(WybierzPlik.Plik, WybierzPlik.ZakresDat, WybierzPlik.IloscArkuszy);
 
-            foreach (dsImportPrzelewyPrzedplaty.PrzelewyRow przelew in DS195.Przelewy)
+            foreach (dsImportPrzelewyPrzedplaty.PrzelewyRow przelew in ds.Przelewy)
             {
                 //faktury mogą zawierać średnik czyli w tym samym przelewie jest kilka faktur
                 string[] fv = przelew.NrFaktury.Split(new char[] { ';' });
 
-                foreach (string NrFakury in fv)
+                foreach (string nrFaktury in fv)
                 {
                     // Bank transfers are matched on account 215 with the fuzzy fallback;
                     // ProfitRoom below uses account 210-Profitroom with LIKE only.
-                    Rozlicz(przelew.Tytulem, NrFakury, "215", true);
+                    Rozlicz(przelew.Tytulem, nrFaktury, "215", true);
                 }
             }
         }
@@ -43,17 +43,17 @@ namespace tordeNor
         [Action("Import ProfitRoom XLS", Target = ActionTarget.Menu)]
         public void UruchomImportPR()
         {
-            dsImportPrzelewyPrzedplaty DS195 = new dsImportPrzelewyPrzedplaty();
-            DS195.readProfitRoomFile(WybierzPlik.Plik);
+            dsImportPrzelewyPrzedplaty ds = new dsImportPrzelewyPrzedplaty();
+            ds.readProfitRoomFile(WybierzPlik.Plik);
 
-            foreach (dsImportPrzelewyPrzedplaty.PrzelewyRow przelew in DS195.Przelewy)
+            foreach (dsImportPrzelewyPrzedplaty.PrzelewyRow przelew in ds.Przelewy)
             {
                 //faktury mogą zawierać średnik czyli w tym samym przelewie jest kilka faktur
                 string[] fv = przelew.NrFaktury.Split(new char[] { ';' });
 
-                foreach (string NrFakury in fv)
+                foreach (string nrFaktury in fv)
                 {
-                    Rozlicz(przelew.Tytulem, NrFakury, "210-Profitroom", false);
+                    Rozlicz(przelew.Tytulem, nrFaktury, "210-Profitroom", false);
                 }
             }
         }
@@ -61,24 +61,24 @@ namespace tordeNor
 
 
 
-        public void Rozlicz(string tytulPrzelewu, string fvNumer, string konto, bool OpisDokladnie)
+        public void Rozlicz(string tytulPrzelewu, string fvNumer, string symbolKonta, bool OpisDokladnie)
         {
             // Empty pieces are skipped, for example a trailing ";" in the invoice list, which
             // Split turns into an empty string.
             if ((tytulPrzelewu == "") || (fvNumer == "")) return;
             KsiegaModule ksiegiMD = KsiegaModule.GetInstance(Cx);
-            KontoBase Konto = ksiegiMD.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], konto];
+            KontoBase konto = ksiegiMD.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], symbolKonta];
             // The bank prefix "TYT.:" is removed so the title matches the ledger description text.
             tytulPrzelewu = tytulPrzelewu.Replace("TYT.:", "").Replace("tyt.:", "").Trim();
             // The leading "%" turns the LIKE into an ends-with match, so "FV/1/2020" also finds an
             // entry described "Zapłata FV/1/2020".
             fvNumer = "%" + fvNumer;
 
-            ZapisKsiegowy zapisFV = ZnajdzZapisWgOpisu(fvNumer, Konto, false);
+            ZapisKsiegowy zapisFV = ZnajdzZapisWgOpisu(fvNumer, konto, false);
 
-            ZapisKsiegowy zapisZakup = ZnajdzZapisWgOpisu(tytulPrzelewu, Konto, OpisDokladnie);
+            ZapisKsiegowy zapisZaplaty = ZnajdzZapisWgOpisu(tytulPrzelewu, konto, OpisDokladnie);
 
-            if ((zapisFV != null) && (zapisZakup != null))
+            if ((zapisFV != null) && (zapisZaplaty != null))
             {
                 try  // try to rozlicz
                 {
@@ -86,7 +86,7 @@ namespace tordeNor
                     // here is logged and the loop goes on with the next invoice.
                     using (ITransaction ts = Cx.Session.Logout(true))
                     {
-                        RozliczenieKsiegowe rozliczKS = new RozliczenieKsiegowe(zapisFV, zapisZakup);
+                        RozliczenieKsiegowe rozliczKS = new RozliczenieKsiegowe(zapisFV, zapisZaplaty);
                         ksiegiMD.RozliczeniaKS.AddRow(rozliczKS);
                         ts.CommitUI();
                     }
@@ -103,7 +103,7 @@ namespace tordeNor
                 {
                     Trace.WriteLine("Nie znaleziono faktury do roliczenia " + fvNumer, "Import PrzedpłatyPrzelewy");
                 }
-                if (zapisZakup == null)
+                if (zapisZaplaty == null)
                 {
                     Trace.WriteLine("Nie znaleziono zapłaty do roliczenia " + tytulPrzelewu, "Import PrzedpłatyPrzelewy");
                 }
@@ -161,12 +161,12 @@ namespace tordeNor
 
                     foreach (ZapisKsiegowy zapis in viewZapisy)
                     {
-                        string opisZapisuNormlized = Normalizuj(zapis.Opis);
+                        string opisZapisuZnormalizowany = Normalizuj(zapis.Opis);
                         // Prefix match in either direction, so a transfer title that is truncated
                         // or extended relative to the entry description still pairs up. An entry
                         // whose normalized description is empty would be a prefix of every title,
                         // so it is skipped.
-                        if (opisZapisuNormlized != "" && (opisZapisuNormlized.StartsWith(opis) || opis.StartsWith(opisZapisuNormlized)))
+                        if (opisZapisuZnormalizowany != "" && (opisZapisuZnormalizowany.StartsWith(opis) || opis.StartsWith(opisZapisuZnormalizowany)))
                         {
                             return zapis;
                         }
