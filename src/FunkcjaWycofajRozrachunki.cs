@@ -123,7 +123,7 @@ namespace tordeNor
                                 {
                                     // The amount is read before the delete, because the settlement
                                     // row cannot be read once deleted.
-                                    decimal kwatoRoz = r.KwotaDokumentu.Value;
+                                    decimal kwotaRoz = r.KwotaDokumentu.Value;
                                     // The document is moved back to the buffer in its own
                                     // committed transaction before the settlement is deleted,
                                     // since an approved document's settlements are not removed
@@ -141,7 +141,7 @@ namespace tordeNor
                                     // Stops reverting further settlements of this payment once one
                                     // smaller than the remaining amount has been removed; larger
                                     // or equal ones let the loop go on.
-                                    if (kwatoRoz < pair.Item2)
+                                    if (kwotaRoz < pair.Item2)
                                     {
                                         break;
                                     }
@@ -232,12 +232,12 @@ namespace tordeNor
                     }
                     // With both sides requested, debit (Winien) amounts are negated so both sides
                     // can be summed; e.g. 70 on Winien becomes -70.
-                    int sing = 1;
+                    int znak = 1;
                     if (Strona == StronaKsiegowania.None && zapis.Strona == StronaKsiegowania.Winien)
                     {
-                        sing = -1;
+                        znak = -1;
                     }
-                    list.Add(new Tuple<ZapisKsiegowy, decimal>(zapisKsiegowy, currency.Value * sing));
+                    list.Add(new Tuple<ZapisKsiegowy, decimal>(zapisKsiegowy, currency.Value * znak));
 
 
                 }
