@@ -469,26 +469,26 @@ namespace tordeNor
                 var view = ksm.Konta.WgOkresuNazwy[okres][wk].CreateView();
                 view.Condition &= wk;
 
-                foreach (KontoBase kb1 in view)
+                foreach (KontoBase konto in view)
                 {
                     ObrotyKontaWorker obr = new ObrotyKontaWorker();
-                    obr.Konto = kb1;
+                    obr.Konto = konto;
                     obr.Param = new ObrotyKontaWorker.Params(Context);
                     obr.Param.Bufor = true;
                     obr.Param.Okres = new FromTo(naDzien, naDzien);
-                    if (obr.PerSaldo != 0.00m && kb1.PowiazanieKontaSlownikowe?.Element is Soneta.CRM.Kontrahent)
+                    if (obr.PerSaldo != 0.00m && konto.PowiazanieKontaSlownikowe?.Element is Soneta.CRM.Kontrahent)
                     {
-                        Soneta.CRM.Kontrahent kon1 = kb1.PowiazanieKontaSlownikowe.Element as Soneta.CRM.Kontrahent;
+                        Soneta.CRM.Kontrahent knt = konto.PowiazanieKontaSlownikowe.Element as Soneta.CRM.Kontrahent;
                         // A counterparty with several matching accounts is analysed only once.
-                        if (!listaKontrahentow.Contains(kon1))
+                        if (!listaKontrahentow.Contains(knt))
                         {
-                            listaKontrahentow.Add(kon1);
+                            listaKontrahentow.Add(knt);
                         }
                     }
                 }
-                foreach (Soneta.CRM.Kontrahent kon1 in listaKontrahentow)
+                foreach (Soneta.CRM.Kontrahent knt in listaKontrahentow)
                 {
-                    AnalizujRorzrachunkiKnt(kon1);
+                    AnalizujRorzrachunkiKnt(knt);
                 }
             }
         }
@@ -529,24 +529,24 @@ namespace tordeNor
             KasaModule kam = KasaModule.GetInstance(knt.Session);
             // The date is set in the context before the open settlements are read.
             Context.Set(NaDzien);
-            RozrachunkiIdx ra1 = kam.RozrachunkiIdx;
-            var view = ra1.Nierozliczone(knt, new FromTo(Date.MinValue, NaDzien), NaDzien);
+            RozrachunkiIdx rozrachunki = kam.RozrachunkiIdx;
+            var view = rozrachunki.Nierozliczone(knt, new FromTo(Date.MinValue, NaDzien), NaDzien);
             
             // The extra range condition is applied only when it is not empty.
             RowCondition fw = kam.RozrachunkiIdx.ZakresEx(true, true, true, true);
             if (fw != RowCondition.Empty)
                 view.Condition &= fw;
-            foreach (Row a1 in view)
+            foreach (Row row in view)
             {
-                RozrachunekIdx rozrok = a1 as RozrachunekIdx;
+                RozrachunekIdx rozrachunek = row as RozrachunekIdx;
                 RozrachunkiAnaliza ra = new RozrachunkiAnaliza();
-                ra.Rozrachunek = rozrok;
+                ra.Rozrachunek = rozrachunek;
                 ra.Kierunek = RozrachunkiAnaliza.KierunekAnalizy.rozrachunek;
                 ra.ZnajdzZapis();
-                RozrachunkiAnaliza raf = listaRoz.Find(ra2 => (ra.Platnosc != null && ra.Platnosc == ra2.Platnosc) || (ra.Zaplata != null && ra.Zaplata == ra2.Zaplata) || (ra.Zapis != null && ra.Zapis == ra2.Zapis));
+                RozrachunkiAnaliza raf = listaRoz.Find(istniejacy => (ra.Platnosc != null && ra.Platnosc == istniejacy.Platnosc) || (ra.Zaplata != null && ra.Zaplata == istniejacy.Zaplata) || (ra.Zapis != null && ra.Zapis == istniejacy.Zapis));
                 if (raf == null)
                 {
-                    ra.RozDoRozliczenia = RozrachunkiAnaliza.DoRozliczenia(naDzien, rozrok.Dokument);
+                    ra.RozDoRozliczenia = RozrachunkiAnaliza.DoRozliczenia(naDzien, rozrachunek.Dokument);
                     // A new settlement row that has its own ledger entry is treated as two-sided,
                     // with the open entry amount read for NaDzien.
                     if (ra.Zapis != null)
@@ -562,8 +562,8 @@ namespace tordeNor
                 {
                     // A matched row takes the settlement and is recalculated as two-sided, keeping
                     // its ledger entry amount.
-                    raf.Rozrachunek = rozrok;
-                    raf.RozDoRozliczenia = RozrachunkiAnaliza.DoRozliczenia(naDzien, rozrok.Dokument);
+                    raf.Rozrachunek = rozrachunek;
+                    raf.RozDoRozliczenia = RozrachunkiAnaliza.DoRozliczenia(naDzien, rozrachunek.Dokument);
                     raf.Kierunek = RozrachunkiAnaliza.KierunekAnalizy.obustronny;
                     raf.UstalZgodnosc();
                 }
