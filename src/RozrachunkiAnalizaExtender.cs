@@ -173,26 +173,26 @@ namespace tordeNor
         /// </summary>
         public void ZnajdzRozrachunek(Date naDzien)
         {
-            ZapisKsiegowy zapiszp = Zapis;
+            ZapisKsiegowy zapisZrodlowy = Zapis;
             if (Zapis.TypDziennika == TypDziennika.Wystawienia)
             {
                 // Follows the chain while its source is another ledger entry.
-                while (zapiszp.TypDziennika == TypDziennika.Wystawienia && zapiszp.ElementKsiegowalny is ZapisKsiegowy)
+                while (zapisZrodlowy.TypDziennika == TypDziennika.Wystawienia && zapisZrodlowy.ElementKsiegowalny is ZapisKsiegowy)
                 {
-                    zapiszp = (ZapisKsiegowy)zapiszp.ElementKsiegowalny;
-                    if ((bool)zapiszp.Features["Rozliczony"])
+                    zapisZrodlowy = (ZapisKsiegowy)zapisZrodlowy.ElementKsiegowalny;
+                    if ((bool)zapisZrodlowy.Features["Rozliczony"])
                     {
                     }
                 }
             }
-            if (zapiszp.ElementKsiegowalny is Platnosc)
+            if (zapisZrodlowy.ElementKsiegowalny is Platnosc)
             {
-                Platnosc = zapiszp.ElementKsiegowalny as Platnosc;
+                Platnosc = zapisZrodlowy.ElementKsiegowalny as Platnosc;
                 this.RozDoRozliczenia = DoRozliczenia(naDzien, Platnosc);
             }
-            if (zapiszp.ElementKsiegowalny is Zaplata)
+            if (zapisZrodlowy.ElementKsiegowalny is Zaplata)
             {
-                Zaplata = zapiszp.ElementKsiegowalny as Zaplata;
+                Zaplata = zapisZrodlowy.ElementKsiegowalny as Zaplata;
                 this.RozDoRozliczenia = DoRozliczenia(naDzien, Zaplata);
             }
         }
