@@ -50,8 +50,7 @@ namespace tordeNor
                     }
                 }
             }
-            decimal roz = retval - temp;
-            return roz;
+            return retval - temp;
         }
         public enum KierunekAnalizy { zapis, rozrachunek, obustronny };
         public Soneta.Ksiega.ZapisKsiegowy Zapis { get; set; }

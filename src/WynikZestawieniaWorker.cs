@@ -23,13 +23,12 @@ namespace tordeNor
         {
             get
             {
-                ZestawienieKS.Wynik _wynik = Wynik;
-                List<ZestawienieKS.Pozycja> _lista = new List<ZestawienieKS.Pozycja>();
-                foreach (var pozycja in _wynik.Pozycje)
+                List<ZestawienieKS.Pozycja> lista = new List<ZestawienieKS.Pozycja>();
+                foreach (var pozycja in Wynik.Pozycje)
                 {
-                    _lista.Add(pozycja);
+                    lista.Add(pozycja);
                 }
-                return _lista;
+                return lista;
             }
         }
 
