@@ -147,12 +147,12 @@ namespace tordeNor
                 foreach (var wr in vktr)
                 {
                     KontoBase kb = (KontoBase)wr;
-                    ObrotyKontaWorker row = new ObrotyKontaWorker();
-                    row.Konto = kb;
-                    row.Param = new ObrotyKontaWorker.Params(Context);
-                    row.Param.Bufor = true;
-                    row.Param.Okres = new FromTo(NaDzien, NaDzien);
-                    if (row.PerSaldo != 0)
+                    ObrotyKontaWorker obroty = new ObrotyKontaWorker();
+                    obroty.Konto = kb;
+                    obroty.Param = new ObrotyKontaWorker.Params(Context);
+                    obroty.Param.Bufor = true;
+                    obroty.Param.Okres = new FromTo(NaDzien, NaDzien);
+                    if (obroty.PerSaldo != 0)
                         if (kb.PowiazanieKontaSlownikowe?.Element is Kontrahent)
                         {
                             Kontrahent k = (Kontrahent)kb.PowiazanieKontaSlownikowe.Element;
