@@ -44,7 +44,7 @@ namespace tordeNor
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
             // Defaults to account "215" in the current accounting period. An RParams object in the
             // context with a non-null Konto overrides it.
-            KontoBase konto = (KontoBase) (ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)],"215"]);
+            KontoBase konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)],"215"];
 
             if (Cx.Contains(typeof(RParams)))
             {
@@ -108,8 +108,8 @@ namespace tordeNor
             // one.
             BSIdZapisyWn = new Dictionary<int, List<int>>();
             BSIdZapisyMa = new Dictionary<int, List<int>>();
-            SubTable wniesienia = ((KsiegaModule.ZapisKsiegowyTable)((KsiegaModule.KontoBaseRow)konto).Module.ZapisyKsiegowe).WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Wn)];
-            SubTable zwrot = ((KsiegaModule.ZapisKsiegowyTable)((KsiegaModule.KontoBaseRow)konto).Module.ZapisyKsiegowe).WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Ma)];
+            SubTable wniesienia = konto.Module.ZapisyKsiegowe.WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Wn)];
+            SubTable zwrot = konto.Module.ZapisyKsiegowe.WgKonto[konto][new FieldCondition.Equal("Strona", StronaKsiegowania.Ma)];
 
             int nr = 0, mx = wniesienia.Count;
             foreach (ZapisKsiegowy zapis in wniesienia)
@@ -123,8 +123,8 @@ namespace tordeNor
                 // For type 1201 entries whose document number starts with "PK/" or "FK/", the IDs
                 // come from the "BSIds" of the document in "DokOrginal" and replace the entry's
                 // own IDs.
-                if ((int)((Soneta.Core.DokEwidencji)((Soneta.Ksiega.KsiegaModule.DekretBaseRow)((Soneta.Ksiega.KsiegaModule.ZapisKsiegowyRow)zapis).Dekret).Ewidencja).Definicja.Typ == 1201) {
-                    Soneta.Core.DokEwidencji dok = (DokEwidencji)((Soneta.Ksiega.KsiegaModule.DekretBaseRow)((Soneta.Ksiega.KsiegaModule.ZapisKsiegowyRow)zapis).Dekret).Ewidencja;
+                if ((int)zapis.Dekret.Ewidencja.Definicja.Typ == 1201) {
+                    Soneta.Core.DokEwidencji dok = zapis.Dekret.Ewidencja;
 
                     if ( dok.NumerDokumentu.StartsWith("PK/") || dok.NumerDokumentu.StartsWith("FK/") ) {
                         if (dok.Features["DokOrginal"] != null)
@@ -187,53 +187,53 @@ namespace tordeNor
                     using (Session session = zapis.Session.Login.CreateSession(false, false))
                     {
                         KsiegaModule m = KsiegaModule.GetInstance(session);
-                        ZapisKsiegowy zapisy = ((KsiegaModule.ZapisKsiegowyTable)m.ZapisyKsiegowe)[zapis.ID];
-                        int[] bsIds = GetIds((string)zapisy.Features["BSIds"]);
+                        ZapisKsiegowy zapisWSesji = m.ZapisyKsiegowe[zapis.ID];
+                        int[] bsIds = GetIds((string)zapisWSesji.Features["BSIds"]);
                         // Only the first ID in the list is used to find a counter-entry.
                         int bsId = bsIds[0];
                         if (bsId == 0) return;
                         bool rozliczylem = false;
 
-                        List<int> BSwy = null;
+                        List<int> kandydaci = null;
 
                         // A Ma entry is matched only against Wn entries. A Wn entry prefers Ma
                         // entries and falls back to other Wn entries.
-                        if (zapisy.Strona == StronaKsiegowania.Ma && BSIdZapisyWn.ContainsKey(bsId))
+                        if (zapisWSesji.Strona == StronaKsiegowania.Ma && BSIdZapisyWn.ContainsKey(bsId))
                         {
-                            BSwy = BSIdZapisyWn[bsId];
+                            kandydaci = BSIdZapisyWn[bsId];
                         }
-                        else if (zapisy.Strona == StronaKsiegowania.Wn)
+                        else if (zapisWSesji.Strona == StronaKsiegowania.Wn)
                         {
                             if (BSIdZapisyMa.ContainsKey(bsId))
                             {
-                                BSwy = BSIdZapisyMa[bsId];
+                                kandydaci = BSIdZapisyMa[bsId];
                             }
 
-                            if (BSwy == null && BSIdZapisyWn.ContainsKey(bsId))
+                            if (kandydaci == null && BSIdZapisyWn.ContainsKey(bsId))
                             {
-                                BSwy = BSIdZapisyWn[bsId];
+                                kandydaci = BSIdZapisyWn[bsId];
                                 // This removes the entry itself from the shared Wn list, so it
                                 // cannot pair with itself. The removal also persists for later
                                 // entries in the same pass.
-                                BSwy.Remove(zapisy.ID);
+                                kandydaci.Remove(zapisWSesji.ID);
                             }
                         }
 
 
-                        if (BSwy != null)
+                        if (kandydaci != null)
                         {
-                            foreach (int BSId in BSwy)
+                            foreach (int idKandydata in kandydaci)
                             {
                                 if (rozliczylem) { break; }
 
-                                ZapisKsiegowy zapisZastepowca = ((KsiegaModule.ZapisKsiegowyTable)m.ZapisyKsiegowe)[BSId];
+                                ZapisKsiegowy zapisPrzeciwny = m.ZapisyKsiegowe[idKandydata];
 
                                 // The pair is accepted when the sides differ, or when the sides
                                 // match and the amounts have opposite signs. For example, Wn +100
                                 // pairs with Wn -100.
-                                if (zapisZastepowca.Strona != zapisy.Strona ||
-                                    ( zapisZastepowca.Strona == zapisy.Strona && !(System.Math.Sign((double)zapisy.KwotaZapisu.Value)
-                                    == System.Math.Sign((double)zapisZastepowca.KwotaZapisu.Value)) )
+                                if (zapisPrzeciwny.Strona != zapisWSesji.Strona ||
+                                    ( zapisPrzeciwny.Strona == zapisWSesji.Strona && !(System.Math.Sign(zapisWSesji.KwotaZapisu.Value)
+                                    == System.Math.Sign(zapisPrzeciwny.KwotaZapisu.Value)) )
                                     )
                                 {
                                     try
@@ -242,13 +242,13 @@ namespace tordeNor
                                         // otherwise read-only session.
                                         using (ITransaction t = session.Logout(true))
                                         {
-                                            RozliczenieKsiegowe rozl = new RozliczenieKsiegowe(zapisy, zapisZastepowca);
+                                            RozliczenieKsiegowe rozl = new RozliczenieKsiegowe(zapisWSesji, zapisPrzeciwny);
                                             m.RozliczeniaKS.AddRow(rozl);
                                             t.CommitUI();
                                             lista.Dodaj(rozl);
                                         }
                                         rozliczylem = true;
-                                        System.Diagnostics.Trace.WriteLine("rozliczane :" + zapisy.ToString() + " z " + zapisZastepowca.ToString(), "Rozrachuj215");
+                                        System.Diagnostics.Trace.WriteLine("rozliczane :" + zapisWSesji.ToString() + " z " + zapisPrzeciwny.ToString(), "Rozrachuj215");
                                         // Only the first successful pairing is used for each
                                         // entry.
                                         break;
@@ -257,7 +257,7 @@ namespace tordeNor
                                     {
                                         // A failed pairing is only logged, and the next candidate
                                         // is tried.
-                                        System.Diagnostics.Trace.WriteLine("błąd podczas rozliczania faktura:" + zapis.ToString() + " zapłata :" + zapisZastepowca.ToString() + ". Komunikat :" + exp.Message, "Import PrzedpłatyPrzelewy");
+                                        System.Diagnostics.Trace.WriteLine("błąd podczas rozliczania faktura:" + zapis.ToString() + " zapłata :" + zapisPrzeciwny.ToString() + ". Komunikat :" + exp.Message, "Import PrzedpłatyPrzelewy");
                                     }
                                 }
                             }
@@ -282,7 +282,7 @@ namespace tordeNor
         {
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
             // There is no RParams override here: the account is always "210 - Profitroom".
-            KontoBase pr_konto = (KontoBase)(ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "210 - Profitroom"]);
+            KontoBase pr_konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "210 - Profitroom"];
 
             View v = ksiega.ZapisyKsiegowe.WgKonto[pr_konto].CreateView();
             v.Condition &= new FieldCondition.Equal("DataRozliczenia", Date.MaxValue);
@@ -312,7 +312,7 @@ namespace tordeNor
         {
             ListaRozliczen result = new ListaRozliczen();
             KsiegaModule ksiega = KsiegaModule.GetInstance(Cx);
-            KontoBase konto = (KontoBase)(ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "640"]);
+            KontoBase konto = ksiega.Konta.WgOkres[(OkresObrachunkowy)Cx[typeof(OkresObrachunkowy)], "640"];
 
             if (Cx.Contains(typeof(RParams)))
             {
@@ -325,8 +325,8 @@ namespace tordeNor
             int max = v.Count;
             if ( max > 0)
             {
-                List<ZapisKsiegowy> ks = new List<ZapisKsiegowy>();
-                List<ZapisKsiegowy> pr = new List<ZapisKsiegowy>();
+                List<ZapisKsiegowy> zapisyFakturKosztowych = new List<ZapisKsiegowy>();
+                List<ZapisKsiegowy> zapisyKosztowRmk = new List<ZapisKsiegowy>();
                 int cz = 1;
                 System.Diagnostics.Trace.Write("Analiza zapisów konta : " + konto, "Progress");
                 // The ID maps are not read in this method.
@@ -338,16 +338,16 @@ namespace tordeNor
                     System.Diagnostics.Trace.Write((100 * cz / max), "Progress");
                     if ((int)el.DefinicjaEwidencji.Typ == 1202)
                     {
-                        ks.Add(el);
+                        zapisyFakturKosztowych.Add(el);
                     }
                     else if ((int)el.DefinicjaEwidencji.Typ == 1802)
                     {
-                        pr.Add(el);
+                        zapisyKosztowRmk.Add(el);
                     }
                     cz++;
                 }
 
-                foreach (ZapisKsiegowy kosztRmkZapis in pr)
+                foreach (ZapisKsiegowy kosztRmkZapis in zapisyKosztowRmk)
                 {
                     if (kosztRmkZapis.Features["KosztRMKAlg"] != null)
                     {
@@ -355,7 +355,7 @@ namespace tordeNor
                         DokEwidencji ewidencja = (DokEwidencji)koszt.Features["DokumentKoszt"];
                         if (ewidencja != null)
                         {
-                            foreach (ZapisKsiegowy fakturaKosztowaZapis in ks)
+                            foreach (ZapisKsiegowy fakturaKosztowaZapis in zapisyFakturKosztowych)
                             {
                                 if (fakturaKosztowaZapis.Dekret.Ewidencja.ID == ewidencja.ID)
                                 {
