@@ -235,7 +235,7 @@ namespace tordeNor
 
           string normN = K_NIP.Replace("-", "");
           // Bit 4096 marks a NIP that matches neither NIP nor EuVAT of the stored customer.
-          if (normN!=((Kontrahent)kntEnova).NIP.Replace("-", "").Trim() && normN != ((Kontrahent)kntEnova).EuVAT.Replace("-", "").Trim())
+          if (normN!=kntEnova.NIP.Replace("-", "").Trim() && normN != kntEnova.EuVAT.Replace("-", "").Trim())
           {
             el.FlagaZmian |= 4096;
             el.Różnice += "|NIP";
@@ -249,9 +249,9 @@ namespace tordeNor
           // Bit 16 marks an address difference. The street line passes if it contains either the
           // stored street or the stored house number.
           if (K_kodPocztowy.Trim() != kntEnova.Adres.KodPocztowyS ||
-            K_miejscowosc.ToUpper().Trim() != ((Kontrahent)kntEnova).Adres.Miejscowosc.ToUpper() ||
-            K_kodKraju != ((Kontrahent)kntEnova).Adres.KodKraju ||
-            !K_ulicaLokal.ToUpper().Contains(((Kontrahent)kntEnova).Adres.Ulica.ToUpper()) && !K_ulicaLokal.ToUpper().Contains(((Kontrahent)kntEnova).Adres.NrDomu.ToUpper()))
+            K_miejscowosc.ToUpper().Trim() != kntEnova.Adres.Miejscowosc.ToUpper() ||
+            K_kodKraju != kntEnova.Adres.KodKraju ||
+            !K_ulicaLokal.ToUpper().Contains(kntEnova.Adres.Ulica.ToUpper()) && !K_ulicaLokal.ToUpper().Contains(kntEnova.Adres.NrDomu.ToUpper()))
           {
             el.FlagaZmian |= 16;
             el.Różnice += "|Adres";
@@ -289,7 +289,7 @@ namespace tordeNor
       public object GetListDefinicjaEwidencji()
       {
         CoreModule cm = CoreModule.GetInstance(cx);
-        return ((CoreModule.DefinicjaDokumentuTable)cm.DefDokumentow).WgTypu[TypDokumentu.SprzedażEwidencja].CreateView();
+        return cm.DefDokumentow.WgTypu[TypDokumentu.SprzedażEwidencja].CreateView();
 
       }
 

@@ -104,9 +104,9 @@ namespace tordeNor
             // A due date on the operation date means cash; any other date means
             // transfer.
             if (data != zak.DataOperacji)
-                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Przelew];
+                p.SposobZaplaty = p.Module.SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Przelew];
             else
-                p.SposobZaplaty = ((Soneta.Kasa.KasaModule)p.Module).SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Gotówka];
+                p.SposobZaplaty = p.Module.SposobyZaplaty[Soneta.Kasa.SposobZaplaty.Gotówka];
         }
     }
 }

@@ -159,7 +159,7 @@ namespace tordeNor
             foreach (DbTuple tup in cm.Tuples.WgDefinicja[rc][rc1])
             {
                 // Compared by reference, so only the same supplier row matches.
-                if (((DbTuple)tup).Fields["Kontrahent"] == knt)
+                if (tup.Fields["Kontrahent"] == knt)
                 {
                     string tnumer = ((string)tup.Fields["NumerMC"]).Trim().ToUpper();
                     if (tnumer == numer)

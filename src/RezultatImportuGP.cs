@@ -209,7 +209,7 @@ namespace tordeNor
         {
             CfgGPTordeNorender.InitApi(Cx);
 
-            Dokumenty = CommonDocument.GetDocuments((CommonDocument.DocType)Typ, (DateTime)Okres.From, (DateTime)Okres.To, ImportOrgs);
+            Dokumenty = CommonDocument.GetDocuments(Typ, (DateTime)Okres.From, (DateTime)Okres.To, ImportOrgs);
 
             SprawdzKontrahentow();
 
