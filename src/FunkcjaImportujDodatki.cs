@@ -80,23 +80,23 @@ namespace tordeNor
         string PESEL_JOB = kol[0];
 
         // The first column is tried as an employee code first and only then as a PESEL.
-        Pracownik gosc = kadry.Pracownicy.WgKodu[PESEL_JOB];
-        if (gosc == null)
+        Pracownik prac = kadry.Pracownicy.WgKodu[PESEL_JOB];
+        if (prac == null)
         {
           // When several employees share the PESEL, the last one employed full-time in the period
           // wins; otherwise the first one found is used.
           foreach (Pracownik p in kadry.Pracownicy.WgPESEL[PESEL_JOB].CreateView())
             if (p.JestZatrudnionyNaEtat(Parms.Okres))
-              gosc = p;
+              prac = p;
 
 
-          if (gosc == null)
-            gosc = (Pracownik)kadry.Pracownicy.WgPESEL[PESEL_JOB].CreateView().GetFirst();
+          if (prac == null)
+            prac = (Pracownik)kadry.Pracownicy.WgPESEL[PESEL_JOB].CreateView().GetFirst();
 
         }
 
 
-        if (gosc != null)
+        if (prac != null)
         {
 
           decimal ilosc = 0;
@@ -124,7 +124,7 @@ namespace tordeNor
 
           // A zero or unparsable amount adds nothing.
           if (ilosc != 0)
-            dodajDodatek(gosc, kol[1], (Currency)ilosc, Parms.Okres);
+            dodajDodatek(prac, kol[1], (Currency)ilosc, Parms.Okres);
         }
 
       }

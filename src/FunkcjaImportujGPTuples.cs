@@ -107,21 +107,21 @@ namespace tordeNor
 			var mov = EwidencjaVatModule.GetInstance(cx);
 			
             DbTuple tuple = null;
-            DbTupleDefinition ge = cm.TuplesDefs.WgNazwa["WFWorkflows", "ZakupMC"];
+            DbTupleDefinition def = cm.TuplesDefs.WgNazwa["WFWorkflows", "ZakupMC"];
 
-			DbTupleFieldDefinition tf = null;
-            // The last field named "KontaMag" wins; if none exists tf stays null and every
+			DbTupleFieldDefinition fldKonta = null;
+            // The last field named "KontaMag" wins; if none exists fldKonta stays null and every
             // relation is created without a field definition.
-            foreach(DbTupleFieldDefinition f in ge.Fields) {
+            foreach(DbTupleFieldDefinition f in def.Fields) {
                 if (f.Name == "KontaMag") {
-                    tf = f;
+                    fldKonta = f;
                 }
             }
             // Each spreadsheet row is committed in its own transaction, so a failure on one row
             // leaves earlier rows saved.
             foreach (dsImportMC.GPImportRow item in importTable.GPImport) {
                 //Sprawdzam Kontrahent
-                var host = GetKntGP(item.Kontrahent);// szukaj wgNip czy podobny
+                var knt = GetKntGP(item.Kontrahent);// szukaj wgNip czy podobny
 
                 using (ITransaction trans = cx.Session.Logout(true)) {
                     WFWorkflow workflow=null;
@@ -130,10 +130,10 @@ namespace tordeNor
 					module.WFWorkflows.AddRow(workflow);
                     workflow.Name = workflow.WorkflowDefinition.Name + "_" + item.Numer;
 
-                    tuple = ge.CreateRow(new Type[] { typeof(WFWorkflow) }, new object[] { workflow });
+                    tuple = def.CreateRow(new Type[] { typeof(WFWorkflow) }, new object[] { workflow });
                     cm.Tuples.AddRow(tuple);
                     tuple.Fields["NumerMC"] = item.Numer;
-                    tuple.Fields["Kontrahent"] = host;
+                    tuple.Fields["Kontrahent"] = knt;
                     tuple.Data = (Date)item.Data;
                     tuple.Fields["Magazyn"] = item.Magazyny;
                     tuple.Fields["TerminPlatnosci"] = (Date)item.Data;
@@ -144,14 +144,14 @@ namespace tordeNor
 
 					//dodaje relacje dla wszystkich stawek, jak jest 0 to nie
 					if (item.Netto0 != 0) {
-                        DbTupleRel rele = new DbTupleRel(tuple, tf);
+                        DbTupleRel rele = new DbTupleRel(tuple, fldKonta);
                         cm.TuplesRelations.AddRow(rele);
                         rele.Features["StawkaVatDef"] = cm.DefStawekVat[StatusStawkiVat.Opodatkowana, new Percent(0, 100), false];
                         rele.Features["KwotaNetto"] = new Currency(item.Netto0);
 
                     }
                     if (item.Netto5 != 0) {
-                        DbTupleRel rele = new DbTupleRel(tuple, tf);
+                        DbTupleRel rele = new DbTupleRel(tuple, fldKonta);
                         cm.TuplesRelations.AddRow(rele);
                         rele.Features["StawkaVatDef"] = cm.DefStawekVat[StatusStawkiVat.Opodatkowana, new Percent(5, 100), false];
                         rele.Features["KwotaNetto"] = new Currency(item.Netto5);
@@ -159,14 +159,14 @@ namespace tordeNor
                         rele.Features["KwotaVAT"] = new Currency(item.Brutto5 - item.Netto5);
                     }
                     if (item.Netto8 != 0) {
-                        DbTupleRel rele = new DbTupleRel(tuple, tf);
+                        DbTupleRel rele = new DbTupleRel(tuple, fldKonta);
                         cm.TuplesRelations.AddRow(rele);
                         rele.Features["StawkaVatDef"] = cm.DefStawekVat[StatusStawkiVat.Opodatkowana, new Percent(8, 100), false];
                         rele.Features["KwotaNetto"] = new Currency(item.Netto8);
                         rele.Features["KwotaVAT"] = new Currency(item.Brutto8 - item.Netto8);
                     }
 					if (item.Netto23 != 0) {
-						DbTupleRel rele = new DbTupleRel(tuple, tf);
+						DbTupleRel rele = new DbTupleRel(tuple, fldKonta);
 						cm.TuplesRelations.AddRow(rele);
 						rele.Features["StawkaVatDef"] = cm.DefStawekVat[StatusStawkiVat.Opodatkowana, new Percent(23, 100), false];
 						rele.Features["KwotaNetto"] = new Currency(item.Netto23);

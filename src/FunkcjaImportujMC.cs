@@ -79,12 +79,12 @@ namespace tordeNor
                     else if (row.Typ == "V")
                     {
                         // A "V" row before the first "N" row passes a null document here.
-                        Soneta.EwidencjaVat.ElemEwidencjiVATZakup pCzynsz = new Soneta.EwidencjaVat.ElemEwidencjiVATZakup(zak);
-                        evm.EleEwidencjiVATT.AddRow(pCzynsz);
+                        Soneta.EwidencjaVat.ElemEwidencjiVATZakup elemVat = new Soneta.EwidencjaVat.ElemEwidencjiVATZakup(zak);
+                        evm.EleEwidencjiVATT.AddRow(elemVat);
                         // Example: Stawka 8 gives an 8% goods rate.
-                        pCzynsz.DefinicjaStawki = cm.DefStawekVat[StatusStawkiVat.Towaru, new Percent(row.Stawka / 100), false];
-                        pCzynsz.Rodzaj = Soneta.EwidencjaVat.RodzajZakupuVAT.Towar;
-                        pCzynsz.Netto = (Currency)row.Wartosc;
+                        elemVat.DefinicjaStawki = cm.DefStawekVat[StatusStawkiVat.Towaru, new Percent(row.Stawka / 100), false];
+                        elemVat.Rodzaj = Soneta.EwidencjaVat.RodzajZakupuVAT.Towar;
+                        elemVat.Netto = (Currency)row.Wartosc;
                     }
                     t.CommitUI();
                 }

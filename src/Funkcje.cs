@@ -856,10 +856,10 @@ namespace tordeNor
 
         public void dd()
         {
-            Soneta.Kasa.KasaModule dd = KasaModule.GetInstance(Cx.Session);
+            Soneta.Kasa.KasaModule kasa = KasaModule.GetInstance(Cx.Session);
 
-            var dsad = dd.Zaplaty.WgPodmiot[(Soneta.Kasa.IPodmiotKasowy)this.Dokument.BasicDocument.BusinessEntity].CreateView();
-            dsad.Condition &= new Soneta.Business.FieldCondition.Equal("Rozliczono", false) & new Soneta.Business.FieldCondition.NotEqual("StanRozliczenia", StanRozliczenia.Skompensowany);
+            var zaplaty = kasa.Zaplaty.WgPodmiot[(Soneta.Kasa.IPodmiotKasowy)this.Dokument.BasicDocument.BusinessEntity].CreateView();
+            zaplaty.Condition &= new Soneta.Business.FieldCondition.Equal("Rozliczono", false) & new Soneta.Business.FieldCondition.NotEqual("StanRozliczenia", StanRozliczenia.Skompensowany);
         }
 
         public bool IsVisibleWypBank

@@ -137,11 +137,11 @@ namespace tordeNor
             get
             {
                 // Null means no entry in the period, reported as zero hours.
-                object kwotaWyplaty = GetFeaturesInOkres(Okres, "IloscGodzin", Pracownik);
+                object iloscGodzin = GetFeaturesInOkres(Okres, "IloscGodzin", Pracownik);
 
-                if (kwotaWyplaty != null)
+                if (iloscGodzin != null)
                 {
-                    return (decimal)kwotaWyplaty;
+                    return (decimal)iloscGodzin;
                 }
                 else
                 {

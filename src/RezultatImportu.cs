@@ -362,7 +362,7 @@ namespace tordeNor
 			foreach (XmlNode node in docNag["MFPL_WF_NAGLOWEK"])
 			{
 				ses = Cx.Session.Login.CreateSession(false,false);
-				EwidencjaVatModule rodzajEwidencji = EwidencjaVatModule.GetInstance(ses);
+				EwidencjaVatModule vatModule = EwidencjaVatModule.GetInstance(ses);
 				CoreModule coreModule = CoreModule.GetInstance(ses);
 				CRMModule crmModule = CRMModule.GetInstance(ses);
 
@@ -388,7 +388,7 @@ namespace tordeNor
 
 				Soneta.Types.Date dataWystaw = DateTime.Parse(node["DATA_WYSTAWIENIA"].InnerText);
 				Soneta.Types.Date dataSprzedazy = DateTime.Parse(node["DATA_SPRZEDAZY"].InnerText);
-				decimal wartNetto = decimal.Parse(node["WARTOSC_BRUTTO"].InnerText, CultureInfo.InvariantCulture);
+				decimal wartBrutto = decimal.Parse(node["WARTOSC_BRUTTO"].InnerText, CultureInfo.InvariantCulture);
 				int czyZaliczkowa = int.Parse(node["CZY_ZALICZKOWA"].InnerText);
 				int czyKoncowa = int.Parse(node["CZY_KONCOWA"].InnerText);
 				int fzalOrg = int.Parse(node["ID_FZAL_ORG"].InnerText);
@@ -458,7 +458,7 @@ namespace tordeNor
 					docEw.Features["Zaliczkowa"] = (czyZaliczkowa > 0) ? true : false;
 					docEw.Features["Koncowa"] = (czyKoncowa > 0) ? true : false;
 					docEw.Features["NrFakturyZaliczkowej"] = fzalNumer;
-					docEw.Features["FidelioWartosc"] = wartNetto;
+					docEw.Features["FidelioWartosc"] = wartBrutto;
 					docEw.Features["SprFidelioId"] = idDokImport;
 
 					if (!trybTest)
@@ -490,7 +490,7 @@ namespace tordeNor
 							{
 								ElemEwidencjiVATSprzedaz elEw = new ElemEwidencjiVATSprzedaz(docEw);
 
-								rodzajEwidencji.EleEwidencjiVATT.AddRow(elEw);
+								vatModule.EleEwidencjiVATT.AddRow(elEw);
 
 								
 								// Department codes 691 and 108 are outside VAT; 400 and 401 are
@@ -543,9 +543,9 @@ namespace tordeNor
 				{
 					// A mismatch against the exported gross value is only traced, not reported to
 					// the user.
-					if (docEw.VAT_Brutto != new Currency(wartNetto))
+					if (docEw.VAT_Brutto != new Currency(wartBrutto))
 					{
-						Trace.WriteLine(numerDokumentu + " Niezgodna wartość dokuemtnu w enova(wg elementow):" + docEw.VAT_Brutto + " z wartością :" + wartNetto, "Import Sprzedazy");
+						Trace.WriteLine(numerDokumentu + " Niezgodna wartość dokuemtnu w enova(wg elementow):" + docEw.VAT_Brutto + " z wartością :" + wartBrutto, "Import Sprzedazy");
 					}
 				}
 

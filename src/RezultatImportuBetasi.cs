@@ -1097,10 +1097,10 @@ namespace tordeNor
                                         continue;
                                     RelProceduraVAT pr = new RelProceduraVAT(ewidencja);
                                     coreModule.RelProceduryVAT.AddRow(pr);
-                                    string test = gt.ToString().Trim();
+                                    string kod = gt.ToString().Trim();
                                     // GTU codes are looked up with two digits, so 5 becomes "05".
-                                    if (test.Length < 2) test = test.PadLeft(2, '0').Trim();
-                                    pr.Procedura = coreModule.ProceduryVAT.WgTypu[TypProceduryVAT.GTU, test];
+                                    if (kod.Length < 2) kod = kod.PadLeft(2, '0').Trim();
+                                    pr.Procedura = coreModule.ProceduryVAT.WgTypu[TypProceduryVAT.GTU, kod];
                                 }
 
                                 t.CommitUI();
