@@ -11,7 +11,7 @@ namespace tordeNor
     {
         public int IdPoz;
         public int DepCode;
-        public string NazaDepCode;
+        public string NazwaDepCode;
         public string NazwaGrupownika;
         public decimal KodVAT;
         public decimal ilosc;
@@ -25,7 +25,7 @@ namespace tordeNor
             // Integer fields use the current culture, so a malformed value throws FormatException.
             IdPoz = int.Parse(elLine["ID_POZ"].InnerText);
             DepCode = int.Parse(elLine["DEPARTMENTCODE"].InnerText);
-            NazaDepCode = elLine["NAZWA_DEPARTMENTCODE"].InnerText;
+            NazwaDepCode = elLine["NAZWA_DEPARTMENTCODE"].InnerText;
             NazwaGrupownika = elLine["NAZWA_GRUPOWNIKA"].InnerText;
             KodVAT = decimal.Parse(elLine["KOD_VAT"].InnerText, CultureInfo.InvariantCulture);
             ilosc = decimal.Parse(elLine["ILOSC"].InnerText, CultureInfo.InvariantCulture);

@@ -113,7 +113,7 @@ namespace tordeNor
             /// Entries have the form "id|name". The Organization setter parses the same format
             /// back, so both sides must stay in step.
             /// </summary>
-            string[] stringOrgList; //lista organizacji restaruacji
+            string[] stringOrgList; //lista organizacji restauracji
             List<OrgInfo> posOrglist;
 
 

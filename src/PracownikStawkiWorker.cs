@@ -90,17 +90,17 @@ namespace tordeNor
         /// </summary>
         public static object GetFeaturesInOkres(FromTo okres,string featureName,Row obiekt)
         {
-            object resoult = null;
+            object wynik = null;
             HistoryFeature historyFeature = (HistoryFeature)obiekt.Features[featureName];
             foreach (Date d in historyFeature.Dates)
             {
                 if (okres.Contains(d))
                 {
-                    resoult = obiekt.Features[featureName,d];
+                    wynik = obiekt.Features[featureName,d];
                     break;
                 }
             }
-            return resoult;
+            return wynik;
         }
 
 

@@ -131,17 +131,17 @@ namespace tordeNor
 		/// Marks the most recently added document, so DodajDok must be called first; on an empty
 		/// list Last() throws.
 		/// </summary>
-		public void DodajBlad(string komunkat)
+		public void DodajBlad(string komunikat)
 		{
 			ElementImportu elImp = ElementyImportu.Last();
 			elImp.Status = ElementImportu.StatusImport.Błąd;
-			elImp.Komunikat = komunkat;
+			elImp.Komunikat = komunikat;
 		}
-		public void DodajOstzezenie(string komunkat)
+		public void DodajOstzezenie(string komunikat)
 		{
 			ElementImportu elImp = ElementyImportu.Last();
 			elImp.Status = ElementImportu.StatusImport.Ostrzeżenie;
-			elImp.Komunikat = komunkat;
+			elImp.Komunikat = komunikat;
 		}
 
 		public string BrakujaceNumery { get; set; }
@@ -517,7 +517,7 @@ namespace tordeNor
 								elEw.Netto = p.ElWartoscNetto;
 								elEw.VAT = p.ElWartoscVAT;
 
-								elEw.OpisDodatkowy = p.DepCode.ToString()  + " " + p.NazaDepCode;
+								elEw.OpisDodatkowy = p.DepCode.ToString()  + " " + p.NazwaDepCode;
 								elEw.Features["DepCode"] = p.DepCode;
 								t.CommitUI();
 							}

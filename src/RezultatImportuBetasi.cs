@@ -258,18 +258,18 @@ namespace tordeNor
         /// Marks the most recently added document as failed. If no document has been added yet,
         /// Last() throws.
         /// </summary>
-        public void DodajBlad(string komunkat)
+        public void DodajBlad(string komunikat)
         {
             ElementImportu elm = ElementyImportu.Last();
             elm.Status = ElementImportu.StatusImport.Błąd;
-            elm.Komunikat = komunkat;
+            elm.Komunikat = komunikat;
         }
 
-        public void DodajOstzezenie(string komunkat)
+        public void DodajOstzezenie(string komunikat)
         {
             ElementImportu elm = ElementyImportu.Last();
             elm.Status = ElementImportu.StatusImport.Ostrzeżenie;
-            elm.Komunikat = komunkat;
+            elm.Komunikat = komunikat;
         }
 
 
@@ -328,7 +328,7 @@ namespace tordeNor
         }
 
         /// <summary>
-        /// Uaktualia kontrahentów w bazie danych
+        /// Uaktualnia kontrahentów w bazie danych
         /// </summary>
         /// <returns></returns>
         public string ZapiszDecyzjeKnt()
@@ -530,7 +530,7 @@ namespace tordeNor
        
 
         /// <summary>
-        /// Zwraca listę id importowanych do ewidemncji sprzedaży
+        /// Zwraca listę id importowanych do ewidencji sprzedaży
         /// </summary>
         /// <returns></returns>
         public List<int> GetListaIdImport()

@@ -182,21 +182,21 @@ namespace tordeNor
         /// Marks the most recently added element, so DodajDok must be called first for the
         /// document; on an empty list Last() throws.
         /// </summary>
-        public void DodajBlad(string komunkat)
+        public void DodajBlad(string komunikat)
         {
             ElementImportu ei = ElementyImportu.Last();
             ei.Status = ElementImportu.StatusImport.Błąd;
-            ei.Komunikat = komunkat;
+            ei.Komunikat = komunikat;
         }
 
         /// <summary>
         /// Same precondition as DodajBlad: it changes the last element added by DodajDok.
         /// </summary>
-        public void DodajOstzezenie(string komunkat)
+        public void DodajOstzezenie(string komunikat)
         {
             ElementImportu ei = ElementyImportu.Last();
             ei.Status = ElementImportu.StatusImport.Ostrzeżenie;
-            ei.Komunikat = komunkat;
+            ei.Komunikat = komunikat;
         }
 
         public string BladOgolny { get; set; }
