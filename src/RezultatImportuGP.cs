@@ -580,10 +580,10 @@ namespace tordeNor
                             }
                             catch { }
                             kont.Adres.ParseUlicaNumer(elk.UlicaNumer);
-                            kont.Features["KntGPId"] = elk.IdGP;
+                            kont.Features[F_KNTGPID] = elk.IdGP;
 
                             //usuń powiązanie z oryginalnym kontrahentem
-                            kontModu.Kontrahenci[elk.KntEnova.ID].Features["KntGPId"] = "";
+                            kontModu.Kontrahenci[elk.KntEnova.ID].Features[F_KNTGPID] = "";
 
 
                         }
