@@ -147,7 +147,6 @@ namespace tordeNor
 
                 Api.GetPOSToken(false);
 
-                bool t = isTerma;
 
                 if (nowyGoStock)
                 {

@@ -29,7 +29,6 @@ namespace tordeNor
                 if (cx.Contains(typeof(KadryZleceniobiorcyViewInfo.ZlParams)))
                 {
                     KadryZleceniobiorcyViewInfo.ZlParams zlparams = (KadryZleceniobiorcyViewInfo.ZlParams)cx[typeof(KadryZleceniobiorcyViewInfo.ZlParams)];
-                    FromTo k = zlparams.Okres;
                     if (zlparams.Okres != FromTo.All && zlparams.Okres != FromTo.Empty)
                     {
                         return zlparams.Okres;
@@ -43,7 +42,6 @@ namespace tordeNor
                 else if (cx.Contains(typeof(KadryPracownicyViewInfo.PrParams)))
                 {
                     KadryPracownicyViewInfo.PrParams pracownicyViewInfo = (KadryPracownicyViewInfo.PrParams)cx[typeof(KadryPracownicyViewInfo.PrParams)];
-                    FromTo k = pracownicyViewInfo.Okres;
                     if (pracownicyViewInfo.Okres != FromTo.All && pracownicyViewInfo.Okres != FromTo.Empty)
                     {
                         return pracownicyViewInfo.Okres;

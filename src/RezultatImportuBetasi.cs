@@ -836,7 +836,6 @@ namespace tordeNor
 
                                     vat.EleEwidencjiVATT.AddRow(sp);
 
-                                    bool zawledny = false;
 
                                     Trace.WriteLine("KodVAT :" + e.Stawka, "Import Sprzedazy");
                                     // Only these numeric rates are looked up as active
@@ -858,7 +857,6 @@ namespace tordeNor
 
                                     }
 
-                                    bool koszt = false;
 
                                     sp.Rodzaj = RodzajZakupuVAT.Inny;
 
@@ -941,7 +939,6 @@ namespace tordeNor
                                 platnosc.Delete();
                             }
 
-                            bool aktualizujSumeDokZaliczPlatnoscByla = true;
 
                             KasaModule kasa = KasaModule.GetInstance(ses);
 
