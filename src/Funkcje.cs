@@ -113,7 +113,7 @@ namespace tordeNor
             /// Entries have the form "id|name". The Organization setter parses the same format
             /// back, so both sides must stay in step.
             /// </summary>
-            string[] stringOrgList; //lista organizacji restaruacji
+            string[] stringOrgList; //lista organizacji restauracji
             List<OrgInfo> posOrglist;
 
 
@@ -147,7 +147,6 @@ namespace tordeNor
 
                 Api.GetPOSToken(false);
 
-                bool t = isTerma;
 
                 if (nowyGoStock)
                 {
@@ -856,10 +855,10 @@ namespace tordeNor
 
         public void dd()
         {
-            Soneta.Kasa.KasaModule dd = KasaModule.GetInstance(Cx.Session);
+            Soneta.Kasa.KasaModule kasa = KasaModule.GetInstance(Cx.Session);
 
-            var dsad = dd.Zaplaty.WgPodmiot[(Soneta.Kasa.IPodmiotKasowy)this.Dokument.BasicDocument.BusinessEntity].CreateView();
-            dsad.Condition &= new Soneta.Business.FieldCondition.Equal("Rozliczono", false) & new Soneta.Business.FieldCondition.NotEqual("StanRozliczenia", StanRozliczenia.Skompensowany);
+            var zaplaty = kasa.Zaplaty.WgPodmiot[(Soneta.Kasa.IPodmiotKasowy)this.Dokument.BasicDocument.BusinessEntity].CreateView();
+            zaplaty.Condition &= new Soneta.Business.FieldCondition.Equal("Rozliczono", false) & new Soneta.Business.FieldCondition.NotEqual("StanRozliczenia", StanRozliczenia.Skompensowany);
         }
 
         public bool IsVisibleWypBank

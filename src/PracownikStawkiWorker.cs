@@ -29,7 +29,6 @@ namespace tordeNor
                 if (cx.Contains(typeof(KadryZleceniobiorcyViewInfo.ZlParams)))
                 {
                     KadryZleceniobiorcyViewInfo.ZlParams zlparams = (KadryZleceniobiorcyViewInfo.ZlParams)cx[typeof(KadryZleceniobiorcyViewInfo.ZlParams)];
-                    FromTo k = zlparams.Okres;
                     if (zlparams.Okres != FromTo.All && zlparams.Okres != FromTo.Empty)
                     {
                         return zlparams.Okres;
@@ -43,7 +42,6 @@ namespace tordeNor
                 else if (cx.Contains(typeof(KadryPracownicyViewInfo.PrParams)))
                 {
                     KadryPracownicyViewInfo.PrParams pracownicyViewInfo = (KadryPracownicyViewInfo.PrParams)cx[typeof(KadryPracownicyViewInfo.PrParams)];
-                    FromTo k = pracownicyViewInfo.Okres;
                     if (pracownicyViewInfo.Okres != FromTo.All && pracownicyViewInfo.Okres != FromTo.Empty)
                     {
                         return pracownicyViewInfo.Okres;
@@ -90,17 +88,17 @@ namespace tordeNor
         /// </summary>
         public static object GetFeaturesInOkres(FromTo okres,string featureName,Row obiekt)
         {
-            object resoult = null;
+            object wynik = null;
             HistoryFeature historyFeature = (HistoryFeature)obiekt.Features[featureName];
             foreach (Date d in historyFeature.Dates)
             {
                 if (okres.Contains(d))
                 {
-                    resoult = obiekt.Features[featureName,d];
+                    wynik = obiekt.Features[featureName,d];
                     break;
                 }
             }
-            return resoult;
+            return wynik;
         }
 
 
@@ -137,11 +135,11 @@ namespace tordeNor
             get
             {
                 // Null means no entry in the period, reported as zero hours.
-                object kwotaWyplaty = GetFeaturesInOkres(Okres, "IloscGodzin", Pracownik);
+                object iloscGodzin = GetFeaturesInOkres(Okres, "IloscGodzin", Pracownik);
 
-                if (kwotaWyplaty != null)
+                if (iloscGodzin != null)
                 {
-                    return (decimal)kwotaWyplaty;
+                    return (decimal)iloscGodzin;
                 }
                 else
                 {

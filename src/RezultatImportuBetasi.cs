@@ -258,18 +258,18 @@ namespace tordeNor
         /// Marks the most recently added document as failed. If no document has been added yet,
         /// Last() throws.
         /// </summary>
-        public void DodajBlad(string komunkat)
+        public void DodajBlad(string komunikat)
         {
             ElementImportu elm = ElementyImportu.Last();
             elm.Status = ElementImportu.StatusImport.Błąd;
-            elm.Komunikat = komunkat;
+            elm.Komunikat = komunikat;
         }
 
-        public void DodajOstzezenie(string komunkat)
+        public void DodajOstzezenie(string komunikat)
         {
             ElementImportu elm = ElementyImportu.Last();
             elm.Status = ElementImportu.StatusImport.Ostrzeżenie;
-            elm.Komunikat = komunkat;
+            elm.Komunikat = komunikat;
         }
 
 
@@ -328,7 +328,7 @@ namespace tordeNor
         }
 
         /// <summary>
-        /// Uaktualia kontrahentów w bazie danych
+        /// Uaktualnia kontrahentów w bazie danych
         /// </summary>
         /// <returns></returns>
         public string ZapiszDecyzjeKnt()
@@ -530,7 +530,7 @@ namespace tordeNor
        
 
         /// <summary>
-        /// Zwraca listę id importowanych do ewidemncji sprzedaży
+        /// Zwraca listę id importowanych do ewidencji sprzedaży
         /// </summary>
         /// <returns></returns>
         public List<int> GetListaIdImport()
@@ -836,7 +836,6 @@ namespace tordeNor
 
                                     vat.EleEwidencjiVATT.AddRow(sp);
 
-                                    bool zawledny = false;
 
                                     Trace.WriteLine("KodVAT :" + e.Stawka, "Import Sprzedazy");
                                     // Only these numeric rates are looked up as active
@@ -858,7 +857,6 @@ namespace tordeNor
 
                                     }
 
-                                    bool koszt = false;
 
                                     sp.Rodzaj = RodzajZakupuVAT.Inny;
 
@@ -941,7 +939,6 @@ namespace tordeNor
                                 platnosc.Delete();
                             }
 
-                            bool aktualizujSumeDokZaliczPlatnoscByla = true;
 
                             KasaModule kasa = KasaModule.GetInstance(ses);
 
@@ -1097,10 +1094,10 @@ namespace tordeNor
                                         continue;
                                     RelProceduraVAT pr = new RelProceduraVAT(ewidencja);
                                     coreModule.RelProceduryVAT.AddRow(pr);
-                                    string test = gt.ToString().Trim();
+                                    string kod = gt.ToString().Trim();
                                     // GTU codes are looked up with two digits, so 5 becomes "05".
-                                    if (test.Length < 2) test = test.PadLeft(2, '0').Trim();
-                                    pr.Procedura = coreModule.ProceduryVAT.WgTypu[TypProceduryVAT.GTU, test];
+                                    if (kod.Length < 2) kod = kod.PadLeft(2, '0').Trim();
+                                    pr.Procedura = coreModule.ProceduryVAT.WgTypu[TypProceduryVAT.GTU, kod];
                                 }
 
                                 t.CommitUI();

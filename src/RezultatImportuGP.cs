@@ -182,21 +182,21 @@ namespace tordeNor
         /// Marks the most recently added element, so DodajDok must be called first for the
         /// document; on an empty list Last() throws.
         /// </summary>
-        public void DodajBlad(string komunkat)
+        public void DodajBlad(string komunikat)
         {
             ElementImportu ei = ElementyImportu.Last();
             ei.Status = ElementImportu.StatusImport.Błąd;
-            ei.Komunikat = komunkat;
+            ei.Komunikat = komunikat;
         }
 
         /// <summary>
         /// Same precondition as DodajBlad: it changes the last element added by DodajDok.
         /// </summary>
-        public void DodajOstzezenie(string komunkat)
+        public void DodajOstzezenie(string komunikat)
         {
             ElementImportu ei = ElementyImportu.Last();
             ei.Status = ElementImportu.StatusImport.Ostrzeżenie;
-            ei.Komunikat = komunkat;
+            ei.Komunikat = komunikat;
         }
 
         public string BladOgolny { get; set; }
@@ -209,7 +209,7 @@ namespace tordeNor
         {
             CfgGPTordeNorender.InitApi(Cx);
 
-            Dokumenty = CommonDocument.GetDocuments((CommonDocument.DocType)Typ, (DateTime)Okres.From, (DateTime)Okres.To, ImportOrgs);
+            Dokumenty = CommonDocument.GetDocuments(Typ, (DateTime)Okres.From, (DateTime)Okres.To, ImportOrgs);
 
             SprawdzKontrahentow();
 
@@ -580,10 +580,10 @@ namespace tordeNor
                             }
                             catch { }
                             kont.Adres.ParseUlicaNumer(elk.UlicaNumer);
-                            kont.Features["KntGPId"] = elk.IdGP;
+                            kont.Features[F_KNTGPID] = elk.IdGP;
 
                             //usuń powiązanie z oryginalnym kontrahentem
-                            kontModu.Kontrahenci[elk.KntEnova.ID].Features["KntGPId"] = "";
+                            kontModu.Kontrahenci[elk.KntEnova.ID].Features[F_KNTGPID] = "";
 
 
                         }
