@@ -43,7 +43,7 @@ namespace tordeNor
             {
                 lst.Dodaj(RelTworzST(rel));
             }
-            return lst.GetResoult();
+            return lst.GetResult();
         }
 
         [Action("Ustal numer inwentarzowy", Target = ActionTarget.ToolbarWithText)]
@@ -168,7 +168,7 @@ namespace tordeNor
             {
                 lst.Dodaj(RelTworzOT(rel));
             }
-            return lst.GetResoult();
+            return lst.GetResult();
         }
 
         //tuples

@@ -36,7 +36,7 @@ namespace tordeNor
             {
                 listaSt.Dodaj(FunkcjaDodajStWgOpisu(eoe, ze));
             }
-            return listaSt.getResoult();
+            return listaSt.GetResult();
         }
         /// <summary>
         /// The action is shown only when the context holds a purchase record with at least one

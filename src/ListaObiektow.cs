@@ -6,7 +6,7 @@ using Soneta.SrodkiTrwale;
 namespace tordeNor
 {
     /// <summary>
-    /// Collects distinct rows; GetResoult gives null for none, the row itself for one, or this list
+    /// Collects distinct rows; GetResult gives null for none, the row itself for one, or this list
     /// for several.
     /// </summary>
     public class ListaObiektowST
@@ -29,7 +29,7 @@ namespace tordeNor
             }
         }
 
-        public object GetResoult()
+        public object GetResult()
         {
             if (lista.Count == 0)
                 return null;
@@ -69,7 +69,7 @@ namespace tordeNor
             }
         }
 
-        public object GetResoult()
+        public object GetResult()
         {
             if (lista.Count == 0)
                 return null;

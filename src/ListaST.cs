@@ -55,7 +55,7 @@ namespace tordeNor
             }
         }
 
-        public object getResoult()
+        public object GetResult()
         {
             // An empty list yields null instead of this object.
             if (this.Srodki.Count==0)
