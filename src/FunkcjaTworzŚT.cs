@@ -90,20 +90,20 @@ namespace tordeNor
                     stm.SrodkiTrwale.AddRow(stb);
                     stb.NumerInwentarzowy = numerKolejny(stb.Typ, ze.DataDokumentu, elementOpisu.Session);
                     stb.PozyskanieDokument = (DokEwidencji)ze;
-                    string wi = "669";
+                    string symbolKRST = "669";
                     if (stb.Typ == TypSrodkaTrwalego.WNIP)
                     {
-                        wi = "WNIP";
+                        symbolKRST = "WNIP";
                     }
                     else if (stb.Typ == TypSrodkaTrwalego.Niskocenne)
                     {
-                        wi = "NISKOCENNE";
+                        symbolKRST = "NISKOCENNE";
                     }
                     // The asset classification is chosen by type; the last matching entry wins
                     // when several match.
                     if (stb.Typ == TypSrodkaTrwalego.SrodkiTrwaleIWartosciNiematerialneIPrawne)
                     {
-                        foreach (RodzajST item in stm.KRST.WgTyp[stb.Typ, wi])
+                        foreach (RodzajST item in stm.KRST.WgTyp[stb.Typ, symbolKRST])
                         {
 
                             if (item.Podstawa == PodstawaKST.SrodkiTrwale)
@@ -125,7 +125,7 @@ namespace tordeNor
                     }
                     else if (stb.Typ == TypSrodkaTrwalego.Niskocenne)
                     {
-                        foreach (RodzajST item in stm.KRST.WgTyp[TypSrodkaTrwalego.SrodkiTrwaleIWartosciNiematerialneIPrawne, wi])
+                        foreach (RodzajST item in stm.KRST.WgTyp[TypSrodkaTrwalego.SrodkiTrwaleIWartosciNiematerialneIPrawne, symbolKRST])
                         {
                             stb.Last.KRST = item;
                         }
@@ -163,9 +163,9 @@ namespace tordeNor
             }
             else
             {
-                string miesiac =
+                string rok =
                  data.Year.ToString().Substring(2, 2);
-                string typString = "%/S/" + miesiac;
+                string typString = "%/S/" + rok;
                 RowCondition rc = new FieldCondition.Like("NumerInwentarzowy", typString);
                 Int32 maxWartosc = 0;
 
@@ -177,7 +177,7 @@ namespace tordeNor
                     if (liczba > maxWartosc) { maxWartosc = liczba; }
                 }
                 maxWartosc = maxWartosc + 1;
-                return maxWartosc.ToString().PadLeft(4, '0') + "/S/" + miesiac;
+                return maxWartosc.ToString().PadLeft(4, '0') + "/S/" + rok;
             }
         }
 
