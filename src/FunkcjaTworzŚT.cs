@@ -89,7 +89,7 @@ namespace tordeNor
                     // item belongs to the session when numbered.
                     stm.SrodkiTrwale.AddRow(stb);
                     stb.NumerInwentarzowy = numerKolejny(stb.Typ, ze.DataDokumentu, elementOpisu.Session);
-                    stb.PozyskanieDokument = (DokEwidencji)ze;
+                    stb.PozyskanieDokument = ze;
                     string symbolKRST = "669";
                     if (stb.Typ == TypSrodkaTrwalego.WNIP)
                     {
