@@ -102,49 +102,49 @@ namespace tordeNor
         [Action("Zaczytaj z kolektora", Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText)]
         public void Zaczytaj()
         {
-            SrodkiTrwaleModule ST = SrodkiTrwaleModule.GetInstance(Parms.Session);
+            SrodkiTrwaleModule stm = SrodkiTrwaleModule.GetInstance(Parms.Session);
             // The file is read in the system ANSI code page, so a data-collector file in another
             // encoding can garble Polish characters.
-            string[] A = File.ReadAllLines(Parms.Sciezka, Encoding.Default);
-            foreach (string W in A)
+            string[] wiersze = File.ReadAllLines(Parms.Sciezka, Encoding.Default);
+            foreach (string wiersz in wiersze)
             {
                 double ilosc = 0;
                 // Rows with too few columns or an empty number are skipped. A missing quantity
                 // column imports quantity 0.
-                string[] K = W.Split(Parms.Separator);
+                string[] kolumny = wiersz.Split(Parms.Separator);
                 string numer = "";
-                if (K.Length > Parms.IndeksNumer)
+                if (kolumny.Length > Parms.IndeksNumer)
                 {
-                    numer = K[Parms.IndeksNumer].Trim();
+                    numer = kolumny[Parms.IndeksNumer].Trim();
                 }
                 if (numer != "")
                 {
                     // The collector drops the leading Ś, so T001 is looked up as ŚT001, and if
                     // that is not found, as ST001.
                     if (numer.StartsWith("T")) numer = "Ś" + numer;
-                    if (K.Length > Parms.IndeksIlosc)
+                    if (kolumny.Length > Parms.IndeksIlosc)
                     {
                         // Invariant culture expects a dot decimal; text that is not a number
                         // throws and stops the rest of the import.
-                        ilosc = double.Parse(K[Parms.IndeksIlosc], System.Globalization.CultureInfo.InvariantCulture);
+                        ilosc = double.Parse(kolumny[Parms.IndeksIlosc], System.Globalization.CultureInfo.InvariantCulture);
                     }
 
-                    SrodekTrwalyBase S = ST.SrodkiTrwale.WgNumeruInwentarzowego[numer];
-                    if (S == null && numer.StartsWith("ŚT"))
+                    SrodekTrwalyBase srodek = stm.SrodkiTrwale.WgNumeruInwentarzowego[numer];
+                    if (srodek == null && numer.StartsWith("ŚT"))
                     {
                         numer = numer.Replace("ŚT", "ST");
-                        S = ST.SrodkiTrwale.WgNumeruInwentarzowego[numer];
+                        srodek = stm.SrodkiTrwale.WgNumeruInwentarzowego[numer];
                     }
-                    if (S != null)
+                    if (srodek != null)
                     {
                         // Each matched row is committed on its own, so rows imported before a
                         // failure remain saved.
                         using (ITransaction t = Parms.Session.Logout(true))
                         {
-                            PozycjaInwentaryzacji D = new PozycjaInwentaryzacji(DokumentInwentaryzacja);
-                            ST.ObrotyST.AddRow(D);
-                            D.SrodekTrwaly = S;
-                            D.Ilosc = ilosc;
+                            PozycjaInwentaryzacji pozycja = new PozycjaInwentaryzacji(DokumentInwentaryzacja);
+                            stm.ObrotyST.AddRow(pozycja);
+                            pozycja.SrodekTrwaly = srodek;
+                            pozycja.Ilosc = ilosc;
                             t.CommitUI();
                         }
                     }
