@@ -46,10 +46,10 @@ namespace tordeNor
                 if (data!="")
                 {
 
-                    string[] day = data.Split('.');
+                    string[] czesci = data.Split('.');
 
-                    int mounth = int.Parse(day[0]);
-                    if (Parms.Miesiac.Month == mounth)
+                    int miesiac = int.Parse(czesci[0]);
+                    if (Parms.Miesiac.Month == miesiac)
                     {
 
                         PlanowanyPrzeglad plpr = null;
