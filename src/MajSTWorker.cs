@@ -162,21 +162,21 @@ namespace tordeNor
 
                         urz.Wlasne = true;
                         urz.Inwentarz = Srodek;
-                        string odpowiedz = "";
+                        string sufiks = "";
                         // Suffixes are added only when several devices are made, e.g. quantity 3
                         // with factory number "A7" gives "A7_1", "A7_2", "A7_3".
                         if (ilosc > 1)
                         {
-                            odpowiedz = odpowiedz + "_" + (i + 1);
+                            sufiks = sufiks + "_" + (i + 1);
                         }
                         // Only the empty string falls back to the inventory number.
                         if (Srodek.NumerFabryczny != "")
                         {
-                            urz.Identyfikator = Srodek.NumerFabryczny + odpowiedz;
+                            urz.Identyfikator = Srodek.NumerFabryczny + sufiks;
                         }
                         else
                         {
-                            urz.Identyfikator = Srodek.NumerInwentarzowy + odpowiedz;
+                            urz.Identyfikator = Srodek.NumerInwentarzowy + sufiks;
                         }
                         urz.Kontrahent = CRMModule.GetInstance(Srodek.Session).Kontrahenci.WgKodu["DRAVONIX SP. Z O.O."];
                         FunkcjaDodajMagazyn dodawanieMagazynu = new FunkcjaDodajMagazyn();
@@ -186,9 +186,9 @@ namespace tordeNor
                         // asset's place of use; its first location is used, which may be null.
                         if (dodawanieMagazynu.Magazyn != null)
                         {
-                            FunkcjaDodajLokalizacje lokC = new FunkcjaDodajLokalizacje();
-                            lokC.Magazyn = dodawanieMagazynu.Magazyn;
-                            urz.Features["Lokalizacja"][urz.DataSprzedazy] = lokC.Pierwsza;
+                            FunkcjaDodajLokalizacje dodawanieLokalizacji = new FunkcjaDodajLokalizacje();
+                            dodawanieLokalizacji.Magazyn = dodawanieMagazynu.Magazyn;
+                            urz.Features["Lokalizacja"][urz.DataSprzedazy] = dodawanieLokalizacji.Pierwsza;
                         }
                         lista.Add(urz);
 
