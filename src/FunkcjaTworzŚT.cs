@@ -25,7 +25,7 @@ namespace tordeNor
         DokEwidencji Dokument { get; set; }
         /// <summary>
         /// Creates one asset per cost-allocation line whose dimension is "ST" or "ŚT"; other lines
-        /// add null to the list.
+        /// add nothing to the list.
         /// </summary>
         [Action("Twórz ŚT", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Icon = ActionIcon.Edit, Mode = ActionMode.SingleSession, Description = "Twórz ŚT lub WYP")]
         public Object FunckcjaDodajST()
