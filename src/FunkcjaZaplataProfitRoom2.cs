@@ -302,20 +302,20 @@ namespace tordeNor
           char myChar = Convert.ToChar(ascii);
           // Tab is tried first, then comma, then semicolon; the fallbacks apply only to lines
           // longer than 10 characters.
-          string[] delimeters = lines[l].Replace("\"", "").Split(myChar);
-          if (delimeters.Length <= 1 && lines[l].Length > 10)
+          string[] kolumny = lines[l].Replace("\"", "").Split(myChar);
+          if (kolumny.Length <= 1 && lines[l].Length > 10)
           {
-            delimeters = lines[l].Replace("\"", "").Split(',');
+            kolumny = lines[l].Replace("\"", "").Split(',');
           }
-          if (delimeters.Length <= 1 && lines[l].Length > 10)
+          if (kolumny.Length <= 1 && lines[l].Length > 10)
           {
-            delimeters = lines[l].Replace("\"", "").Split(';');
+            kolumny = lines[l].Replace("\"", "").Split(';');
           }
-          if (delimeters.Length > 1)
+          if (kolumny.Length > 1)
           {
             if (!fheader)
             {
-                if (delimeters[0].Trim() == "L.p." || delimeters[0].Trim() == ":L.p.:")
+                if (kolumny[0].Trim() == "L.p." || kolumny[0].Trim() == ":L.p.:")
                   fheader = true;
             }
             else
@@ -323,31 +323,31 @@ namespace tordeNor
               var nr = new PRRecord2();
               try
               {
-                nr.IdTrasakcji = Int32.Parse(delimeters[1]);
-                nr.DataPrzyjecia = ExcelDate(delimeters[2]);
-                nr.DataWplaty = ExcelDate(delimeters[3]);
+                nr.IdTrasakcji = Int32.Parse(kolumny[1]);
+                nr.DataPrzyjecia = ExcelDate(kolumny[2]);
+                nr.DataWplaty = ExcelDate(kolumny[3]);
 
                 // The amount column is in hundredths, e.g. 12345 becomes 123.45.
-                nr.Wartosc = (decimal)Int32.Parse(delimeters[4]) / 100;
+                nr.Wartosc = (decimal)Int32.Parse(kolumny[4]) / 100;
                 // Short rows take the reservation from column 8 when it holds a "/"; otherwise
                 // layout is told by column 10.
-                if (delimeters.Length < 10 && !string.IsNullOrEmpty(delimeters[8]) && delimeters[8].Contains("/"))
+                if (kolumny.Length < 10 && !string.IsNullOrEmpty(kolumny[8]) && kolumny[8].Contains("/"))
                 {
-                  nr.NrRezerwacji = delimeters[8].Trim();
+                  nr.NrRezerwacji = kolumny[8].Trim();
 
                 }
                 else
                 {
                   // "PremiumHotel" in column 10 marks a Przelewy24 file, with the reservation in
                   // column 11.
-                  if (delimeters[10] == "PremiumHotel")
+                  if (kolumny[10] == "PremiumHotel")
                   {
                     TypImportu = "Przelewy24";
-                    nr.NrRezerwacji = delimeters[11];
+                    nr.NrRezerwacji = kolumny[11];
                   }
                   else
                   {
-                    nr.Tytul = delimeters[9].Trim();
+                    nr.Tytul = kolumny[9].Trim();
                     // The reservation is the text after the last ':' in the title, or after the
                     // one before it when the title ends with ':'.
                     var ss = nr.Tytul.Split(':');
@@ -359,16 +359,16 @@ namespace tordeNor
                     if (nr.NrRezerwacji.ToUpper() == "PREMIUMHOTEL")
                     {
                       TypImportu = "Przelewy24";
-                      nr.NrRezerwacji = delimeters[10].Trim(); ;
+                      nr.NrRezerwacji = kolumny[10].Trim(); ;
                     }
 
                     if (nr.NrRezerwacji == null)
                     {
-                      for (int s = 0; s < delimeters.Length; s++)
+                      for (int s = 0; s < kolumny.Length; s++)
                       {
-                        if (delimeters[s].ToLower().Contains("kod rezerwacji"))
+                        if (kolumny[s].ToLower().Contains("kod rezerwacji"))
                         {
-                          nr.Tytul = delimeters[s];
+                          nr.Tytul = kolumny[s];
                           ss = nr.Tytul.Split(':');
                           nr.NrRezerwacji = ss[ss.Length - 1].Trim();
                           break;
@@ -381,11 +381,11 @@ namespace tordeNor
               }
               catch
               {
-                for (int s = 0; s < delimeters.Length; s++)
+                for (int s = 0; s < kolumny.Length; s++)
                 {
-                  if (delimeters[s].ToLower().Contains("kod rezerwacji"))
+                  if (kolumny[s].ToLower().Contains("kod rezerwacji"))
                   {
-                    nr.Tytul = delimeters[s];
+                    nr.Tytul = kolumny[s];
                     string[] ss = nr.Tytul.Split(':');
                     nr.NrRezerwacji = ss[ss.Length - 1].Trim();
                     if (nr.NrRezerwacji == "")
