@@ -359,7 +359,7 @@ namespace tordeNor
                     if (nr.NrRezerwacji.ToUpper() == "PREMIUMHOTEL")
                     {
                       TypImportu = "Przelewy24";
-                      nr.NrRezerwacji = kolumny[10].Trim(); ;
+                      nr.NrRezerwacji = kolumny[10].Trim();
                     }
 
                     if (nr.NrRezerwacji == null)
