@@ -223,8 +223,8 @@ namespace tordeNor
     /// </summary>
     public void ZapisRozliczenia()
     {
-      var dss = RozliczeniePR.Where(rr => (rr.nRow != null)).Count();
-      var headers = new dsKsiegowosc.NaglowkiRow[dss];
+      var ileDopasowanych = RozliczeniePR.Where(rr => (rr.nRow != null)).Count();
+      var headers = new dsKsiegowosc.NaglowkiRow[ileDopasowanych];
       var i = 0;
         
      

@@ -36,18 +36,18 @@ namespace tordeNor
 		Target = ActionTarget.Menu)]
 		public void Funkcja()
 		{
-			string rzez;
+			string rezerwacje;
 
-			rzez = (string)Zaplata.Features["PRRezerwacje"];
-			if(!string.IsNullOrEmpty(rzez))
+			rezerwacje = (string)Zaplata.Features["PRRezerwacje"];
+			if(!string.IsNullOrEmpty(rezerwacje))
 			{
 				var ds = new dsKsiegowosc();
 				ds.Init(this.Cx);
 				// Lists without '/' are looked up one reservation at a time by date; otherwise by
 				// document number in one IN query.
-				if (!rzez.Contains("/"))
+				if (!rezerwacje.Contains("/"))
 				{
-					var rr = rzez.Split('|');
+					var rr = rezerwacje.Split('|');
 					foreach (string r in rr)
 					{
 
@@ -57,7 +57,7 @@ namespace tordeNor
 				}
 				else
 				{
-					var rr = rzez.Split('|');
+					var rr = rezerwacje.Split('|');
 					var s = "";
 					foreach (string r in rr)
 					{
@@ -114,8 +114,8 @@ public void PowiazZPlatnosciami()
 				var FpDef = cm.DefDokumentow.WgSymbolu["FID"];
 				var bsids = (string)Zaplata.Features["BSIds"] ?? "";
 				var ids = this.getIds(bsids);
-				var apptCond = new FieldCondition.In("Features.SprFidelioId", ids);
-				var pr = cm.DokEwidencja.WgDefinicja[FpDef][apptCond];
+				var warunek = new FieldCondition.In("Features.SprFidelioId", ids);
+				var pr = cm.DokEwidencja.WgDefinicja[FpDef][warunek];
 				foreach (DokEwidencji d in pr)
 				{
 					foreach (ElementOpisuEwidencji oe in d.OpisAnalityczny)
