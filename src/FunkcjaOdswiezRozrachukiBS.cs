@@ -71,8 +71,8 @@ namespace tordeNor
         {
             var km = KasaModule.GetInstance(Context);
             // Only incoming payments (Przychod) whose DataDokumentu falls inside Okres are taken.
-            var zapalty = km.Zaplaty.WgEwidencjaSP[Parms.Rachunek, KierunekPlatnosci.Przychod][new FieldCondition.Contain("DataDokumentu", Parms.Okres)];
-            foreach(Zaplata p in zapalty)
+            var zaplaty = km.Zaplaty.WgEwidencjaSP[Parms.Rachunek, KierunekPlatnosci.Przychod][new FieldCondition.Contain("DataDokumentu", Parms.Okres)];
+            foreach(Zaplata p in zaplaty)
             {
                 FunkcjaWybierzDokumentBSRaport.RozliczZaplate(p);
             }

@@ -61,7 +61,7 @@ namespace tordeNor
             {
                 // When imported headers are hidden, those already referenced by a payment are
                 // filtered out.
-                if (!pokazzaimportoane)
+                if (!pokazZaimportowane)
                 {
                     return lista.Where(el => el.Zaimportowana == false).ToList();
                 }
@@ -72,14 +72,14 @@ namespace tordeNor
         }
 
         private List<ElementBS> lista = new List<ElementBS>();
-        private bool pokazzaimportoane = false;
+        private bool pokazZaimportowane = false;
         private bool sprawdzane = false;
 
         public bool PokazZaimportowane
         {
             get
             {
-                return this.pokazzaimportoane;
+                return this.pokazZaimportowane;
             }
             set
             {
@@ -90,7 +90,7 @@ namespace tordeNor
                     SprawdzCzyBylImport();
                 }
 
-                this.pokazzaimportoane = value;
+                this.pokazZaimportowane = value;
                 // Raises a session change so the list view refreshes.
                 Cx.Session.InvokeChanged();
             }
