@@ -227,12 +227,12 @@ namespace tordeNor
         {
             get
             {
-                string BS_Ids = "";
+                string numery = "";
                 foreach (ElementBS el in WybraneElementy)
                 {
-                    BS_Ids += el.NrDokumentu + "|";
+                    numery += el.NrDokumentu + "|";
                 }
-                return BS_Ids;
+                return numery;
             }
         }
 
