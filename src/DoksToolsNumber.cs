@@ -52,17 +52,17 @@ namespace tordeNor
         public DoksToolsNumber(XmlElement el)
         {
              Numer = el["DowodSprzedazy"].InnerText;
-             string temp  = "";
+             string kodKraju  = "";
              // KodKrajuNadaniaTIN is optional. When it is missing, the indexer returns null and
              // the exception leaves the prefix empty.
              try
              {
-                 temp = el["KodKrajuNadaniaTIN"].InnerText;
+                 kodKraju = el["KodKrajuNadaniaTIN"].InnerText;
              }
              catch (System.Exception)
              { }
             
-            NIP = temp+el["NrKontrahenta"].InnerText;
+            NIP = kodKraju+el["NrKontrahenta"].InnerText;
              DataWystawienia = el["DataWystawienia"].InnerText;
             // A value containing "brak" in any case means no tax ID, so NIP is cleared.
             if (NIP.ToLower().Contains("brak")) { NIP = ""; }
