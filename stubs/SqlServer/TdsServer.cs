@@ -77,8 +77,8 @@ namespace SqlServer
 								a.ExecuteNonQuery();
 							}
 							Token(w, 0xE3, b => { b.Write((byte)7); b.Write((byte)5); b.Write(Collation); b.Write((byte)0); });
-							Token(w, 0xE3, b => { b.Write((byte)4); B(b, "4096"); B(b, "4096"); });
-							Token(w, 0xAD, b => { b.Write((byte)1); b.Write(new byte[] { 0x74, 0, 0, 4 }); B(b, "SqlServer"); b.Write(new byte[] { 11, 0, 0, 0 }); });
+							Token(w, 0xE3, b => { b.Write((byte)4); BVarChar(b, "4096"); BVarChar(b, "4096"); });
+							Token(w, 0xAD, b => { b.Write((byte)1); b.Write(new byte[] { 0x74, 0, 0, 4 }); BVarChar(b, "SqlServer"); b.Write(new byte[] { 11, 0, 0, 0 }); });
 							Done(w, 0, 0, 0);
 						}
 						else if (type == 0x01) // SQL batch
@@ -110,7 +110,7 @@ namespace SqlServer
 					{
 						ms.SetLength(0);
 						string t = e.Message.Length > 2000 ? e.Message.Substring(0, 2000) : e.Message;
-						Token(w, 0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.Write((ushort)t.Length); b.Write(U.GetBytes(t)); B(b, "SqlServer"); B(b, ""); b.Write(1); });
+						Token(w, 0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.Write((ushort)t.Length); b.Write(U.GetBytes(t)); BVarChar(b, "SqlServer"); BVarChar(b, ""); b.Write(1); });
 						Done(w, 2, 0, 0);
 					}
 					Send(s, ms.ToArray());
@@ -178,7 +178,7 @@ namespace SqlServer
 					case TypeCode.DateTime: w.Write(new byte[] { 0x6F, 8 }); break;
 					default: w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(Collation); break;
 				}
-				B(w, rd.GetName(i));
+				BVarChar(w, rd.GetName(i));
 			}
 			long count = 0;
 			for (; rd.Read(); count++)
@@ -270,7 +270,7 @@ namespace SqlServer
 			w.Write(ms.ToArray());
 		}
 
-		static void B(BinaryWriter w, string s)
+		static void BVarChar(BinaryWriter w, string s)
 		{
 			w.Write((byte)s.Length);
 			w.Write(U.GetBytes(s));
