@@ -170,8 +170,8 @@ namespace tordeNor
 
             foreach (Zaplata zap in stZaplaty)
             {
-                int[] ints = FunkcjaRozrachujPrzdplatyProfitroom.GetIds((string)zap.Features["BSIds"]);
-                foreach (int id in ints)
+                int[] ids = FunkcjaRozrachujPrzdplatyProfitroom.GetIds((string)zap.Features["BSIds"]);
+                foreach (int id in ids)
                 {
                     if (id != 0 && !listaBS.Contains(id))
                     {
