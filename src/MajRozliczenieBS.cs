@@ -61,7 +61,7 @@ namespace tordeNor
             {
                 // When imported headers are hidden, those already referenced by a payment are
                 // filtered out.
-                if (!pokazzaimportoane)
+                if (!pokazZaimportowane)
                 {
                     return lista.Where(el => el.Zaimportowana == false).ToList();
                 }
@@ -72,14 +72,14 @@ namespace tordeNor
         }
 
         private List<ElementBS> lista = new List<ElementBS>();
-        private bool pokazzaimportoane = false;
+        private bool pokazZaimportowane = false;
         private bool sprawdzane = false;
 
         public bool PokazZaimportowane
         {
             get
             {
-                return this.pokazzaimportoane;
+                return this.pokazZaimportowane;
             }
             set
             {
@@ -90,7 +90,7 @@ namespace tordeNor
                     SprawdzCzyBylImport();
                 }
 
-                this.pokazzaimportoane = value;
+                this.pokazZaimportowane = value;
                 // Raises a session change so the list view refreshes.
                 Cx.Session.InvokeChanged();
             }
@@ -170,8 +170,8 @@ namespace tordeNor
 
             foreach (Zaplata zap in stZaplaty)
             {
-                int[] ints = FunkcjaRozrachujPrzdplatyProfitroom.GetIds((string)zap.Features["BSIds"]);
-                foreach (int id in ints)
+                int[] ids = FunkcjaRozrachujPrzdplatyProfitroom.GetIds((string)zap.Features["BSIds"]);
+                foreach (int id in ids)
                 {
                     if (id != 0 && !listaBS.Contains(id))
                     {
@@ -227,12 +227,12 @@ namespace tordeNor
         {
             get
             {
-                string BS_Ids = "";
+                string numery = "";
                 foreach (ElementBS el in WybraneElementy)
                 {
-                    BS_Ids += el.NrDokumentu + "|";
+                    numery += el.NrDokumentu + "|";
                 }
-                return BS_Ids;
+                return numery;
             }
         }
 
