@@ -28,7 +28,7 @@ namespace tordeNor
         /// add nothing to the list.
         /// </summary>
         [Action("Twórz ŚT", Target = ActionTarget.Menu | ActionTarget.ToolbarWithText, Icon = ActionIcon.Edit, Mode = ActionMode.SingleSession, Description = "Twórz ŚT lub WYP")]
-        public Object FunckcjaDodajST()
+        public Object FunkcjaDodajST()
         {
             ListaST listaSt = new ListaST();
             ZakupEwidencja ze = (ZakupEwidencja)Context[typeof(ZakupEwidencja)];
@@ -42,7 +42,7 @@ namespace tordeNor
         /// The action is shown only when the context holds a purchase record with at least one
         /// "ST"/"ŚT" line; any exception hides it.
         /// </summary>
-        public static bool IsVisibleFunckcjaDodajST(Context cx)
+        public static bool IsVisibleFunkcjaDodajST(Context cx)
         {
             try
             {

@@ -21,7 +21,7 @@ namespace tordeNor
 		public PlanowanyPrzeglad[] Przeglady { get; set; }
 
 		[Action("Realizuj Przeglądy", Target = ActionTarget.Document, Mode = ActionMode.SingleSession)]
-		public Zadanie PlanujPrzeglady()
+		public Zadanie RealizujPrzeglady()
 		{
 			Zadanie zadanie = null;
 			ZadaniaModule m = ZadaniaModule.GetInstance(Cx.Session);
