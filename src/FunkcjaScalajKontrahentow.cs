@@ -26,7 +26,7 @@ namespace tordeNor
         /// copies import identifiers from replaced customers to their replacement.
         /// </summary>
         [Action("Narzędzia/Scalaj Kontrahentów", Target = ActionTarget.Menu, Mode = ActionMode.SingleSession) ]
-        public void Rozrachuj()
+        public void ScalajKontrahentow()
         {
             Session sesja = this.Cx.Session;
             Dictionary<string, List<int>> ktr = new Dictionary<string,List<int>>();

@@ -24,7 +24,7 @@ namespace tordeNor
         public Wplata Wplata { get; set; }
  
         [Action("Ustaw jako zaliczka", Icon = ActionIcon.Set, Mode = ActionMode.SingleSession, Target = ActionTarget.ToolbarWithText)]
-        public void TworzAneks()
+        public void UstawJakoZaliczke()
         {
             // Flag and entry are saved in one transaction, so either both apply or neither does.
             using (ITransaction t = Wplata.Session.Logout(true))
