@@ -137,7 +137,7 @@ namespace tordeNor
 			elImp.Status = ElementImportu.StatusImport.Błąd;
 			elImp.Komunikat = komunikat;
 		}
-		public void DodajOstzezenie(string komunikat)
+		public void DodajOstrzezenie(string komunikat)
 		{
 			ElementImportu elImp = ElementyImportu.Last();
 			elImp.Status = ElementImportu.StatusImport.Ostrzeżenie;

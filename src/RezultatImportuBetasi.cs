@@ -242,7 +242,7 @@ namespace tordeNor
 
         }
         /// <summary>
-        /// Adds a status row for a document. DodajBlad and DodajOstzezenie then change the last row
+        /// Adds a status row for a document. DodajBlad and DodajOstrzezenie then change the last row
         /// added, so they must be called after the DodajDok for that document.
         /// </summary>
         public void DodajDok(string numer, bool korekta)
@@ -265,7 +265,7 @@ namespace tordeNor
             elm.Komunikat = komunikat;
         }
 
-        public void DodajOstzezenie(string komunikat)
+        public void DodajOstrzezenie(string komunikat)
         {
             ElementImportu elm = ElementyImportu.Last();
             elm.Status = ElementImportu.StatusImport.Ostrzeżenie;
@@ -620,7 +620,7 @@ namespace tordeNor
                     Kontrahent kontrahent = null;
                     // Loads this header's lines and payments into the shared data set. Everything
                     // below up to the next header reads these tables.
-                    this.dsKsiegowosc.GetNaglowekIngfo(nag);
+                    this.dsKsiegowosc.GetNaglowekInfo(nag);
 
                     bool faktura = this.dsKsiegowosc.MaPrzelew;
                     ElementImportyKnt elmKnt = null;

@@ -192,7 +192,7 @@ namespace tordeNor
         /// <summary>
         /// Same precondition as DodajBlad: it changes the last element added by DodajDok.
         /// </summary>
-        public void DodajOstzezenie(string komunikat)
+        public void DodajOstrzezenie(string komunikat)
         {
             ElementImportu ei = ElementyImportu.Last();
             ei.Status = ElementImportu.StatusImport.Ostrzeżenie;

@@ -137,7 +137,7 @@ namespace tordeNor
             WczytajNaglowki(okres, null);
         }
 
-        public void GetNaglowekIngfo(NaglowkiRow nag)
+        public void GetNaglowekInfo(NaglowkiRow nag)
         {
             Elementy.Clear();
             Platnosci.Clear();
